@@ -1,0 +1,28 @@
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Text.Json.Serialization;
+using CymeTo.Core;
+
+namespace CymeTo.Core;
+
+/// <summary>Allow only the exact Windows identity that owns the current service generation.</summary>
+public static class ControlAuthorization
+{
+    /// <summary>
+    /// A null caller identity is always refused; an administrator who is not the owner may only
+    /// issue "status".
+    /// </summary>
+    public static bool Allows(string? owner, string? actual, bool administrator, string command) =>
+        actual is not null && (StringComparer.Ordinal.Equals(owner, actual) ||
+            administrator && command == "status");
+}
+
+/// <summary>Versioned request sent to the Windows service from the GUI.</summary>
+public sealed record ControlRequest(
+    int Version,
+    string Command,
+    string? ProfileId = null,
+    JsonObject? Config = null,
+    UserRouting? Routing = null,
+    NativeConnectionIntent? Native = null,
+    ConnectionAttemptDiagnostic? Attempt = null);

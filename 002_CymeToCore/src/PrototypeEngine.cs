@@ -1,0 +1,25 @@
+using System.IO.Pipes;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.AccessControl;
+using System.Text.Json;
+using System.Text.Encodings.Web;
+using System.Text.Json.Nodes;
+using Microsoft.Win32;
+
+namespace CymeTo.Core;
+
+/// <summary>Source of wall-clock and monotonic time.</summary>
+public interface INativeClock
+{
+    double Wall { get; }
+    double Monotonic { get; }
+}
+
+/// <summary>Owner of work that can be stopped within a time budget and then retired.</summary>
+public interface IStopJoinOwner
+{
+    bool StopJoin(TimeSpan budget);
+    void Retire();
+}
