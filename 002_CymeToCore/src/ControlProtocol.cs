@@ -26,3 +26,25 @@ public sealed record ControlRequest(
     UserRouting? Routing = null,
     NativeConnectionIntent? Native = null,
     ConnectionAttemptDiagnostic? Attempt = null);
+
+/// <summary>
+/// Versioned status/result frame the Windows service writes on the control pipe. FromService is
+/// true for every reply the service writes and false for one the client makes when it could not
+/// reach it (Phase "NotInstalled" or "ServiceStopped").
+/// </summary>
+public sealed record ControlReply(
+    int Version,
+    bool Ok,
+    string Phase,
+    string? ProfileId,
+    string? Error,
+    string[]? Logs,
+    string? ServiceVersion,
+    NativeConnectionInfo? Native,
+    bool? OrdinaryRouteWorking,
+    string? FailureId,
+    bool FromService,
+    bool? BypassMaintenance,
+    NativeTransportMode? BypassMaintenanceTransport,
+    string[]? AttemptContext,
+    string[]? LastFailedAttempt);
