@@ -39,7 +39,7 @@ internal sealed class NativeProtectedTransport(NativeProtectedOwner owner,
             try
             {
                 check(); deadline.Token.ThrowIfCancellationRequested();
-                if(request.Transport!=CymeTo.Core.NativeTransportMode.PoliteProxy||
+                if(request.Transport!=CymeTo.Core.NativeTransportMode.PrivateCarrier||
                     request.Via==null)throw new CymeTo.Core.NativeRoutingException("format");
                 WebProxy selected;
                 if(request.Via.Configuration!=null)

@@ -244,7 +244,7 @@ internal sealed class NativeSuspendedChild : INativeSuspendedChild
     }
 
     internal static Exception CreationError(int code) =>
-        CoreExecution.Denied(code) ? new CoreExecutionException(code, CoreLaunchStage.Create) : new Win32Exception(code);
+        CoreExecution.Denied(code) ? new CoreExecutionException(code, CoreLaunchStage.Unknown) : new Win32Exception(code);
 
     public Process Observe() => observer ??= Process.GetProcessById(checked((int)information.ProcessID));
 

@@ -53,7 +53,7 @@ internal sealed class Tunnel : IDisposable
   }
 
   public void Log(string text) => logs.Add(text);
-  public ControlReply Reply(bool includeLogs)
+  public ControlReply Reply(bool includeLogs = false)
   {
     var current = includeLogs ? logs.Snapshot() : [];
     bool denied;
@@ -175,7 +175,7 @@ internal sealed class Tunnel : IDisposable
       {
         var built = intent.PrivateCarrier
           ? NativeTransportMode.PrivateCarrier
-          : NativeTransportMode.Direct;
+          : NativeTransportMode.Legacy;
         if (NativeCarrierBuild.AvailabilityForBuild(
           message == "native.bypass-maintenance", built) is { } value)
           bypassMaintenance = value;
@@ -387,7 +387,7 @@ internal sealed class Tunnel : IDisposable
         var action = ConnectionContinuity.AfterFailure(error, applied,
           ReferenceEquals(core, previousCore) && previousCore is { HasExited: false },
           generation == Volatile.Read(ref stopGeneration));
-        if (action == FailedConnectionAction.Preserve)
+        if (action == FailedConnectionAction.PreservePrevious)
         {
           nativeCancellation = previousCancellation;
           nativeCoordinator = previousCoordinator;
@@ -396,8 +396,8 @@ internal sealed class Tunnel : IDisposable
         }
         // With nothing previous to fall back to and no stop in between, a reported failure still
         // tears down and records Failed.
-        if (action == FailedConnectionAction.Release ||
-          (action == FailedConnectionAction.Report && previousCore is null &&
+        if (action == FailedConnectionAction.Stop ||
+          (action == FailedConnectionAction.LeaveUnchanged && previousCore is null &&
             generation == Volatile.Read(ref stopGeneration)))
         {
           await gate.WaitAsync();
@@ -462,7 +462,7 @@ internal sealed class Tunnel : IDisposable
       ObjectDisposedException.ThrowIf(Volatile.Read(ref disposed) != 0, this);
       // Waits up to four seconds for pending owner starts or stops so the new check process does
       // not race an old one.
-      processOwners.EnsureClear(TimeSpan.FromSeconds(4), default);
+      processOwners.EnsureClear(TimeSpan.FromSeconds(4));
       Log("Connection requested; service " + SubscriptionClient.AppVersion);
       Log($"Windows {Environment.OSVersion.Version}; OS={RuntimeInformation.OSArchitecture}; service={RuntimeInformation.ProcessArchitecture}.");
       var inventory = NativeInterfaces.Snapshot();
@@ -491,7 +491,7 @@ internal sealed class Tunnel : IDisposable
         {
           check = value;
           (output, error) = checkOwner.CaptureOutput();
-        }, stage: CoreLaunchStage.Preflight));
+        }, stage: CoreLaunchStage.ConfigurationPreflight));
       try
       {
         await check!.WaitForExitAsync(timeout.Token);
@@ -553,7 +553,7 @@ internal sealed class Tunnel : IDisposable
                 Volatile.Write(ref adapterFailure, (int)kind);
               logs.Add(line, true);
             });
-          }, stage: CoreLaunchStage.Runtime));
+          }, stage: CoreLaunchStage.Tunnel));
         // Health data is published only after the core process exists, since VerifyHttpsRound
         // throws without it.
         protectedHealth = ownedHealth;
@@ -811,7 +811,7 @@ internal sealed class Tunnel : IDisposable
   private void StopCore()
   {
     // Pending owner transitions are settled first so no process starts after teardown.
-    processOwners.EnsureClear(TimeSpan.FromSeconds(4), default);
+    processOwners.EnsureClear(TimeSpan.FromSeconds(4));
     var privateCarrier = privateConnection;
     if (privateCarrier is not null)
     {
