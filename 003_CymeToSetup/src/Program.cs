@@ -46,7 +46,7 @@ static class Program
         if (quiet) args = args[..^1];
         try
         {
-            stage = InstallStage.Privilege;
+            stage = InstallStage.Privileges;
             using var identity = WindowsIdentity.GetCurrent();
             if (!new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator))
                 throw new UnauthorizedAccessException("Administrator approval is required.");
@@ -86,9 +86,9 @@ static class Program
         // The trailing separator is trimmed so that RejectLinks and Path.Combine see the same
         // directory form whether or not BaseDirectory ends in a slash.
         string source = Path.GetFullPath(AppContext.BaseDirectory).TrimEnd(Path.DirectorySeparatorChar);
-        stage = InstallStage.Preflight;
+        stage = InstallStage.Ownership;
         RejectLinks(source);
-        stage = InstallStage.Integrity;
+        stage = InstallStage.Package;
         string manifestText = File.ReadAllText(Path.Combine(source, "package-manifest.json"));
         var package = InstallationPackage.Parse(manifestText, true);
         // Any other architecture maps to "unsupported", which no package rid is expected to equal,
@@ -104,13 +104,13 @@ static class Program
         // The driver is checked in the source folder before anything is stopped or copied, so a
         // bad package leaves an existing service running.
         VerifyDriver(Path.Combine(source, "Core", "wintun.dll"), rid);
-        stage = InstallStage.Preflight;
+        stage = InstallStage.Ownership;
         using var existing = FindService();
         installation = new InstallationAuthority(source, Destination, State, owner.Value, existing is null);
         // The begin record is inserted at index 0 because earlier failures may already have added
         // lines to the trace.
         trace.Insert(0, InstallerTrace.Begin("install", SubscriptionClient.AppVersion, DateTimeOffset.UtcNow, ConnectionAttemptDiagnostics.NewId()));
-        stage = InstallStage.ServiceStop;
+        stage = InstallStage.StopService;
         if (existing is not null)
         {
             // An existing service that this installation does not own is never reconfigured, even
@@ -137,7 +137,7 @@ static class Program
         // Tracing starts only after the folders are protected and claimed, so the trace file is
         // never written into a folder that is not yet protected.
         traceEnabled = true; trace.Add("installer.result; stage=ProtectFolders; outcome=pending"); SaveTrace();
-        stage = InstallStage.Copy;
+        stage = InstallStage.CopyPayload;
         InstallationFiles.Copy(installation, owner.Value, package.files.Select(entry => (entry.path, entry.sha256)));
         stage = InstallStage.InstalledDriver;
         // The driver is verified again after the copy because the source check says nothing about
@@ -149,17 +149,17 @@ static class Program
         // The service path is quoted because Program Files contains spaces and sc.exe would
         // otherwise split the binPath.
         string servicePath = "\"" + Path.Combine(Destination, "BraleLio.Service.exe") + "\"";
-        stage = InstallStage.Registration;
+        stage = InstallStage.RegisterService;
         // "create" for a new service and "config" for an existing one; both pin auto start and the
         // LocalSystem account.
         Run(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "sc.exe"), [existing is null ? "create" : "config", ServiceName, "binPath=", servicePath, "start=", "auto", "obj=", "LocalSystem"], TimeSpan.FromSeconds(15));
         using var service = new ServiceController(ServiceName);
         try
         {
-            stage = InstallStage.Start;
+            stage = InstallStage.StartService;
             service.Start();
             service.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(45));
-            stage = InstallStage.Handshake;
+            stage = InstallStage.Readiness;
             VerifyReadyAsync().GetAwaiter().GetResult();
             stage = InstallStage.Shortcut;
             RemoveLegacyShortcut();
@@ -180,25 +180,25 @@ static class Program
 
     private static void StartInstalled(string ownerSid)
     {
-        stage = InstallStage.Preflight;
+        stage = InstallStage.Ownership;
         var owner = new SecurityIdentifier(ownerSid);
         if (!Regex.IsMatch(owner.Value, @"^S-1-(5-21|12-1)-[0-9-]+$")) throw new ArgumentException("An individual user account is required.");
         // Source and destination are both Destination, since start-only mode validates the
         // installed copy in place without copying.
         installation = new InstallationAuthority(Destination, Destination, State, owner.Value, false);
-        stage = InstallStage.Integrity;
+        stage = InstallStage.Package;
         var installed = InstallationPackage.Parse(installation.ReadInstalledManifest(), false);
         InstallationFiles.VerifyInstalled(installation, installed.files.Select(entry => (entry.path, entry.sha256)));
         if (!ServiceBinaryPath.Matches(ServiceInspection.ReadBinaryPath(), Path.Combine(Destination, "BraleLio.Service.exe"))) throw new IOException("Service path does not match this application.");
         using var service = FindService() ?? throw new IOException("Service was not found.");
-        stage = InstallStage.Start;
+        stage = InstallStage.StartService;
         // A service that is already Running or StartPending is simply waited on; any other
         // transitional state aborts instead of racing it.
         if (service.Status == ServiceControllerStatus.Stopped) service.Start();
         else if (service.Status is not (ServiceControllerStatus.Running or ServiceControllerStatus.StartPending))
             throw new IOException("Service is changing state. Retry later.");
         service.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(45));
-        stage = InstallStage.Handshake;
+        stage = InstallStage.Readiness;
         // The version is not required to match here because the installed service may be older
         // than this setup binary.
         VerifyReadyAsync(requireMatchingVersion: false).GetAwaiter().GetResult();
