@@ -48,3 +48,45 @@ public sealed record ControlReply(
     NativeTransportMode? BypassMaintenanceTransport,
     string[]? AttemptContext,
     string[]? LastFailedAttempt);
+
+/// <summary>
+/// One control message on the pipe: a 4-byte little-endian length, then that many bytes of UTF-8
+/// JSON. Both sides refuse a message over 1 MiB.
+/// </summary>
+public static class ControlProtocol
+{
+    public const int MaximumMessage = 1024 * 1024;
+    private static readonly JsonSerializerOptions Options = new() { Converters = { new JsonStringEnumConverter() } };
+
+    /// <summary>
+    /// A stream that ends before a whole message, or a length over the limit, throws IOException;
+    /// malformed JSON throws JsonException, and a JSON null InvalidDataException.
+    /// </summary>
+    public static async Task<T> ReadAsync<T>(Stream stream, CancellationToken token)
+    {
+        var header = new byte[4];
+        await stream.ReadExactlyAsync(header, token);
+        int length = System.Buffers.Binary.BinaryPrimitives.ReadInt32LittleEndian(header);
+        if (length is < 1 or > MaximumMessage) throw new IOException("control.size");
+        var body = new byte[length];
+        await stream.ReadExactlyAsync(body, token);
+        return JsonSerializer.Deserialize<T>(body, Options) ?? throw new InvalidDataException("control.message");
+    }
+
+    public static async Task WriteAsync<T>(Stream stream, T value, CancellationToken token)
+    {
+        var body = JsonSerializer.SerializeToUtf8Bytes(value, Options);
+        if (body.Length > MaximumMessage) throw new IOException("control.size");
+        var frame = new byte[4 + body.Length];
+        System.Buffers.Binary.BinaryPrimitives.WriteInt32LittleEndian(frame, body.Length);
+        body.CopyTo(frame, 4);
+        await stream.WriteAsync(frame, token);
+        await stream.FlushAsync(token);
+    }
+
+    /// <summary>
+    /// Seconds a connect request may take, for the service and the client alike; the service ends
+    /// its own startup five seconds sooner, so one budget holds for the ordinary and native paths.
+    /// </summary>
+    public static int ConnectTimeout(NativeConnectionIntent? intent) => StartupHealth.ControlTimeoutSeconds;
+}
