@@ -51,11 +51,11 @@ public sealed record ControlReply(
 
 /// <summary>
 /// One control message on the pipe: a 4-byte little-endian length, then that many bytes of UTF-8
-/// JSON. Both sides refuse a message over 1 MiB.
+/// JSON. Both sides refuse a message over 4 MiB, which holds the largest log reply.
 /// </summary>
 public static class ControlProtocol
 {
-    public const int MaximumMessage = 1024 * 1024;
+    public const int MaximumMessage = 4 * 1024 * 1024;
     private static readonly JsonSerializerOptions Options = new() { Converters = { new JsonStringEnumConverter() } };
 
     /// <summary>
