@@ -216,6 +216,28 @@ public sealed partial class AppUpdates : IDisposable
 
     public void Dispose() => http.Dispose();
 
+    /// <summary>
+    /// Reads the feed {"version", "notes": {"ru", "en"}, "assets": [{"rid", "url", "size", "sha256", "signature"}]}
+    /// and takes the one asset for rid. Any malformed part is a FormatException.
+    /// </summary>
+    private static UpdateOffer Parse(string json, string rid)
+    {
+        try
+        {
+            using var document = JsonDocument.Parse(json);
+            var root = document.RootElement;
+            var version = root.GetProperty("version").GetString() ?? "";
+            _ = CompareVersions(version, version);
+            var matches = root.GetProperty("assets").EnumerateArray().Where(a => a.GetProperty("rid").GetString() == rid).ToArray();
+            if (matches.Length != 1) throw new FormatException("update.asset");
+            var item = matches[0];
+            var asset = new UpdateAsset(rid, item.GetProperty("url").GetString() ?? "", item.GetProperty("size").GetInt64(), item.GetProperty("sha256").GetString() ?? "",
+                item.TryGetProperty("signature", out var signature) ? signature.GetString() ?? "" : "");
+            return new UpdateOffer(version, ReadNotes(root, "ru"), ReadNotes(root, "en"), asset);
+        }
+        catch (Exception e) when (e is JsonException or KeyNotFoundException or InvalidOperationException) { throw new FormatException("update.feed", e); }
+    }
+
     // Notes must be non-empty, bounded and free of control characters other than line breaks and tabs.
     private static string ReadNotes(JsonElement root, string language)
     {

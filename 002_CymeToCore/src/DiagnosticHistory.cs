@@ -39,6 +39,16 @@ public sealed class DiagnosticHistory
     private string failedAttemptContext = "";
     private readonly object sync = new();
     public IReadOnlyList<string> Previous { get; }
+    public int Count => Previous.Count;
+
+    /// <summary>Names a previous file by its slot and the time in its header line, e.g. "previous-1 · 2025-03-01 14:05".</summary>
+    public string Label(int index)
+    {
+        string text = Previous[index];
+        int end = text.IndexOf(" · ", StringComparison.Ordinal);
+        return end > 0 && DateTimeOffset.TryParse(text[..end], System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var at)
+            ? $"previous-{index + 1} · {at:yyyy-MM-dd HH:mm}" : $"previous-{index + 1}";
+    }
 
     public DiagnosticHistory(string directory, string header)
     {

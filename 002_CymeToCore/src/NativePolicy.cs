@@ -33,6 +33,16 @@ public static partial class NativeRoutingPolicy
         try { SubscriptionToken(address); return true; } catch (NativeRoutingException) { return false; }
     }
     public static JsonObject Parse(byte[] bytes) => ParseValue(bytes) as JsonObject ?? throw Invalid();
+    /// <summary>Strict UTF-8 JSON: no comments or trailing commas, and InspectElement's limits on names and sizes.</summary>
+    public static JsonNode? ParseValue(byte[] bytes)
+    {
+        try
+        {
+            using (JsonDocument document = JsonDocument.Parse(bytes, new JsonDocumentOptions { MaxDepth = 64 })) { InspectElement(document.RootElement); }
+            return JsonNode.Parse(bytes);
+        }
+        catch (Exception e) when (e is JsonException or ArgumentException or InvalidOperationException) { throw Invalid(); }
+    }
     public static void Keys(JsonObject value, params string[] names)
     {
         // The object's property names must match the given names exactly, with none missing and

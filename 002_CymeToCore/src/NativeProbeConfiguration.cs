@@ -9,7 +9,7 @@ public static class NativeProbeConfiguration
         // Rejects empty, oversized, control-character, "auto" and tunnel adapter names, so probes
         // cannot be bound to the VPN's own interface.
         if (string.IsNullOrWhiteSpace(physicalInterface) || physicalInterface.Length > 256 || physicalInterface.Any(char.IsControl)
-            || physicalInterface.Equals("auto", StringComparison.OrdinalIgnoreCase) || physicalInterface.Equals("CymeToVPN", StringComparison.OrdinalIgnoreCase))
+            || physicalInterface.Equals("auto", StringComparison.OrdinalIgnoreCase) || physicalInterface.Equals(WindowsRuntime.Adapter, StringComparison.OrdinalIgnoreCase))
             throw new NativeRoutingException("format");
         var primary = NativeRoutingPolicy.Primary(WindowsRuntime.Build(source)).DeepClone().AsObject();
         JsonObject configuration = new()

@@ -8,6 +8,7 @@ using System.Text.RegularExpressions;
 namespace CymeTo.Core;
 public sealed partial class NativeRoutingException : Exception {
     public string Code { get; }
+    public NativeRoutingException(string code) : base("native." + code) => Code = code;
 }
 public sealed record NativePlace(string Id, string Name, string Country);
 public sealed record NativePath(string Id, string Location, string Role, string Configuration, string BaseRevision, IReadOnlySet<string> ExpectedIPs) {

@@ -39,7 +39,7 @@ public static class NativeRoutingHttp
         // capped at 2048 bytes, and Maximum must be 1 to 10,000,000 bytes. Over the private
         // carrier, everything except "status" needs X-Native-Bypass "1" and a Via; "session" and
         // "capacity" also need private control with a proxy and no configuration.
-        if (request.Transport is not (NativeTransportMode.CdnHttps or NativeTransportMode.PrivateCarrier)
+        if (request.Transport is not (NativeTransportMode.Legacy or NativeTransportMode.PrivateCarrier)
             || request.Path is not ("session" or "capacity" or "probe" or "status")
             || (request.Path == "session") != (request.Body != null)
             || request.Body is { Length: > 2048 }
@@ -63,7 +63,7 @@ public static class NativeRoutingHttp
         using var client = new HttpClient(handler) { Timeout = Timeout.InfiniteTimeSpan };
         using var message = new HttpRequestMessage(
             request.Body == null ? HttpMethod.Get : HttpMethod.Post,
-            "https://sub.cymeto.example/native/v1/" + request.Path);
+            $"https://{NativeRoutingPolicy.Host}/native/v1/" + request.Path);
         message.Headers.Accept.ParseAdd("application/json");
         message.Headers.UserAgent.ParseAdd("CymeToVPN-native/1");
         // Identity encoding is requested and later enforced, so the byte limit counts the exact

@@ -112,6 +112,30 @@ public static partial class NetworkPathDiagnostics
         catch (Exception)
         { return $"dns.doh; path={code}; result=transport-error; ms={clock.ElapsedMilliseconds}"; }
     }
+
+    /// <summary>
+    /// Summarises an application/dns-json answer in SystemDns's terms: "ok; ipv4=N; answers=[…]"
+    /// for A records, "rcode-N" for a DNS error, "no-answer", or "malformed".
+    /// </summary>
+    private static string ParseDoh(byte[] body)
+    {
+        try
+        {
+            using var document = JsonDocument.Parse(body);
+            var root = document.RootElement;
+            if (root.ValueKind != JsonValueKind.Object || !root.TryGetProperty("Status", out var status) || !status.TryGetInt32(out int rcode)) return "malformed";
+            if (rcode != 0) return $"rcode-{rcode}";
+            var addresses = new List<string>();
+            if (root.TryGetProperty("Answer", out var answers) && answers.ValueKind == JsonValueKind.Array)
+                foreach (var answer in answers.EnumerateArray())
+                    if (answer.ValueKind == JsonValueKind.Object && answer.TryGetProperty("type", out var type) && type.TryGetInt32(out int kind) && kind == 1 &&
+                        answer.TryGetProperty("data", out var data) && data.ValueKind == JsonValueKind.String &&
+                        IPAddress.TryParse(data.GetString(), out var address) && address.AddressFamily == AddressFamily.InterNetwork)
+                        addresses.Add(address.ToString());
+            return addresses.Count == 0 ? "no-answer" : $"ok; ipv4={addresses.Count}; answers={JsonSerializer.Serialize(addresses)}";
+        }
+        catch (JsonException) { return "malformed"; }
+    }
 }
 
 /// <summary>Binds local health probes to a generated authenticated lane.</summary>

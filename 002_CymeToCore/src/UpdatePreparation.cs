@@ -50,9 +50,9 @@ public static class UpdatePreparation
         await disconnect();
         token.ThrowIfCancellationRequested();
         // Readiness is judged from a fresh reply, not from disconnect returning, so a tunnel that
-        // is still up yields Failed.
+        // is still up yields DisconnectUnconfirmed.
         var result = await inspect();
         token.ThrowIfCancellationRequested();
-        return ActionFor(result) == UpdateServiceAction.Ready ? UpdatePreparationResult.Ready : UpdatePreparationResult.Failed;
+        return ActionFor(result) == UpdateServiceAction.Ready ? UpdatePreparationResult.Ready : UpdatePreparationResult.DisconnectUnconfirmed;
     }
 }

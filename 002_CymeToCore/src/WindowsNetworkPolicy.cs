@@ -6,11 +6,11 @@ namespace CymeTo.Core;
 public static class WindowsNetworkPolicy
 {
     public static bool IsOwned(Adapter a)
-        => a.Name.Equals("CymeToVPN", StringComparison.OrdinalIgnoreCase);
+        => a.Name.Equals(WindowsRuntime.Adapter, StringComparison.OrdinalIgnoreCase);
 
     public static bool IsOverlay(Adapter a)
         => a.Type is NetworkInterfaceType.Loopback or NetworkInterfaceType.Tunnel ||
-           new[] { "CymeToVPN", "Wintun", "Xray", "Happ", "WireGuard", "Tailscale", "Radmin",
+           new[] { WindowsRuntime.Adapter, "Wintun", "Xray", "Happ", "WireGuard", "Tailscale", "Radmin",
                    "TAP-Windows", "ZeroTier", "Hamachi" }
                .Any(name => a.Name.Contains(name, StringComparison.OrdinalIgnoreCase) ||
                             a.Description.Contains(name, StringComparison.OrdinalIgnoreCase));

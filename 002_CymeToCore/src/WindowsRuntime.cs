@@ -5,7 +5,7 @@ using System.Text.Json.Nodes;
 namespace CymeTo.Core;
 
 public static class WindowsRuntime {
-    public const string Adapter = "CymeToVPN";
+    public const string Adapter = "BraleLio";
     public const string Address = "172.29.255.1";
     public const string DnsAddress = "172.29.255.2";
 

@@ -263,16 +263,16 @@ public sealed partial class MainWindow : Window {
                 }, lifetime.Token);
             // Only Prepared continues to launch. Cancelled means the user declined, so no retry
             // state is set; every other result asks for a retry check.
-            if (result is not UpdatePreparationResult.Prepared) {
+            if (result is not UpdatePreparationResult.Ready) {
                 updateNeedsRetry = result is not UpdatePreparationResult.Cancelled;
                 updateMessage = result switch {
                     UpdatePreparationResult.Cancelled => T("Установка отложена. Обновление сохранено, VPN не изменён.",
                         "Installation postponed. The download is saved and VPN is unchanged."),
-                    UpdatePreparationResult.Connecting => T("VPN ещё подключается или отключается. Дождитесь завершения и нажмите «Повторить проверку».",
+                    UpdatePreparationResult.Wait => T("VPN ещё подключается или отключается. Дождитесь завершения и нажмите «Повторить проверку».",
                         "VPN is still connecting or disconnecting. Wait for it to finish, then choose Retry check."),
                     UpdatePreparationResult.Changed => T("Состояние VPN изменилось. Установка не начата. Нажмите «Повторить проверку».",
                         "VPN status changed. Installation has not started. Choose Retry check."),
-                    UpdatePreparationResult.NotConfirmed => T("Не удалось подтвердить отключение VPN. Приложение осталось открытым. Повторите проверку; если это не поможет, откройте диагностику.",
+                    UpdatePreparationResult.DisconnectUnconfirmed => T("Не удалось подтвердить отключение VPN. Приложение осталось открытым. Повторите проверку; если это не поможет, откройте диагностику.",
                         "VPN disconnection could not be confirmed. The app stayed open. Retry the check; if this persists, open Diagnostics."),
                     _ => T("VPN-компонент не отвечает, поэтому пока нельзя подтвердить, что обновление безопасно. Нажмите «Повторить проверку» или откройте диагностику. Скачанный файл сохранён.",
                         "The VPN component is not responding, so it is not yet safe to update. Retry the check or open Diagnostics. The downloaded file is saved.")
@@ -329,7 +329,7 @@ public sealed partial class MainWindow : Window {
     private bool ConfirmUpdateInstallation(ControlReply current) {
         // The dialog text and button depend on whether preparation would disconnect the VPN for
         // this status.
-        var willDisconnect = UpdatePreparation.ActionFor(current) == UpdateServiceAction.RequestDisconnect;
+        var willDisconnect = UpdatePreparation.ActionFor(current) == UpdateServiceAction.Disconnect;
         var dialog = new Window {
             Owner = settings ?? this, Title = T("Установить обновление", "Install update"),
             Width = Math.Min(500, SystemParameters.WorkArea.Width),
