@@ -14,9 +14,10 @@ public static class WindowsApplicationIdentity
     [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true, ExactSpelling = true)]
     private static extern uint GetLongPathNameW(string path, char[] buffer, uint length);
 
-    /// <summary>The other identities of each path, read once per path for this connection.</summary>
+    /// <summary>The other identities of each path, read once per path for this connection; none off Windows.</summary>
     public static Func<string, string[]> ForConnection()
     {
+        if (!OperatingSystem.IsWindows()) return _ => [];
         var seen = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase);
         return path =>
         {

@@ -29,7 +29,7 @@ public static class WindowsLatencyRoute
         // which Select never picks.
         uint best = GetBestInterface(BitConverter.ToUInt32(IPAddress.Parse("1.1.1.1").GetAddressBytes()), out uint index) == 0 ? index : 0;
         var selected = WindowsNetworkPolicy.Select(adapters, ReadRoutes(), best);
-        var uplink = interfaces.Single(n => n.GetIPProperties().GetIPv4Properties()!.Index == selected.Index);
+        var uplink = interfaces.First(n => n.GetIPProperties().GetIPv4Properties()!.Index == selected.Index);
         var source = uplink.GetIPProperties().UnicastAddresses
             .Where(a => a.Address.AddressFamily == AddressFamily.InterNetwork && !a.Address.GetAddressBytes().AsSpan(0, 2).SequenceEqual(new byte[] { 169, 254 }) &&
                 a.DuplicateAddressDetectionState == DuplicateAddressDetectionState.Preferred)
