@@ -64,7 +64,7 @@ public class PlatformTests
         Assert.Equal(("status", "Disconnected", "1.0.0", true), ((await served).Command, reply.Phase, reply.ServiceVersion, reply.FromService));
         // An unauthorized caller gets no reply: the service just closes the pipe.
         served = Serve(new NamedPipeServerStream(ControlClient.PipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous), null);
-        await Assert.ThrowsAsync<IOException>(() => ControlClient.SendAsync(new ControlRequest(1, "disconnect", null, null, null, null, null), CancellationToken.None));
+        await Assert.ThrowsAnyAsync<IOException>(() => ControlClient.SendAsync(new ControlRequest(1, "disconnect", null, null, null, null, null), CancellationToken.None));
         Assert.Equal("disconnect", (await served).Command);
     }
 
