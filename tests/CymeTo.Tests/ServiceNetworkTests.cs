@@ -170,6 +170,6 @@ public class ServiceNetworkTests
     {
         using var pins = typeof(TunSnapshot).Assembly.GetManifestResourceStream("CymeTo.Service.core-pins.json");
         Assert.NotNull(pins);
-        Assert.Null(System.Text.Json.Nodes.JsonNode.Parse(pins)!["win-x64"]);
+        Assert.Empty(System.Text.Json.Nodes.JsonNode.Parse(pins)!["win-x64"]!.AsObject());
     }
 }
