@@ -149,7 +149,7 @@ public sealed class MapView : Control
     private Profile? Hit(Point point)
     {
         foreach (var p in profiles)
-            if (places.GetValueOrDefault(p.Id) is { } place && (transform.Transform(new(place.Longitude, -place.Latitude)) - point).Length <= 11) return p;
+            if (places.GetValueOrDefault(p.Id) is { } place && (transform.Transform(new Point(place.Longitude, -place.Latitude)) - point).Length <= 11) return p;
         var country = CountryAt(point);
         return country is null ? null : profiles.FirstOrDefault(p => p.Country == country.Code && p.Id == Selected?.Id) ?? profiles.FirstOrDefault(p => p.Country == country.Code);
     }
@@ -225,7 +225,7 @@ public sealed class MapView : Control
         foreach (var p in profiles)
             if (places.GetValueOrDefault(p.Id) is { } place)
             {
-                var point = transform.Transform(new(place.Longitude, -place.Latitude));
+                var point = transform.Transform(new Point(place.Longitude, -place.Latitude));
                 var current = p.Id == Selected?.Id || p == hovered;
                 // European markers fade out exactly as the badge fades in, so the two never show
                 // at full strength together.

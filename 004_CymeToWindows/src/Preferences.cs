@@ -31,5 +31,5 @@ public sealed record Preferences
     public string Subscription { get; init; } = "";
     public string LocationCatalog { get; init; } = "";
     public string SelectedId { get; init; } = "";
-    public SubscriptionUsage Usage { get; init; }
+    public SubscriptionUsage? Usage { get; init; }
 }
