@@ -158,13 +158,15 @@ public sealed partial class MainWindow : Window {
         var previous = connection;
         connection = reply;
         if (previous.Phase != reply.Phase) Log("status; phase=" + reply.Phase + "; error=" + ConnectionAttemptDiagnostics.ErrorCode(reply.Error));
-        if (recovery.ShouldRecheck(reply)) {
+        // While this window's own VPN work runs, a trailing frame of an earlier failure is not
+        // observed; the work shows its own outcome.
+        if (!busy && recovery.ShouldRecheck(reply)) {
             // The provider's answer names the reason (expired, limited, disabled); when the
             // subscription itself is fine, the revocation is shown.
             await ImportAsync(state.Value.Url, false);
             if (error.Text.Length == 0) ShowError(ConnectionErrors.Message(reply.Error, AppLanguage));
         }
-        else if (reply.Phase == "Failed" && previous.Phase != "Failed" && !connecting) ShowError(ConnectionErrors.Message(reply.Error, AppLanguage));
+        else if (reply.Phase == "Failed" && previous.Phase != "Failed" && !busy) ShowError(ConnectionErrors.Message(reply.Error, AppLanguage));
         RefreshBypassAvailability();
         DrainPendingNotifications();
     }
