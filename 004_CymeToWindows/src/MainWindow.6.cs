@@ -228,8 +228,8 @@ public sealed partial class MainWindow : Window {
     /// <summary>
     /// Downloads the subscription into profiles, Url, Subscription, Usage and the selection, then
     /// schedules the next refresh. automatic (timer, activation, the refresh button) keeps quiet
-    /// about network failures while cached locations exist; refusals of the provider
-    /// (subscription.*) are always shown.
+    /// about failures while cached locations exist; the provider's refusals (expired, limited,
+    /// disabled) are always shown.
     /// </summary>
     private async Task ImportAsync(string url, bool automatic = true) {
         url = url.Trim();
@@ -261,11 +261,12 @@ public sealed partial class MainWindow : Window {
                                       or NativeRoutingException or OperationCanceledException) {
             nextSubscriptionRefresh = Environment.TickCount64 + (long)TimeSpan.FromMinutes(10).TotalMilliseconds;
             var code = ConnectionAttemptDiagnostics.ErrorCode(ex.Message);
+            var refused = code is "subscription.expired" or "subscription.limited" or "subscription.disabled";
             Log($"subscription.import; error={ex.GetType().Name}; code={code}");
-            if (!automatic || profiles.Count == 0 || code.StartsWith("subscription.", StringComparison.Ordinal))
-                ShowError(ex is OperationCanceledException or HttpRequestException
-                    ? T("Не удалось загрузить подписку. Проверьте интернет и ссылку, затем повторите.", "The subscription could not be loaded. Check your internet connection and the link, then retry.")
-                    : ConnectionErrors.Message(ex.Message, AppLanguage));
+            if (!automatic || profiles.Count == 0 || refused)
+                ShowError(refused ? ConnectionErrors.Message(code, AppLanguage)
+                    : code == "subscription.url" ? T("Проверьте ссылку: нужна ссылка https:// на подписку из бота.", "Check the link: it must be the https:// subscription link from the bot.")
+                    : T("Не удалось загрузить подписку. Проверьте интернет и ссылку, затем повторите.", "The subscription could not be loaded. Check your internet connection and the link, then retry."));
         }
         finally {
             busy = false;
@@ -290,17 +291,14 @@ public sealed partial class MainWindow : Window {
         try {
             IPAddress? source = null;
             try { source = (await Task.Run(WindowsLatencyRoute.Find, cancellation.Token)).Source; }
-            catch (Exception ex) when (ex is InvalidOperationException or System.Net.NetworkInformation.NetworkInformationException or Win32Exception or System.Net.Sockets.SocketException) {
+            catch (Exception ex) when (ex is IOException or System.Net.NetworkInformation.NetworkInformationException or InvalidOperationException) {
                 Log("latency.route; error=" + ex.GetType().Name);
             }
             foreach (var p in targets) if (latencyLabels.TryGetValue(p.Id, out var waiting)) waiting.Text = "…";
             await Task.WhenAll(targets.Select(async p => {
-                int? ms = null;
-                using (var probe = CancellationTokenSource.CreateLinkedTokenSource(cancellation.Token)) {
-                    probe.CancelAfter(TimeSpan.FromSeconds(5));
-                    try { ms = await LocationLatency.MeasureAsync(LocationLatency.Target(p)!.Value, source, probe.Token); }
-                    catch (OperationCanceledException) when (!cancellation.IsCancellationRequested) { }
-                }
+                // MeasureAsync bounds each probe itself (null after five seconds); only the user's
+                // cancel or closing the window ends it early.
+                var ms = await LocationLatency.MeasureAsync(LocationLatency.Target(p)!.Value, source, cancellation.Token);
                 cancellation.Token.ThrowIfCancellationRequested();
                 latencies[p.Id] = ms;
                 if (latencyLabels.TryGetValue(p.Id, out var label)) SetLatency(label, ms);

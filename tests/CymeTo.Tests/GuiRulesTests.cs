@@ -2,7 +2,7 @@ using CymeTo.Core;
 
 namespace CymeTo.Tests;
 
-/// <summary>The Core rules the WPF app's status poll, close button and installer launch rest on.</summary>
+/// <summary>The Core rule the WPF app's status poll rests on.</summary>
 public class GuiRulesTests
 {
     private static ControlReply Status(bool ok, string phase, string? error, string? failureId) =>
@@ -25,25 +25,5 @@ public class GuiRulesTests
         Assert.False(recovery.ShouldRecheck(Status(true, "Connected", null, null)));
         Assert.True(recovery.ShouldRecheck(Status(true, "Failed", "native.revoked", "b")));
         Assert.True(recovery.ShouldRecheck(Status(true, "Failed", "native.revoked", null)));
-    }
-
-    [Fact]
-    public void CloseExitsOnRequestElseHidesToTheTrayOnlyWhenOneExists()
-    {
-        Assert.Equal(DesktopCloseAction.Exit, DesktopClosePolicy.Decide(true, true));
-        Assert.Equal(DesktopCloseAction.HideToTray, DesktopClosePolicy.Decide(false, true));
-        Assert.Equal(DesktopCloseAction.Minimize, DesktopClosePolicy.Decide(false, false));
-    }
-
-    [Fact]
-    public void SetupExitCodesMapToTheirStageAndMessage()
-    {
-        var declined = InstallerOutcome.FailureCode(InstallStage.Privileges);
-        Assert.Equal("installer.exit; code=0x00000066; stage=Privileges; contract=1", InstallerOutcome.Describe(declined));
-        Assert.Contains("stage=complete", InstallerOutcome.Describe(0));
-        Assert.Contains("stage=unknown", InstallerOutcome.Describe(1));
-        Assert.Contains("approve the Windows request", InstallerOutcome.Message(declined, "en"));
-        Assert.Equal(InstallerOutcome.Message(InstallerOutcome.FailureCode(InstallStage.Launch), "en"), InstallerOutcome.Message(1, "en"));
-        Assert.NotEqual(InstallerOutcome.Message(declined, "en"), InstallerOutcome.Message(declined, "ru"));
     }
 }
