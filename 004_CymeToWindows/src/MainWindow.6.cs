@@ -72,7 +72,8 @@ public sealed partial class MainWindow : Window {
         statusTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
         statusTimer.Tick += async (_, _) => await PollStatus();
         updateTimer = new DispatcherTimer { Interval = TimeSpan.FromHours(6) };
-        updateTimer.Tick += async (_, _) => await CheckUpdates();
+        // Armed by StartUpdateChecks; a tick checks only while automatic checks are on.
+        updateTimer.Tick += async (_, _) => { if (state.Value.AutoUpdates) await CheckUpdates(); };
         Loaded += OnLoaded;
         Closed += OnClosed;
         Closing += OnClosing;
