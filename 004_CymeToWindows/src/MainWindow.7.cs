@@ -204,7 +204,7 @@ public sealed partial class MainWindow : Window {
             connectionClock.Text = connectedAt is { } at && DateTime.UtcNow - at is var time ? $"{(int)time.TotalHours:00}:{time:mm\\:ss}" : "";
         if (connectionProgress is not null) connectionProgress.Visibility = transition ? Visibility.Visible : Visibility.Collapsed;
         if (connectButton is not null)
-            connectButton.IsEnabled = !state.Ephemeral && selected is not null && !transition && !closeRequested && !(phase == "Connected" && here);
+            connectButton.IsEnabled = !state.Ephemeral && selected is not null && !transition && !closeRequested && phase != "Unknown" && !(phase == "Connected" && here);
         if (disconnectButton is not null)
             disconnectButton.IsEnabled = !state.Ephemeral && !disconnecting && (connecting || !busy && phase is "Connected" or "Connecting" or "Verifying" or "Failed");
         if (refreshButton is not null) refreshButton.IsEnabled = !busy && !state.Ephemeral;
