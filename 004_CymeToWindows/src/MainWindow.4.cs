@@ -198,6 +198,11 @@ public sealed partial class MainWindow : Window {
         panel.Children.Add(SettingLabel("Сеть и DNS", "Network and DNS"));
         panel.Children.Add(networkButtons);
         panel.Children.Add(fragmentation);
+        serviceVersion = Text("", 14, FontWeights.SemiBold);
+        serviceVersion.Margin = new Thickness(0, 16, 0, 4);
+        componentHint = Text("", 13);
+        panel.Children.Add(serviceVersion);
+        panel.Children.Add(componentHint);
 
         WrapPanel componentButtons = new() { Margin = new Thickness(0, 12, 0, 0) };
         installButton = Button("Установить", "Install");
@@ -207,6 +212,13 @@ public sealed partial class MainWindow : Window {
         componentButtons.Children.Add(installButton);
         componentButtons.Children.Add(uninstallButton);
         panel.Children.Add(componentButtons);
+        RenderComponent();
+        panel.Children.Add(new Expander
+        {
+            Header = T("Совместимость: Radmin и zapret", "Compatibility: Radmin and zapret"),
+            Margin = new Thickness(0, 22, 0, 0),
+            Content = new CompatibilityPanel(w, AppLanguage != "en", () => profiles, diagnosticsToken, preview),
+        });
 
         ComboBox historyPicker = new()
         {
@@ -214,7 +226,8 @@ public sealed partial class MainWindow : Window {
             IsReadOnly = true, HorizontalAlignment = System.Windows.HorizontalAlignment.Left, MinWidth = 240,
         };
         historyPicker.Items.Add(T("Текущие логи", "Current diagnostics"));
-        for (int i = 0; i < journal.Count; i++) historyPicker.Items.Add(journal.Label(i));
+        // Preview runs keep no journal, so the picker then offers only the live logs.
+        for (int i = 0; i < (journal?.Count ?? 0); i++) historyPicker.Items.Add(journal!.Label(i));
         historyPicker.SelectedIndex = 0;
 
         TabControl tabs = Diagnostics(lines, false, w, out TextBox console, out _);
@@ -238,7 +251,7 @@ public sealed partial class MainWindow : Window {
                 // Index 0 of the picker is the live entry, so history entry n sits at Previous[n -
                 // 1]. Only the live report has the startup capture appended below. Both kinds pass
                 // through Redact before writing.
-                string report = sourceIndex > 0 ? journal.Previous[sourceIndex - 1]
+                string report = sourceIndex > 0 ? journal!.Previous[sourceIndex - 1]
                     : await ReadDiagnosticReport(false).WaitAsync(diagnosticsToken);
                 if (sourceIndex == 0 && !state.Ephemeral) {
                     string startup = await Task.Run<string>(DiscordStartupDiagnostics.Capture, diagnosticsToken).WaitAsync(diagnosticsToken);
@@ -261,7 +274,7 @@ public sealed partial class MainWindow : Window {
 
         async Task Refresh() {
             if (historyPicker.SelectedIndex > 0) {
-                string entry = journal.Previous[historyPicker.SelectedIndex - 1];
+                string entry = journal!.Previous[historyPicker.SelectedIndex - 1];
                 if (console.Text != entry) console.Text = entry;
                 return;
             }
@@ -294,11 +307,20 @@ public sealed partial class MainWindow : Window {
             Header = T("Журнал подключений и сетевые службы", "Diagnostics and service logs"),
             Margin = new Thickness(0, 22, 0, 0),
             Content = logsContent,
+            Tag = 2,
         };
         panel.Children.Add(logs);
+        updatesSection = new Expander
+        {
+            Header = T("Обновления", "Updates"),
+            Margin = new Thickness(0, 22, 0, 0),
+            Content = UpdatesPage(true),
+            Tag = 3,
+        };
+        panel.Children.Add(updatesSection);
 
         DispatcherTimer diagnosticsTimer = new() { Interval = TimeSpan.FromSeconds(2) };
-        diagnosticsTimer.Tick += async (_, _) => await Refresh();
+        diagnosticsTimer.Tick += async (_, _) => { RenderComponent(); await Refresh(); };
         historyPicker.SelectionChanged += async (_, _) => {
             // A new source starts unread and unselected. The first load is then not blocked by the
             // scroll or selection guard left over from the previous entry.
