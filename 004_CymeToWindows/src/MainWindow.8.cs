@@ -17,9 +17,6 @@ namespace CymeTo.Windows;
 
 public sealed partial class MainWindow : Window
 {
-    /// <summary>The journal's folder (DiagnosticHistory), beside the update cache in %LocalAppData%\BraleLio.</summary>
-    internal static readonly string DiagnosticsFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BraleLio", "Diagnostics");
-
     private string updateMessage = "";
     private UpdateOffer? updateOffer;
     private string? downloadedUpdate;
@@ -206,13 +203,12 @@ public sealed partial class MainWindow : Window
     private void QueueDiscordCapture() => _ = CaptureDiscordIncrementalAsync();
 
     /// <summary>
-    /// Checks at startup and every 6 hours while Preferences.AutoUpdates is on. The timer runs
-    /// either way and reads the setting on each tick, so switching it on needs no restart.
+    /// Checks at startup and then every 6 hours while Preferences.AutoUpdates is on. The timer (6
+    /// hours, made in the constructor) runs either way and reads the setting on each tick, so
+    /// switching it on needs no restart.
     /// </summary>
     private void StartUpdateChecks()
     {
-        updateTimer.Interval = TimeSpan.FromHours(6);
-        updateTimer.Tick += async (_, _) => { if (state.Value.AutoUpdates) await CheckUpdates(); };
         updateTimer.Start();
         if (state.Value.AutoUpdates) _ = CheckUpdates();
     }
