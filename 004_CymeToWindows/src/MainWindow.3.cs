@@ -72,7 +72,7 @@ public sealed partial class MainWindow : Window {
         AutomationProperties.SetName(updateNotes, T("Список изменений", "Release notes"));
         panel.Children.Add(Section(T("Что нового", "What’s new"), updateNotes));
         var all = Button(T("Все версии на GitHub", "All releases on GitHub"),
-                         () => OpenLink("https://github.com/example-owner/example-vpn/releases"));
+                         () => OpenLink("https://github.com/example-owner/cymeto-vpn/releases"));
         all.HorizontalAlignment = HorizontalAlignment.Left;
         all.Margin = new Thickness(0, 20, 0, 0);
         panel.Children.Add(all);
