@@ -14,7 +14,7 @@ public sealed class SubscriptionClient : IDisposable
     private readonly HttpClient http;
 
     public SubscriptionClient(HttpMessageHandler? handler = null) =>
-        http = new(handler ?? new HttpClientHandler()) { Timeout = TimeSpan.FromSeconds(30) };
+        http = new(handler ?? new HttpClientHandler()) { Timeout = Timeout.InfiniteTimeSpan };
 
     /// <summary>The native route's account codes that stop the tunnel (NativeRoutingHttp maps "subscription." to "account-").</summary>
     public static bool Restricted(string? code) => code is "account-expired" or "account-limited" or "account-disabled";
@@ -30,7 +30,8 @@ public sealed class SubscriptionClient : IDisposable
 
     /// <summary>
     /// A refusal the provider marks with X-CymeTo-Access throws HttpRequestException whose message
-    /// is the code; other failed statuses, oversize or non-UTF-8 bodies throw too.
+    /// is the code; other failed statuses, oversize or non-UTF-8 bodies throw too. Thirty seconds
+    /// bound the headers and the body alike.
     /// </summary>
     public async Task<SubscriptionDownload> DownloadAsync(string url, string hwid, CancellationToken token)
     {
@@ -41,12 +42,14 @@ public sealed class SubscriptionClient : IDisposable
         request.Headers.Add("X-HWID", hwid);
         request.Headers.Add("X-Device-OS", "Windows");
         request.Headers.Add("X-App-Version", AppVersion);
-        using var response = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token);
+        using var limit = CancellationTokenSource.CreateLinkedTokenSource(token);
+        limit.CancelAfter(TimeSpan.FromSeconds(30));
+        using var response = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, limit.Token);
         if (!response.IsSuccessStatusCode && response.Headers.TryGetValues("X-CymeTo-Access", out var access) &&
             AccessState(access.SingleOrDefault()) is { } state)
             throw new HttpRequestException(state, null, response.StatusCode);
         response.EnsureSuccessStatusCode();
-        var body = await ReadAsync(response.Content, MaximumSize, token);
+        var body = await ReadAsync(response.Content, MaximumSize, limit.Token);
         string text;
         try { text = new UTF8Encoding(false, true).GetString(body); }
         catch (DecoderFallbackException) { throw new InvalidDataException("subscription.encoding"); }
