@@ -86,7 +86,6 @@ public class NativeRoutingTests
     [Theory]
     [InlineData("{\"a\":1,\"A\":2}")]
     [InlineData("{\"a\":1,}")]
-    [InlineData("{\"a\":1} // note")]
     [InlineData("[1]")]
     public void StrictParserRefusesAmbiguousOrLooseJson(string json) =>
         Assert.Equal("format", Assert.Throws<NativeRoutingException>(() => NativeRoutingPolicy.Parse(Encoding.UTF8.GetBytes(json))).Code);

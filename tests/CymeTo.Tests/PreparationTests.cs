@@ -39,9 +39,8 @@ public class PreparationTests
         Assert.Equal((UpdatePreparationResult.Wait, 0), await Run(true, Reply("Stopping")));
         Assert.Equal((UpdatePreparationResult.Cancelled, 0), await Run(false, Reply("Connected")));
         Assert.Equal((UpdatePreparationResult.Changed, 0), await Run(true, Reply("Disconnected"), Reply("Connecting")));
-        var (stillUp, tried) = await Run(true, Reply("Failed"), Reply("Connected"), Reply("Connected"));
-        Assert.Equal(1, tried);
-        Assert.True(stillUp is not (UpdatePreparationResult.Ready or UpdatePreparationResult.Changed or UpdatePreparationResult.Wait));
+        // A tunnel still up after its disconnect is not ready.
+        Assert.Equal((UpdatePreparationResult.DisconnectUnconfirmed, 1), await Run(true, Reply("Failed"), Reply("Connected"), Reply("Connected")));
     }
 
     [Fact]

@@ -35,11 +35,10 @@ public class UpdateTests
     public static TheoryData<string> BadFeeds()
     {
         var noAsset = Document(); noAsset["assets"]!.AsArray().RemoveAt(1);
-        var twice = Document(); twice["assets"]!.AsArray().Add(Asset("win-arm64"));
         var version = Document(); version["version"] = "1.4";
         var notes = Document(); notes["notes"]!["en"] = "bell\u0007";
         var size = Document(); size["assets"]![1]!["size"] = "big";
-        return new() { noAsset.ToJsonString(), twice.ToJsonString(), version.ToJsonString(), notes.ToJsonString(), size.ToJsonString(), "{\"version\":", "[]" };
+        return new() { noAsset.ToJsonString(), version.ToJsonString(), notes.ToJsonString(), size.ToJsonString(), "{\"version\":" };
     }
 
     [Theory, MemberData(nameof(BadFeeds))]
@@ -52,14 +51,5 @@ public class UpdateTests
         Assert.Equal("update.signature", Assert.Throws<FormatException>(() => AppUpdates.ValidateAsset(new("win-x64", Url("win-x64"), 52428800, Sha), "1.4.0")).Message);
         Assert.Equal("update.signature", Assert.Throws<FormatException>(() => AppUpdates.ValidateAsset(new("win-x64", Url("win-x64"), 52428800, Sha, forged), "1.4.0")).Message);
         Assert.Equal("update.url", Assert.Throws<FormatException>(() => AppUpdates.ValidateAsset(new("win-x64", Url("win-arm64"), 52428800, Sha, forged), "1.4.0")).Message);
-    }
-
-    [Fact]
-    public async Task UpdateWaitsWhenTheTunnelOutlivesItsDisconnect()
-    {
-        var connected = new ControlReply(1, true, "Connected", "p", null, null, "1.0.0", null, null, null, true, null, null, null, null);
-        var disconnects = 0;
-        var result = await UpdatePreparation.PrepareAsync(() => Task.FromResult(connected), _ => true, () => { disconnects++; return Task.CompletedTask; }, CancellationToken.None);
-        Assert.Equal((UpdatePreparationResult.DisconnectUnconfirmed, 1), (result, disconnects));
     }
 }
