@@ -47,7 +47,7 @@ public sealed class DiagnosticHistory
         string text = Previous[index];
         int end = text.IndexOf(" · ", StringComparison.Ordinal);
         return end > 0 && DateTimeOffset.TryParse(text[..end], System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var at)
-            ? $"previous-{index + 1} · {at:yyyy-MM-dd HH:mm}" : $"previous-{index + 1}";
+            ? $"previous-{index + 1} · " + at.ToString("yyyy-MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture) : $"previous-{index + 1}";
     }
 
     public DiagnosticHistory(string directory, string header)
