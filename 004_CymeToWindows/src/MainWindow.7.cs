@@ -239,7 +239,7 @@ public sealed partial class MainWindow : Window {
             ShowError(T("Дождитесь завершения текущего действия VPN и повторите.", "Wait for the current VPN action to finish, then retry."));
             return false;
         }
-        var start = !uninstall && !update && fromConnect && connection.Phase == "ServiceStopped";
+        var start = !uninstall && !update && connection.Phase == "ServiceStopped";
         string owner;
         using (var identity = WindowsIdentity.GetCurrent()) owner = identity.User!.Value;
         var setup = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "CymeTo.Setup.exe")) { UseShellExecute = true, Verb = "runas", WorkingDirectory = AppContext.BaseDirectory };
