@@ -1,6 +1,5 @@
 using System.Runtime.InteropServices;
 using System.Windows;
-using System.Windows.Interop;
 using Forms = System.Windows.Forms;
 
 namespace CymeTo.Windows;
@@ -12,7 +11,6 @@ namespace CymeTo.Windows;
 public sealed class TrayIcon : IDisposable
 {
     [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern nint FindWindow(string className, string? windowName);
-    [DllImport("user32.dll")] [return: MarshalAs(UnmanagedType.Bool)] private static extern bool SetForegroundWindow(nint window);
     [DllImport("user32.dll")] [return: MarshalAs(UnmanagedType.Bool)] private static extern bool DestroyIcon(nint icon);
     private readonly Forms.NotifyIcon icon;
     private readonly System.Drawing.Icon image;
@@ -29,15 +27,12 @@ public sealed class TrayIcon : IDisposable
             DestroyIcon(handle);
         }
         icon = new Forms.NotifyIcon { Icon = image, Text = "CymeTo VPN", Visible = true };
+        // The menu brings its own popup to the foreground (OpenTrayMenu), so a click elsewhere
+        // closes it.
         icon.MouseClick += (_, e) =>
         {
             if (e.Button == Forms.MouseButtons.Left) show();
-            else if (e.Button == Forms.MouseButtons.Right)
-            {
-                // The menu closes on a click elsewhere only while the app owns the foreground.
-                SetForegroundWindow(new WindowInteropHelper(owner).Handle);
-                menu();
-            }
+            else if (e.Button == Forms.MouseButtons.Right) menu();
         };
     }
 
