@@ -263,7 +263,7 @@ public sealed partial class MainWindow : Window {
             nextSubscriptionRefresh = Environment.TickCount64 + (long)TimeSpan.FromMinutes(10).TotalMilliseconds;
             var code = ConnectionAttemptDiagnostics.ErrorCode(ex.Message);
             var refused = code is "subscription.expired" or "subscription.limited" or "subscription.disabled";
-            Log($"subscription.import; error={ex.GetType().Name}; code={code}");
+            Log(DiscordStartupSummary.Failure(ex) + "; code=" + code);
             if (!automatic || profiles.Count == 0 || refused)
                 ShowError(refused ? ConnectionErrors.Message(code, AppLanguage)
                     : code == "subscription.url" ? T("Проверьте ссылку: нужна ссылка https:// на подписку из бота.", "Check the link: it must be the https:// subscription link from the bot.")
