@@ -261,7 +261,7 @@ public sealed partial class MainWindow : Window {
                     RenderUpdates();
                     connection = await ControlClient.SendAsync(new ControlRequest(1, "disconnect", null, null, null, null, null), lifetime.Token);
                 }, lifetime.Token);
-            // Only Prepared continues to launch. Cancelled means the user declined, so no retry
+            // Only Ready continues to launch. Cancelled means the user declined, so no retry
             // state is set; every other result asks for a retry check.
             if (result is not UpdatePreparationResult.Ready) {
                 updateNeedsRetry = result is not UpdatePreparationResult.Cancelled;
