@@ -45,16 +45,16 @@ public sealed class InstallationAuthority : IDisposable
         catch { Dispose(); throw; }
     }
 
-    /// <summary>
-    /// Owner Administrators, inheritance from ProgramFiles/ProgramData broken, full control for
-    /// SYSTEM and Administrators and read only for the owning user: what the service's
-    /// NativeProtectedFiles accepts for the state folder, Core\ and each payload file.
-    /// </summary>
     internal void RequireOwner(string ownerSid)
     {
         if (new SecurityIdentifier(ownerSid) != owner) throw new UnauthorizedAccessException("installer.owner-mismatch");
     }
 
+    /// <summary>
+    /// Owner Administrators, inheritance from ProgramFiles/ProgramData broken, full control for
+    /// SYSTEM and Administrators and read only for the owning user: what the service's
+    /// NativeProtectedFiles accepts for the state folder, Core\ and each payload file.
+    /// </summary>
     internal T Secure<T>(T security, bool container) where T : FileSystemSecurity
     {
         var inherit = container ? InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit : InheritanceFlags.None;
@@ -88,8 +88,9 @@ public sealed class InstallationAuthority : IDisposable
     }
 
     /// <summary>
-    /// Protects the state folder, the install folder and Core\, then records the owner in
-    /// owner.sid (the service's pipe ACL and authorization read it) and marks the installation.
+    /// Protects the state folder, the install folder and Core\, then records the owner in a protected
+    /// owner.sid (the service's pipe ACL and authorization read it; a file left in a state folder a
+    /// user created keeps its own ACL otherwise) and marks the installation.
     /// </summary>
     public void ProtectAndClaim(string ownerSid)
     {
@@ -99,7 +100,7 @@ public sealed class InstallationAuthority : IDisposable
         ProtectDirectory(Path.Combine(Destination, "Core"));
         string claim = Path.Combine(State, ClaimName), marker = Path.Combine(Destination, MarkerName);
         RejectLink(new FileInfo(claim)); RejectLink(new FileInfo(marker));
-        File.WriteAllText(claim, owner.Value);
+        File.WriteAllText(claim, owner.Value); ProtectFile(claim);
         File.WriteAllBytes(marker, []);
     }
 
