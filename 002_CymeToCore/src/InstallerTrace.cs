@@ -11,7 +11,7 @@ public static class InstallerTrace
     /// Only these fixed record shapes may be stored, so no free text, paths or names reach the
     /// trace file.
     /// </summary>
-    static readonly Regex Safe = new(@"\A(?:driver\.trust; status=[0-6]; kind=(?:Authenticode|Catalog|None|Unknown); bytes=pinned|installer\.failure; stage=[A-Za-z]+; error=[A-Za-z]+; hresult=0x[0-9A-F]{8}|installer\.result; stage=[A-Za-z]+; outcome=(?:pending|complete)|installer\.child; stage=[A-Za-z]+; exit=0x[0-9A-F]{8}|installer\.operation; id=[0-9a-f]{16}; operation=(?:install|start); version=[0-9]{1,3}\.[0-9]{1,3}\.[0-9]{1,5}(?:-[A-Za-z0-9.]{1,40})?; started=[0-9]{4}-[0-9]{2}-[0-9]{2}T[0-9]{2}:[0-9]{2}:[0-9]{2}\.[0-9]{3}Z)\z");
+    static readonly Regex Safe = new(@"\A(?:driver\.trust; status=[0-6]; kind=(?:Authenticode|Catalog|None|Unknown); bytes=pinned|installer\.failure; stage=[A-Za-z]+; error=[A-Za-z0-9]+; hresult=0x[0-9A-F]{8}|installer\.result; stage=[A-Za-z]+; outcome=(?:pending|complete)|installer\.child; stage=[A-Za-z]+; exit=0x[0-9A-F]{8}|installer\.operation; id=[0-9a-f]{16}; operation=(?:install|start); version=[0-9]{1,3}\.[0-9]{1,3}\.[0-9]{1,5}(?:-[A-Za-z0-9.]{1,40})?; started=[0-9]{4}-[0-9]{2}-[0-9]{2}T[0-9]{2}:[0-9]{2}:[0-9]{2}\.[0-9]{3}Z)\z");
 
     /// <summary>
     /// Throws instead of writing when any argument would make the record fail the safe pattern.

@@ -12,7 +12,7 @@ public class SetupTests
         string[] records = [InstallerTrace.Begin("install", SubscriptionClient.AppVersion, started, ConnectionAttemptDiagnostics.NewId()),
             "driver.trust; status=0; kind=Authenticode; bytes=pinned", "installer.result; stage=ProtectFolders; outcome=pending",
             $"installer.child; stage={InstallStage.RegisterService}; exit=0x{1073:X8}",
-            $"installer.failure; stage={InstallStage.RegisterService}; error={nameof(IOException)}; hresult=0x{new IOException().HResult:X8}"];
+            $"installer.failure; stage={InstallStage.RegisterService}; error={nameof(System.ComponentModel.Win32Exception)}; hresult=0x{new System.ComponentModel.Win32Exception(5).HResult:X8}"];
         var folder = Directory.CreateTempSubdirectory().FullName;
         try
         {
