@@ -30,7 +30,7 @@ public sealed record ControlRequest(
 /// <summary>
 /// Versioned status/result frame the Windows service writes on the control pipe. FromService is
 /// true for every reply the service writes and false for one the client makes when it could not
-/// reach it (Phase "NotInstalled" or "ServiceStopped").
+/// reach it (Phase "NotInstalled", "ServiceStopped" or "NotResponding").
 /// </summary>
 public sealed record ControlReply(
     int Version,

@@ -318,8 +318,6 @@ public sealed partial class MainWindow : Window {
             // scroll or selection guard left over from the previous entry.
             received = false;
             console.Select(0, 0);
-            // A history entry is shown in the log console, so its tab is brought forward.
-            if (historyPicker.SelectedIndex > 0) tabs.SelectedIndex = 2;
             await Refresh();
         };
         tabs.SelectionChanged += async (_, _) => await Refresh();

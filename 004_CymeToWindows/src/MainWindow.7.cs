@@ -136,7 +136,7 @@ public sealed partial class MainWindow : Window {
 
     /// <summary>
     /// The status timer's request. An unreachable service becomes ServiceInspection's reply
-    /// (NotInstalled, ServiceStopped, …); a revoked session rechecks the subscription once.
+    /// (NotInstalled, ServiceStopped, NotResponding); a revoked session rechecks the subscription once.
     /// </summary>
     private async Task PollStatus() {
         if (state.Ephemeral || polling || lifetime.IsCancellationRequested) return;
@@ -286,16 +286,12 @@ public sealed partial class MainWindow : Window {
     private void OpenTrayMenu() {
         if (closing) return;
         ContextMenu menu = new() { Placement = PlacementMode.MousePoint };
-        MenuItem Item(string text, Action click, bool enabled = true) {
-            MenuItem item = new() { Header = text, IsEnabled = enabled };
+        MenuItem Item(string text, Action click) {
+            MenuItem item = new() { Header = text };
             item.Click += (_, _) => click();
             return item;
         }
         menu.Items.Add(Item(T("Открыть CymeTo VPN", "Open CymeTo VPN"), ShowFromTray));
-        if (connection.Phase is "Connected" or "Connecting" or "Verifying" || connecting)
-            menu.Items.Add(Item(T("Отключиться", "Disconnect"), () => _ = Disconnect(), !state.Ephemeral && !disconnecting && (!busy || connecting)));
-        else
-            menu.Items.Add(Item(T("Подключиться", "Connect"), () => _ = ToggleConnection(false), !state.Ephemeral && selected is not null && !runningTransition()));
         menu.Items.Add(new Separator());
         menu.Items.Add(Item(T("Выход", "Exit"), () => _ = RequestExit()));
         // The popup takes the foreground, so a click anywhere else closes it.

@@ -1,5 +1,4 @@
 using System.Collections.ObjectModel;
-using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
@@ -95,31 +94,17 @@ public sealed partial class MainWindow : Window
         TabControl tabs = new() { Height = 360, Margin = new Thickness(0, 8, 0, 0) };
         FontFamily mono = new("Cascadia Mono, Consolas");
         ListBox log = new() { ItemsSource = source, FontFamily = mono, FontSize = 12, BorderThickness = new Thickness(0) };
-        ScrollViewer.SetHorizontalScrollBarVisibility(log, wrap ? ScrollBarVisibility.Disabled : ScrollBarVisibility.Auto);
-        if (wrap)
-        {
-            FrameworkElementFactory line = new(typeof(TextBlock));
-            line.SetBinding(TextBlock.TextProperty, new System.Windows.Data.Binding());
-            line.SetValue(TextBlock.TextWrappingProperty, TextWrapping.Wrap);
-            log.ItemTemplate = new DataTemplate { VisualTree = line };
-        }
+        ScrollViewer.SetHorizontalScrollBarVisibility(log, ScrollBarVisibility.Auto);
         AutomationProperties.SetName(log, T("События приложения", "Application events"));
-        // New lines are followed unless the user selected a line to read it.
-        NotifyCollectionChangedEventHandler follow = (_, e) =>
-        {
-            if (e.Action == NotifyCollectionChangedAction.Add && source.Count > 0 && log.SelectedIndex < 0) log.ScrollIntoView(source[^1]);
-        };
-        source.CollectionChanged += follow;
-        owner.Closed += (_, _) => source.CollectionChanged -= follow;
         events = log;
 
         TextBox Console(string name) {
             TextBox box = new()
             {
                 IsReadOnly = true, FontFamily = mono, FontSize = 12, BorderThickness = new Thickness(0),
-                TextWrapping = wrap ? TextWrapping.Wrap : TextWrapping.NoWrap,
+                TextWrapping = TextWrapping.NoWrap,
                 VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
-                HorizontalScrollBarVisibility = wrap ? ScrollBarVisibility.Disabled : ScrollBarVisibility.Auto,
+                HorizontalScrollBarVisibility = ScrollBarVisibility.Auto,
             };
             AutomationProperties.SetName(box, name);
             return box;

@@ -6,16 +6,14 @@ namespace CymeTo.Platform;
 
 /// <summary>
 /// Holds the install folder and the service's state folder for one Setup operation: it refuses a
-/// state folder claimed for another account, serialises Setup runs, protects and claims both
-/// folders, and keeps the trace, the installed manifest and the installation marker.
+/// state folder claimed for another account, protects and claims both folders, and keeps the
+/// trace, the installed manifest and the installation marker.
 /// </summary>
 public sealed class InstallationAuthority : IDisposable
 {
     public const string ClaimName = "owner.sid", ManifestName = "package-manifest.json", MarkerName = ".cymeto-installed";
     static readonly SecurityIdentifier LocalSystem = new(WellKnownSidType.LocalSystemSid, null), Administrators = new(WellKnownSidType.BuiltinAdministratorsSid, null);
     readonly SecurityIdentifier owner;
-    Mutex? operation;
-    bool held;
     internal string Source { get; }
     internal string Destination { get; }
     internal string State { get; }
@@ -28,21 +26,12 @@ public sealed class InstallationAuthority : IDisposable
     {
         (Source, Destination, State) = (Path.GetFullPath(source), Path.GetFullPath(destination), Path.GetFullPath(state));
         owner = new SecurityIdentifier(ownerSid);
-        operation = new Mutex(false, @"Global\BraleLio.Setup");
-        try
-        {
-            // An abandoned lock means an earlier Setup died; this run then owns it.
-            try { held = operation.WaitOne(0); }
-            catch (AbandonedMutexException) { held = true; }
-            if (!held) throw new IOException("installer.busy");
-            string claimPath = Path.Combine(State, ClaimName);
-            var claim = File.Exists(claimPath) ? new SecurityIdentifier(File.ReadAllText(claimPath).Trim()) : null;
-            if (claim is not null && claim != owner) throw new UnauthorizedAccessException("installer.owner-mismatch");
-            bool marked = File.Exists(Path.Combine(Destination, MarkerName));
-            Owned = claim is not null && marked;
-            RecoversMissingPayload = serviceMissing && (claim is not null || marked);
-        }
-        catch { Dispose(); throw; }
+        string claimPath = Path.Combine(State, ClaimName);
+        var claim = File.Exists(claimPath) ? new SecurityIdentifier(File.ReadAllText(claimPath).Trim()) : null;
+        if (claim is not null && claim != owner) throw new UnauthorizedAccessException("installer.owner-mismatch");
+        bool marked = File.Exists(Path.Combine(Destination, MarkerName));
+        Owned = claim is not null && marked;
+        RecoversMissingPayload = serviceMissing && (claim is not null || marked);
     }
 
     internal void RequireOwner(string ownerSid)
@@ -121,9 +110,6 @@ public sealed class InstallationAuthority : IDisposable
         return File.ReadAllText(path);
     }
 
-    public void Dispose()
-    {
-        if (held) operation?.ReleaseMutex();
-        operation?.Dispose(); (operation, held) = (null, false);
-    }
+    /// <summary>Setup disposes the authority after each run; it holds no handle to release.</summary>
+    public void Dispose() { }
 }

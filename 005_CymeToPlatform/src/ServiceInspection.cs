@@ -10,6 +10,7 @@ public static class ServiceInspection
     const string ServiceName = "BraleLio";
     const uint ManagerConnect = 0x0001, QueryConfig = 0x0001, QueryStatus = 0x0004, StatusProcessInfo = 0;
     const int ServiceDoesNotExist = 1060;
+    const uint StateStopped = 1;
     [DllImport("advapi32.dll", EntryPoint = "OpenSCManagerW", CharSet = CharSet.Unicode, SetLastError = true)] static extern nint OpenSCManager(string? machine, string? database, uint access);
     [DllImport("advapi32.dll", EntryPoint = "OpenServiceW", CharSet = CharSet.Unicode, SetLastError = true)] static extern nint OpenService(nint manager, string name, uint access);
     [DllImport("advapi32.dll", EntryPoint = "QueryServiceConfigW", SetLastError = true)] static extern bool QueryServiceConfig(nint service, nint buffer, int size, out int needed);
@@ -72,13 +73,14 @@ public static class ServiceInspection
 
     /// <summary>
     /// The reply a client makes when the service did not answer: NotInstalled when the service
-    /// manager has no BraleLio service, ServiceStopped otherwise.
+    /// manager has no BraleLio service, ServiceStopped when it is stopped, NotResponding when it is
+    /// in any other state or its state can't be read.
     /// </summary>
     public static ControlReply UnavailableReply()
     {
         string phase;
-        try { Query(QueryStatus, _ => true); phase = "ServiceStopped"; }
-        catch (Win32Exception problem) { phase = problem.NativeErrorCode == ServiceDoesNotExist ? "NotInstalled" : "ServiceStopped"; }
+        try { phase = Snapshot().State == StateStopped ? "ServiceStopped" : "NotResponding"; }
+        catch (Win32Exception problem) { phase = problem.NativeErrorCode == ServiceDoesNotExist ? "NotInstalled" : "NotResponding"; }
         return new(1, false, phase, null, null, null, null, null, null, null, false, null, null, null, null);
     }
 }

@@ -15,6 +15,8 @@ public class PreparationTests
         Assert.Equal(ComponentAction.Start, ConnectionPreparation.ActionFor(Reply("ServiceStopped", false, null), "1.0.0"));
         Assert.Equal(ComponentAction.Update, ConnectionPreparation.ActionFor(Reply("Failed", version: "0.9.0"), "1.0.0"));
         Assert.Equal(ComponentAction.Wait, ConnectionPreparation.ActionFor(Reply("Connecting", version: "0.9.0"), "1.0.0"));
+        // A service that exists but neither answers nor is stopped is waited on, never started.
+        Assert.Equal(ComponentAction.Wait, ConnectionPreparation.ActionFor(Reply("NotResponding", false, null), "1.0.0"));
         var installs = 0;
         Task<bool> Install() { installs++; return Task.FromResult(true); }
         Assert.True(await ConnectionPreparation.EnsureAsync(Reply("NotInstalled", false, null), "1.0.0", () => true, Install, () => Task.FromResult(Reply("Disconnected")), default));
@@ -37,6 +39,7 @@ public class PreparationTests
         Assert.Equal((UpdatePreparationResult.Ready, 1), await Run(true, Reply("Connected", profile: "s-1"), Reply("Connected", profile: "s-1"), Reply("Disconnected")));
         Assert.Equal((UpdatePreparationResult.Ready, 0), await Run(true, Reply("NotInstalled", false, null), Reply("ServiceStopped", false, null)));
         Assert.Equal((UpdatePreparationResult.Wait, 0), await Run(true, Reply("Stopping")));
+        Assert.Equal((UpdatePreparationResult.Unknown, 0), await Run(true, Reply("NotResponding", false, null)));
         Assert.Equal((UpdatePreparationResult.Cancelled, 0), await Run(false, Reply("Connected")));
         Assert.Equal((UpdatePreparationResult.Changed, 0), await Run(true, Reply("Disconnected"), Reply("Connecting")));
         // A tunnel still up after its disconnect is not ready.
