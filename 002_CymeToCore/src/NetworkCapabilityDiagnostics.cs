@@ -117,7 +117,7 @@ public static partial class NetworkPathDiagnostics
     /// Summarises an application/dns-json answer in SystemDns's terms: "ok; ipv4=N; answers=[…]"
     /// for A records, "rcode-N" for a DNS error, "no-answer", or "malformed".
     /// </summary>
-    private static string ParseDoh(byte[] body)
+    internal static string ParseDoh(byte[] body)
     {
         try
         {

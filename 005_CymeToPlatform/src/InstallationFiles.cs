@@ -41,7 +41,7 @@ public static class InstallationFiles
         }
     }
 
-    static void Verify(string path, string sha256, string name)
+    internal static void Verify(string path, string sha256, string name)
     {
         InstallationAuthority.RejectLink(new FileInfo(path));
         using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);

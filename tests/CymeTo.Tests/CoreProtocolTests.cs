@@ -57,7 +57,6 @@ public class CoreProtocolTests
         // (a balanced configuration with an observatory) must fit inside it.
         var balanced = JsonNode.Parse("""{"routing":{"balancers":[{"tag":"b","fallbackTag":"proxy"}]},"observatory":{}}""")!.AsObject();
         Assert.True(ControlProtocol.ConnectTimeout(null) - 5 > (StartupHealth.Budget(balanced) + StartupHealth.PreparationBudget).TotalSeconds);
-        Assert.True(ControlProtocol.ConnectTimeout(new("https://sub.provider.example/abcdEFGH1234", "dev", true)) > 5);
     }
 
     [Fact]

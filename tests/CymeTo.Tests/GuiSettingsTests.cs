@@ -1,3 +1,4 @@
+using System.Text.Json.Nodes;
 using CymeTo.Core;
 
 namespace CymeTo.Tests;
@@ -55,6 +56,34 @@ public class GuiSettingsTests
     }
 
     [Fact]
+    public void PreviousDiagnosticsAreLabelledBySlotAndStartTime()
+    {
+        var directory = Directory.CreateTempSubdirectory().FullName;
+        try
+        {
+            _ = new DiagnosticHistory(directory, "first");
+            File.WriteAllText(Path.Combine(directory, "previous-1.log"), "no header time");
+            var history = new DiagnosticHistory(directory, "second");
+            Assert.Equal(2, history.Count);
+            Assert.Matches(@"^previous-1 · \d{4}-\d{2}-\d{2} \d{2}:\d{2}$", history.Label(0));
+            Assert.Equal("previous-2", history.Label(1));
+        }
+        finally { Directory.Delete(directory, true); }
+    }
+
+    [Fact]
+    public void DohAnswerIsSummarisedByItsARecordsOrItsError()
+    {
+        static string Parse(string body) => NetworkPathDiagnostics.ParseDoh(System.Text.Encoding.UTF8.GetBytes(body));
+        Assert.Equal("""ok; ipv4=2; answers=["104.16.0.1","104.16.0.2"]""", Parse("""
+            {"Status":0,"Answer":[{"type":5,"data":"alias.example."},{"type":1,"data":"104.16.0.1"},{"type":28,"data":"2606:4700::1"},{"type":1,"data":"104.16.0.2"}]}
+            """));
+        Assert.Equal("rcode-3", Parse("""{"Status":3}"""));
+        Assert.Equal("malformed", Parse("""{"Answer":[]}"""));
+        Assert.Equal("malformed", Parse("<html>"));
+    }
+
+    [Fact]
     public void RoutingEditorRulesMergeCanonicaliseAndRefuseDuplicates()
     {
         var sites = UserRouting.Merge("# work\nexample.com\n=host.example.org\n*.cdn.example.net\n203.0.113.0/24\nEXAMPLE.com", [], true);
@@ -66,6 +95,28 @@ public class GuiSettingsTests
         var routing = new UserRouting { ApplicationMode = ApplicationRoutingMode.OnlySelected, Sites = sites, Applications = [new("discord.exe"), new("C:/Games/Game.exe", false)] };
         Assert.Same(routing, routing.Validated());
         Assert.Equal("apps.saved", Assert.Throws<FormatException>(() => (routing with { Applications = [new("discord.exe"), new("DISCORD.exe")] }).Validated()).Message);
+    }
+
+    [Fact]
+    public void ApplicationRulesReachTheRuntimeWithTheirOtherIdentities()
+    {
+        var runtime = WindowsRuntime.Build(Subscription.Profiles(SubscriptionTests.Sample)[0].Config);
+        var asked = new List<string>();
+        string[] Identities(string path) { asked.Add(path); return ["D:/Real/Game.exe"]; }
+        var routing = new UserRouting { Applications = [new("discord.exe"), new("C:/Games/Game.exe"), new("C:/Old/Old.exe", false)] };
+        string[] Values(JsonNode? node) => [.. node!.AsArray().Select(v => v!.GetValue<string>())];
+        var bypass = routing.Apply(runtime, Identities)["routing"]!["rules"]!.AsArray().OfType<JsonObject>().Single(r => r["process"] is not null);
+        // Only an enabled full path is resolved; the name and the disabled rule never reach Windows or the runtime.
+        Assert.Equal(["C:/Games/Game.exe"], asked);
+        Assert.Equal(["discord.exe", "C:/Games/Game.exe", "D:/Real/Game.exe"], Values(bypass["process"]));
+        Assert.Equal("cymeto-user-direct", bypass["outboundTag"]!.GetValue<string>());
+        // Only the selected programs keep the tunnel's upstream (the DNS backup rule's); the rest of the tunnel goes direct.
+        var only = (routing with { ApplicationMode = ApplicationRoutingMode.OnlySelected }).Apply(runtime, Identities)["routing"]!["rules"]!.AsArray().OfType<JsonObject>()
+            .Where(r => r["inboundTag"]![0]!.GetValue<string>() == "cymeto-tun").ToArray();
+        var selected = Array.FindIndex(only, r => r["process"] is not null && r["protocol"] is null);
+        Assert.Equal(["discord.exe", "C:/Games/Game.exe", "D:/Real/Game.exe"], Values(only[selected]["process"]));
+        Assert.Equal("proxy", only[selected]["outboundTag"]!.GetValue<string>());
+        Assert.Equal(("cymeto-user-direct", 3), (only[selected + 1]["outboundTag"]!.GetValue<string>(), only[selected + 1].Count));
     }
 
     [Fact]

@@ -83,4 +83,24 @@ public class PlatformTests
         }
         finally { Directory.Delete(state, true); }
     }
+
+    [Fact]
+    public void StartRefusesAChangedOrMissingInstalledFile()
+    {
+        // VerifyInstalled hashes each installed file through Verify; InstallationAuthority itself needs Windows.
+        var installed = Directory.CreateTempSubdirectory().FullName;
+        try
+        {
+            var xray = Path.Combine(installed, "xray.exe");
+            File.WriteAllText(xray, "core");
+            var digest = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(xray))).ToLowerInvariant();
+            InstallationFiles.Verify(xray, digest, "Core/xray.exe");
+            // Setup's --start then fails at Package (exit 104) and names the type in its failure record.
+            File.AppendAllText(xray, "!");
+            Assert.Equal("Damaged installation: Core/xray.exe", Assert.Throws<InvalidDataException>(() => InstallationFiles.Verify(xray, digest, "Core/xray.exe")).Message);
+            File.Delete(xray);
+            Assert.Throws<FileNotFoundException>(() => InstallationFiles.Verify(xray, digest, "Core/xray.exe"));
+        }
+        finally { Directory.Delete(installed, true); }
+    }
 }

@@ -1,6 +1,8 @@
 using System.Buffers.Binary;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Text;
 using CymeTo.Service;
 
@@ -166,10 +168,18 @@ public class ServiceNetworkTests
     }
 
     [Fact]
-    public void ServiceEmbedsCorePinsThatPinNothingWithoutAPayload()
+    public void CoreThatTheEmbeddedPinsDoNotNameIsRefused()
     {
-        using var pins = typeof(TunSnapshot).Assembly.GetManifestResourceStream("CymeTo.Service.core-pins.json");
-        Assert.NotNull(pins);
-        Assert.Empty(System.Text.Json.Nodes.JsonNode.Parse(pins)!["win-x64"]!.AsObject());
+        // An ordinary build's pins name no file: even a complete Core folder is refused before it runs.
+        var core = Directory.CreateTempSubdirectory().FullName;
+        try
+        {
+            foreach (var name in new[] { "xray.exe", "geoip.dat", "geosite.dat", "wintun.dll" }) File.WriteAllText(Path.Combine(core, name), name);
+            var tunnel = RuntimeHelpers.GetUninitializedObject(typeof(Tunnel));
+            typeof(Tunnel).GetField("coreDirectory", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(tunnel, core);
+            var refusal = Assert.Throws<TargetInvocationException>(() => typeof(Tunnel).GetMethod("VerifyCore", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(tunnel, null));
+            Assert.Equal("core.pins-incomplete", Assert.IsType<InvalidDataException>(refusal.InnerException).Message);
+        }
+        finally { Directory.Delete(core, true); }
     }
 }

@@ -29,20 +29,4 @@ public class TeardownTests
     [Fact]
     public void AliasLeftWithoutADeviceNeedsARestart() =>
         Assert.Equal("network.restart-required", Assert.Throws<IOException>(() => Run([new(true, null)])).Message);
-
-    [Fact]
-    public void PreviousDiagnosticsAreLabelledBySlotAndStartTime()
-    {
-        var directory = Directory.CreateTempSubdirectory().FullName;
-        try
-        {
-            _ = new DiagnosticHistory(directory, "first");
-            File.WriteAllText(Path.Combine(directory, "previous-1.log"), "no header time");
-            var history = new DiagnosticHistory(directory, "second");
-            Assert.Equal(2, history.Count);
-            Assert.Matches(@"^previous-1 · \d{4}-\d{2}-\d{2} \d{2}:\d{2}$", history.Label(0));
-            Assert.Equal("previous-2", history.Label(1));
-        }
-        finally { Directory.Delete(directory, true); }
-    }
 }

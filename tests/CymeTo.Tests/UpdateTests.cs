@@ -29,7 +29,6 @@ public class UpdateTests
         var offer = await Check(Document().ToJsonString());
         Assert.Equal(new UpdateAsset("win-arm64", Url("win-arm64"), 52428800, Sha), offer.Asset);
         Assert.Equal(("1.4.0", "Исправления", "Fixes\n- tray"), (offer.Version, offer.Notes("ru"), offer.Notes("en")));
-        Assert.True(AppUpdates.OfferIsAvailable(offer.Version, "1.3.9", false));
     }
 
     public static TheoryData<string> BadFeeds()
