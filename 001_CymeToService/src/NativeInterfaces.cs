@@ -1,7 +1,6 @@
 using System.ComponentModel;
 using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Text;
 using CymeTo.Core;
 using Microsoft.Win32;
@@ -49,7 +48,7 @@ internal static class NativeInterfaces
 
 /// <summary>
 /// Finds and uninstalls the PnP device of the tunnel adapter. It acts only on the device whose
-/// NetCfgInstanceId is the GUID derived from the alias, MD5 of its UTF-8 name.
+/// NetCfgInstanceId is the expected GUID, which Tunnel derives from the alias (MD5 of its UTF-8 name).
 /// </summary>
 internal static class NativeAdapter
 {
@@ -77,7 +76,6 @@ internal static class NativeAdapter
 
     internal static string? FindInstanceId(string alias, Guid expected)
     {
-        Require(alias, expected);
         // No DIGCF_PRESENT: a device left behind without its interface is found as well.
         var netClass = NetClass;
         var set = SetupDiGetClassDevsW(ref netClass, 0, 0, 0);
@@ -134,11 +132,6 @@ internal static class NativeAdapter
         var uninstalled = CM_Uninstall_DevNode(node, 0);
         // 0x0D is CR_NO_SUCH_DEVNODE: the device is already gone.
         if (uninstalled is not (0 or 0x0D)) throw new IOException("network.restart-required");
-    }
-
-    private static void Require(string alias, Guid expected)
-    {
-        if (new Guid(MD5.HashData(Encoding.UTF8.GetBytes(alias))) != expected) throw new IOException("network.adapter-identity");
     }
 
     /// <summary>NetCfgInstanceId of the device's driver key, or null when it has none.</summary>

@@ -10,9 +10,9 @@ public static class LocationLatency
 {
     public readonly record struct Endpoint(string Host, int Port);
 
-    /// <summary>True when the profile's remarks or name begin with 📱.</summary>
-    public static bool IsMobileBypass(Profile p) => new[] { Subscription.Text(p.Config, "remarks"), p.Name }
-        .Any(text => LocationPresentation.LeadingEmoji(text).TrimEnd('\ufe0f') == "📱");
+    /// <summary>True when the profile's remarks begin with 📱.</summary>
+    public static bool IsMobileBypass(Profile p) =>
+        LocationPresentation.LeadingEmoji(Subscription.Text(p.Config, "remarks")).TrimEnd('\ufe0f') == "📱";
 
     /// <summary>
     /// The first peer of the first supported outbound; automatic and bypass profiles have none,

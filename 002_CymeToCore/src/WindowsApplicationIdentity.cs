@@ -14,18 +14,11 @@ public static class WindowsApplicationIdentity
     [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true, ExactSpelling = true)]
     private static extern uint GetLongPathNameW(string path, char[] buffer, uint length);
 
-    /// <summary>The other identities of each path, read once per path for this connection; none off Windows.</summary>
+    /// <summary>The other identities of each path (UserRouting.Apply drops repeats); none off Windows.</summary>
     public static Func<string, string[]> ForConnection()
     {
         if (!OperatingSystem.IsWindows()) return _ => [];
-        var seen = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase);
-        return path =>
-        {
-            if (!seen.TryGetValue(path, out var identities))
-                seen[path] = identities = new[] { FinalPath(path), LongPath(path) }
-                    .Select(Canonical).OfType<string>().Where(p => !p.Equals(path, StringComparison.Ordinal)).Distinct(StringComparer.Ordinal).ToArray();
-            return identities;
-        };
+        return path => new[] { FinalPath(path), LongPath(path) }.Select(Canonical).OfType<string>().ToArray();
     }
 
     /// <summary>A program name or a full path as the core's process rule matches it.</summary>

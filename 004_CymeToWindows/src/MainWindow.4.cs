@@ -52,6 +52,14 @@ public sealed partial class MainWindow : Window {
         else WindowState = WindowState.Minimized;
     }
 
+    private async void OnLoaded(object? sender, EventArgs e) {
+        // Status is polled before the bypass check and the subscription refresh, which come after
+        // it.
+        await PollStatus();
+        RefreshBypassAvailability();
+        await RefreshSubscriptionIfDue();
+    }
+
     private async void OnActivated(object? sender, EventArgs e) {
         // Until startup is handled, activation leaves the refresh to OnLoaded. This avoids two
         // refreshes at launch.

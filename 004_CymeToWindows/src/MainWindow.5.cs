@@ -21,7 +21,7 @@ public sealed partial class MainWindow : Window
     /// <summary>
     /// Auto-connect runs only when the service version matches the app version.
     /// </summary>
-    async void OnLoaded(object sender, RoutedEventArgs e){if(startupHandled||state.Ephemeral)return;startupHandled=true;StartUpdateChecks();await PollStatus();RefreshBypassAvailability();QueueDiscordCapture();await RefreshSubscriptionIfDue();statusTimer.Start();if(state.Value.AutoConnect&&selected!=null&&!busy&&connection.Phase=="Disconnected"&&connection.ServiceVersion==SubscriptionClient.AppVersion)await ToggleConnection();}
+    async void OnLoaded(object sender, RoutedEventArgs e){if(startupHandled||state.Ephemeral)return;startupHandled=true;StartUpdateChecks();await PollStatus();QueueDiscordCapture();await RefreshSubscriptionIfDue();statusTimer.Start();if(state.Value.AutoConnect&&selected!=null&&!busy&&connection.Phase=="Disconnected"&&connection.ServiceVersion==SubscriptionClient.AppVersion)await ToggleConnection();}
 
     async Task CaptureDiscordIncrementalAsync()
     {

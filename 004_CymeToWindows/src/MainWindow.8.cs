@@ -87,7 +87,7 @@ public sealed partial class MainWindow : Window
     /// <summary>
     /// Tab 0 is the app's live log (the lines Log appends to), tab 1 this session's journal as the
     /// export holds it, tab 2 the service's log, which the settings timer fills through
-    /// LoadServiceLogs. The owner's closing detaches the log view from the shared lines.
+    /// LoadServiceLogs.
     /// </summary>
     private TabControl Diagnostics(ObservableCollection<string> source, bool wrap, Window owner, out TextBox console, out ListBox events)
     {
@@ -167,10 +167,8 @@ public sealed partial class MainWindow : Window
         {
             try
             {
-                // NativeApi stores the reply in the journal, whose snapshot below carries it;
-                // without a journal the lines are added here.
-                ControlReply reply = await NativeApi();
-                if (journal is null && reply.Logs is { } logs) report.AppendLine("[service log]").AppendLine(string.Join("\n", logs));
+                // NativeApi stores the reply in the journal, whose snapshot below carries it.
+                await NativeApi();
             }
             catch (Exception exception) when (exception is IOException or TimeoutException or OperationCanceledException or UnauthorizedAccessException or Win32Exception)
             {

@@ -43,7 +43,6 @@ public sealed class TrayIcon : IDisposable
     public bool EnsureInstalled()
     {
         if (disposed) return false;
-        if (!icon.Visible) icon.Visible = true;
         return FindWindow("Shell_TrayWnd", null) != 0;
     }
 

@@ -15,7 +15,6 @@ public static class WindowAppearance
     [DllImport("dwmapi.dll")] private static extern int DwmSetWindowAttribute(nint window, int attribute, ref int value, int size);
     /// <summary>DWMWA_USE_IMMERSIVE_DARK_MODE (Windows 10 1809+ reads 19, later builds 20).</summary>
     private const int DarkModeAttribute = 20, DarkModeAttributeBefore20H1 = 19;
-    private static readonly List<WeakReference<Window>> windows = [];
     private static ImageSource? icon;
 
     /// <summary>
@@ -35,28 +34,22 @@ public static class WindowAppearance
     public static void Attach(Window window)
     {
         window.Icon ??= WindowIcon();
-        windows.RemoveAll(entry => !entry.TryGetTarget(out _));
-        windows.Add(new(window));
-        window.Closed += (_, _) => windows.RemoveAll(entry => !entry.TryGetTarget(out var target) || target == window);
         // The title bar can be set only once the window has a handle.
         if (new WindowInteropHelper(window).Handle == 0) window.SourceInitialized += (_, _) => Apply(window);
         else Apply(window);
     }
 
-    /// <summary>Re-applies the chrome to every attached window after Application.ThemeMode changed.</summary>
+    /// <summary>Re-applies the chrome to every window of the app after Application.ThemeMode changed.</summary>
     public static void RefreshAll()
     {
-        foreach (var entry in windows.ToArray())
-            if (entry.TryGetTarget(out var window)) Apply(window);
+        foreach (Window window in Application.Current.Windows) Apply(window);
     }
 
     private static void Apply(Window window)
     {
         var handle = new WindowInteropHelper(window).Handle;
         if (handle == 0) return;
-#pragma warning disable WPF0001
         var dark = (Application.Current?.ThemeMode ?? ThemeMode.Dark) != ThemeMode.Light ? 1 : 0;
-#pragma warning restore WPF0001
         // A failing call (older builds) leaves the system title bar as it is.
         if (DwmSetWindowAttribute(handle, DarkModeAttribute, ref dark, sizeof(int)) != 0)
             DwmSetWindowAttribute(handle, DarkModeAttributeBefore20H1, ref dark, sizeof(int));
