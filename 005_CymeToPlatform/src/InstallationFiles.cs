@@ -13,9 +13,9 @@ public static class InstallationFiles
     public static void Copy(InstallationAuthority authority, string ownerSid, IEnumerable<(string path, string sha256)> files)
     {
         authority.RequireOwner(ownerSid);
-        foreach (var (path, sha256) in files)
+        // The names are InstallationPackage.Parse's, already checked by InstallationPathPolicy.
+        foreach (var (name, sha256) in files)
         {
-            var name = InstallationPathPolicy.PayloadName(path);
             string source = Path.Combine(authority.Source, name), target = Path.Combine(authority.Destination, name), staged = target + ".new";
             for (var folder = Path.GetDirectoryName(target)!; !folder.Equals(authority.Destination, StringComparison.OrdinalIgnoreCase); folder = Path.GetDirectoryName(folder)!)
                 InstallationAuthority.RejectLink(new DirectoryInfo(folder));
@@ -34,11 +34,7 @@ public static class InstallationFiles
     /// <summary>Start-only mode: the installed files are hashed in place against the installed manifest.</summary>
     public static void VerifyInstalled(InstallationAuthority authority, IEnumerable<(string path, string sha256)> files)
     {
-        foreach (var (path, sha256) in files)
-        {
-            var name = InstallationPathPolicy.PayloadName(path);
-            Verify(Path.Combine(authority.Destination, name), sha256, name);
-        }
+        foreach (var (name, sha256) in files) Verify(Path.Combine(authority.Destination, name), sha256, name);
     }
 
     internal static void Verify(string path, string sha256, string name)

@@ -14,7 +14,7 @@ public static class ProcessElevation
     public static bool CanRun(WindowsIdentity identity)
     {
         // The same account shape Setup accepts for --owner, so the GUI never runs as a user it could not install for.
-        bool individual = !identity.IsSystem && !identity.IsAnonymous && !identity.IsGuest &&
+        bool individual = !identity.IsGuest &&
             identity.User?.Value is { } sid && Regex.IsMatch(sid, @"^S-1-(5-21|12-1)-[0-9-]+$");
         bool administrator = new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator);
         int? elevation = GetTokenInformation(identity.Token, TokenElevationType, out var type, sizeof(int), out _) ? type : null;
