@@ -73,7 +73,7 @@ public sealed class DiagnosticHistory
         Previous = previous.AsReadOnly();
         // Empty slots are still written, so a stale previous file cannot survive after fewer files
         // were found.
-        for (int i = 0; i < 3; i++) Write($"previous-{i + 1}.log", i < previous.Count ? previous[i] : "");
+        for (int i = 0; i < 2; i++) Write($"previous-{i + 1}.log", i < previous.Count ? previous[i] : "");
         // The header is always at index 0, and trimming never removes it.
         lines.Add($"{DateTimeOffset.Now:O} · {SafeLine(header)}");
         Save();
@@ -101,7 +101,7 @@ public sealed class DiagnosticHistory
                     "\n[current GUI attempt context]\n" + attemptSnapshot) +
                 (failedAttemptContext.Length == 0 ? "" :
                     "\n[last failed GUI attempt context; retained independently]\n" + failedAttemptContext) +
-                (serviceSnapshot.Length == 0 ? "[service diagnostics not captured]\n" : "\n[service snapshot]\n" + serviceSnapshot) +
+                (serviceSnapshot.Length == 0 ? "\n[service diagnostics not captured]\n" : "\n[service snapshot]\n" + serviceSnapshot) +
                 (failureSnapshot.Length == 0 || failureSnapshot == serviceSnapshot ? "" : "\n[last failed attempt snapshot]\n" + failureSnapshot) +
                 (observations.Count == 0 ? "" : "\n[application passive diagnostics; last65minutes; metadata-only]\n" + string.Join('\n', observations.Select(row => row.Line)));
         }

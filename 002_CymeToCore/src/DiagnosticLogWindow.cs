@@ -15,7 +15,7 @@ public static class DiagnosticLogWindow
         long length, int limit)
     {
         // limit must be from 1 to 262144, because the count is cast to int.
-        if (length < 0 || limit is < 1 or > 262_144) throw new ArgumentOutOfRangeException(nameof(length));
+        if (length < 0 || limit is < 1 or > 262_144) throw new ArgumentOutOfRangeException(length < 0 ? nameof(length) : nameof(limit));
         // The delta applies only when the creation time is the same and the file has not shrunk. A
         // shorter file means it was truncated or replaced.
         bool delta = before is { } observed && observed.CreatedTicks == createdTicks

@@ -50,9 +50,9 @@ public static class NativeLocations
         return matches.Length == 1 ? matches[0] : new(actual.LocationId, actual.Name, actual.Country, "", false, new JsonObject());
     }
 
-    private static bool Matches(Profile profile, string name)
+    private static bool Matches(Profile profile, string? name)
     {
-        if (name.Length == 0)
+        if (string.IsNullOrEmpty(name))
             return false;
         try
         {

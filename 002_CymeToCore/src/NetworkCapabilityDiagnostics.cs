@@ -246,6 +246,9 @@ public static class HealthQuorum
             {
                 var complete = await Task.WhenAny(pending);
                 pending.Remove(complete);
+                // A probe cancelled by this round (both transports passed, or the budget ran out)
+                // ends the wait; the result below is decided from what has passed so far.
+                if (complete.IsCanceled && round.IsCancellationRequested) break;
                 var evidence = await complete;
                 if (evidence.ok) healthy.Add(evidence.transport);
                 // Once both transports have succeeded, the remaining probes are cancelled early.

@@ -27,6 +27,20 @@ public class ServiceNetworkTests
     }
 
     [Fact]
+    public async Task HealthQuorumAnswersOnceBothTransportsPassOrTheBudgetEnds()
+    {
+        // Probes that do not answer end with cancellation, as the service's HTTP probes do.
+        Func<string, bool, CancellationToken, Task<bool>> probe(Func<string, bool, bool> answers) => async (host, transport, token) =>
+        {
+            if (answers(host, transport)) return true;
+            await Task.Delay(Timeout.Infinite, token);
+            return false;
+        };
+        Assert.True(await CymeTo.Core.HealthQuorum.CheckAsync(TimeSpan.FromSeconds(30), probe((host, _) => host == "www.gstatic.com"), default));
+        Assert.False(await CymeTo.Core.HealthQuorum.CheckAsync(TimeSpan.FromMilliseconds(50), probe((_, transport) => transport), default));
+    }
+
+    [Fact]
     public async Task TunStartupRecoveryClassifiesAdapterFailuresAndRetriesOnce()
     {
         Assert.Equal(TunStartupRecovery.Failure.AdapterSetup, TunStartupRecovery.Classify("2026/01/01 [Error] app/tun: failed to create Wintun adapter > access denied"));

@@ -36,6 +36,8 @@ public class SubscriptionTests
         Assert.Equal(2, LocationPresentation.DestinationCount(raw));
         var shown = NativeLocations.Display(raw, "https://sub.provider.example/abcdEFGH1234");
         Assert.Equal(["cymeto-native-auto", germany.Id, raw[3].Id], shown.Select(p => p.Id));
+        // A native report without a server name is shown as its own placeholder.
+        Assert.Equal("native-7", NativeLocations.Actual(raw, new("native-7", "Германия", "DE", false, null)).Id);
         Assert.ThrowsAny<JsonException>(() => Subscription.Profiles("<html>"));
         Assert.Throws<FormatException>(() => Subscription.Profiles("""[{"remarks":"x","outbounds":[{"protocol":"vmess"}]}]"""));
     }
