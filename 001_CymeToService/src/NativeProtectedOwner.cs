@@ -112,9 +112,10 @@ internal sealed class NativeProtectedOwner : CymeTo.Core.IStopJoinOwner
             // Remaining budget is capped at 60000 ms; for example, a 5 s budget with 1.2 s used
             // leaves 3800 ms.
             long Remaining()=>Math.Min(60000L,(long)(budget-watch.Elapsed).TotalMilliseconds);
-            // Waits for an in-flight Create so the handle it produces is stopped, not leaked.
+            // Waits for an in-flight Create so the handle it produces is stopped, not leaked. Closing
+            // refuses any later Create, so a create that threw or never ran leaves no handle.
             Host.Cancel();lock(sync){while(creating){long wait=Remaining();if(wait<1)return false;Monitor.Wait(sync,TimeSpan.FromMilliseconds(wait));}
-            if(!creationKnown)return false;}long milliseconds=Remaining();if(milliseconds<1)return false;
+            creationKnown=true;}long milliseconds=Remaining();if(milliseconds<1)return false;
             // nativeJoined makes a retry after a later timeout skip the native stop that already
             // succeeded.
             if(handle!=0&&!nativeJoined){if(abi.Stop(handle,milliseconds)!=0)return false;

@@ -89,7 +89,8 @@ public class ServiceNativeTests
     internal sealed class FakeAbi : INativeProtectedAbi
     {
         public int Stops, Starts;
-        public ulong Create(ulong host, ref NativePhysicalCallbacks callbacks) => 7;
+        public bool CreateThrows;
+        public ulong Create(ulong host, ref NativePhysicalCallbacks callbacks) => CreateThrows ? throw new IOException("create") : 7UL;
         public int Start(ulong handle, string envelope, string token, string installation) { Starts++; return 0; }
         public string Control(ulong handle, string request) => "{\"bootstrap\":true}";
         public string OpenBootstrap(ulong handle) => "{\"port\":40000,\"password\":\"" + new string('A', 43) + "\"}";
@@ -136,6 +137,15 @@ public class ServiceNativeTests
         runtime.Cancel();
         Assert.Throws<IOException>(() => hot.Running());
         Assert.Throws<IOException>(() => runtime.Prepare(_ => new FakeHost()));
+        // A native create that throws leaves an owner that still stops, retires and frees the runtime.
+        var failingAbi = new FakeAbi { CreateThrows = true };
+        var failing = new NativeProtectedRuntime(new RetainedOwnerBarrier(), failingAbi);
+        var orphan = new FakeHost();
+        Assert.Equal("native.create-failed", Assert.Throws<IOException>(() => failing.Prepare(_ => orphan)).Message);
+        failing.Stop();
+        Assert.True(orphan.Disposed);
+        failingAbi.CreateThrows = false;
+        Assert.NotNull(failing.Prepare(_ => new FakeHost()));
     }
 
     [Fact]
