@@ -51,7 +51,7 @@ static class Program
             if (!new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator))
                 throw new UnauthorizedAccessException("Administrator approval is required.");
             if (args is [var one] && one == "--uninstall")
-            { stage = InstallStage.Uninstall; Uninstall(); return 0; }
+            { stage = InstallStage.Uninstall; Uninstall(quiet); return 0; }
             if (args is [var flag, var ownerFlag, var sid] && flag == "--start" && ownerFlag == "--owner")
             { StartInstalled(sid); return 0; }
             if (args is not [var option, var value] || option != "--owner")
@@ -228,13 +228,13 @@ static class Program
         throw new IOException("Компонент запущен, но не отвечает / Service started but is not ready.\n" + detail);
     }
 
-    private static void Uninstall()
+    private static void Uninstall(bool quiet)
     {
         RejectLinks(Destination); RejectLinks(State);
         if (!File.Exists(Path.Combine(Destination, ".cymeto-installed"))) throw new IOException("CymeTo installation was not found.");
         // 6 is IDYES for this Yes/No question box (0x24); any other answer leaves everything in
-        // place.
-        if (MessageBox(0, "Удалить системный компонент CymeTo VPN?\nRemove the CymeTo VPN service?", "CymeTo VPN", 0x24) != 6) return;
+        // place. A quiet run asks nothing and shows no done box.
+        if (!quiet && MessageBox(0, "Удалить системный компонент CymeTo VPN?\nRemove the CymeTo VPN service?", "CymeTo VPN", 0x24) != 6) return;
         using var service = FindService();
         if (service is not null)
         {
@@ -245,7 +245,7 @@ static class Program
             ], TimeSpan.FromSeconds(15));
         }
         RemoveLegacyShortcut();
-        MessageBox(0, "Компонент остановлен и удалён из служб. После закрытия установщика можно удалить папку:\n\n" + Destination + "\n\nЛичная подписка сохранена.", "CymeTo VPN", 0x40);
+        if (!quiet) MessageBox(0, "Компонент остановлен и удалён из служб. После закрытия установщика можно удалить папку:\n\n" + Destination + "\n\nЛичная подписка сохранена.", "CymeTo VPN", 0x40);
     }
 
     private static ServiceController? FindService()
