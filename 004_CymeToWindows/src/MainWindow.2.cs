@@ -85,9 +85,9 @@ void Select(Profile profile)
  if(selected?.Id==profile.Id)return;
  // activeSelection is captured before selected changes, so it reflects whether a session was live
  // or already switching when the user picked a new location. If saving the new SelectedId fails,
- // the method returns before any visual state changes, so the list, map and header never disagree
- // with the stored selection.
- if(!Save(state.Value with { SelectedId=profile.Id }))return;bool activeSelection=pendingLocationSwitch||(!disconnecting&&(connecting||connection.Phase=="Connected"));selected=profile;foreach(var mark in selectionMarks)mark.Value.Text=mark.Key==profile.Id?"\uE73E":"";if(destination is not null)destination.Text=LocationName(profile);if(description is not null)description.Text=LocationDescription(profile);
+ // the list is put back on the stored selection and the method returns before any other visual
+ // state changes, so the list, map and header never disagree with the stored selection.
+ if(!Save(state.Value with { SelectedId=profile.Id })){if(locationList is not null)locationList.SelectedItem=locationList.Items.Cast<ListBoxItem>().FirstOrDefault(i=>i.Tag is Profile p&&p.Id==selected?.Id);return;}bool activeSelection=pendingLocationSwitch||(!disconnecting&&(connecting||connection.Phase=="Connected"));selected=profile;foreach(var mark in selectionMarks)mark.Value.Text=mark.Key==profile.Id?"\uE73E":"";if(destination is not null)destination.Text=LocationName(profile);if(description is not null)description.Text=LocationDescription(profile);
  if(map is not null){map.Selected=profile;map.SetScope(geography.IsEuropean(profile),true);map.InvalidateVisual();}
  // SelectedItem is assigned only when it differs, which keeps SelectionChanged from firing again
  // for the item the user just clicked.

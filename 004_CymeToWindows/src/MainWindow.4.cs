@@ -97,8 +97,9 @@ public sealed partial class MainWindow : Window {
     }
 
     private void OpenSettings() {
-        // Only one settings window at a time. A visible one is brought forward instead.
-        if (settings is { IsVisible: true }) { settings.Activate(); return; }
+        // Only one settings window at a time. An open one, even one hidden with the main window, is
+        // shown and brought forward instead.
+        if (settings is not null) { settings.Show(); settings.Activate(); return; }
         Window w = new()
         {
             Title = T("Настройки", "Settings"), Width = 480, Height = 720,
@@ -133,6 +134,7 @@ public sealed partial class MainWindow : Window {
         };
         compact.Click += (_, _) => {
             if (Save(state.Value with { Compact = compact.IsChecked == true })) Render();
+            else compact.IsChecked = state.Value.Compact;
         };
         CheckBox autoConnect = new()
         {
