@@ -97,7 +97,7 @@ static class Program
         if (package.rid != rid) throw new InvalidDataException($"Use the native {rid} package.");
         // The set of payload names is built once and compared case-insensitively; below it only
         // decides whether native floor trust is provisioned.
-        var manifest = new HashSet<string>(package.files.Select(entry => InstallationPathPolicy.PayloadName(entry.path)), StringComparer.OrdinalIgnoreCase);
+        var payloadNames = new HashSet<string>(package.files.Select(entry => InstallationPathPolicy.PayloadName(entry.path)), StringComparer.OrdinalIgnoreCase);
         foreach (var entry in package.files)
         { Verify(Path.Combine(source, entry.path), entry.sha256); }
         stage = InstallStage.Driver;
@@ -131,7 +131,7 @@ static class Program
             if (recreated is not null) throw new IOException("The service name is already in use.");
         }
         installation.ProtectAndClaim(owner.Value);
-        if (manifest.Contains("Core/cymeto-native.dll"))
+        if (payloadNames.Contains("Core/cymeto-native.dll"))
             using (var floorTrust = new NativeFloorInstallerStore(State))
                 ProtectedRevisionProvisioning.Ensure(floorTrust);
         // Tracing starts only after the folders are protected and claimed, so the trace file is
