@@ -20,7 +20,7 @@ internal sealed record NativePhysicalSnapshot(
     string Epoch)
 {
     // IP_UNICAST_IF / IPV6_UNICAST_IF
-    private const SocketOptionName UnicastInterface = (SocketOptionName)31;
+    internal const SocketOptionName UnicastInterface = (SocketOptionName)31;
 
     internal static NativePhysicalSnapshot Capture()
     {

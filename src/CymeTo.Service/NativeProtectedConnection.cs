@@ -124,7 +124,7 @@ sealed class NativeProtectedConnection : IStopJoinOwner
         var expected = new Guid(MD5.HashData(Encoding.UTF8.GetBytes("BraleLio")));
         if (!Guid.TryParse(n.Id, out var actual) || actual != expected) throw new IOException("network.adapter-identity");
         var p = n.GetIPProperties();
-        return new(true, p.UnicastAddresses.Any(a => a.Address.ToString() == "172.29.255.1"), p.DnsAddresses.Any(a => a.ToString() == "172.29.255.2"));
+        return new(true, p.UnicastAddresses.Any(a => a.Address.ToString() == WindowsRuntime.Address), p.DnsAddresses.Any(a => a.ToString() == WindowsRuntime.DnsAddress));
     }
 
     static Task<bool> Https(ProtectedHealth health, TimeSpan budget, Action check, CancellationToken cancellation) =>
@@ -151,14 +151,14 @@ sealed class NativeProtectedConnection : IStopJoinOwner
                     // Option 31 at IP level carries the adapter index in network byte order; the
                     // range check above keeps that index within the 24-bit bound the option
                     // accepts.
-                    owned.SetSocketOption(SocketOptionLevel.IP,(SocketOptionName)31,IPAddress.HostToNetworkOrder(index));
-                    owned.Bind(new IPEndPoint(IPAddress.Parse("172.29.255.1"),0));
+                    owned.SetSocketOption(SocketOptionLevel.IP,NativePhysicalSnapshot.UnicastInterface,IPAddress.HostToNetworkOrder(index));
+                    owned.Bind(new IPEndPoint(IPAddress.Parse(WindowsRuntime.Address),0));
                 }
-                var resolved=await NativePhysicalDns.Resolve(context.DnsEndPoint.Host,new[]{IPAddress.Parse("172.29.255.2")},Bind,check,ct);
+                var resolved=await NativePhysicalDns.Resolve(context.DnsEndPoint.Host,new[]{IPAddress.Parse(WindowsRuntime.DnsAddress)},Bind,check,ct);
                 var socket=new Socket(AddressFamily.InterNetwork,SocketType.Stream,ProtocolType.Tcp);
                 try
                 {
-                    socket.Bind(new IPEndPoint(IPAddress.Parse("172.29.255.1"),0));
+                    socket.Bind(new IPEndPoint(IPAddress.Parse(WindowsRuntime.Address),0));
                     // Only IPv4 results are tried, because the socket is IPv4 and bound to the
                     // tunnel's IPv4 address.
                     await socket.ConnectAsync(resolved.Where(a=>a.AddressFamily==AddressFamily.InterNetwork).ToArray(),443,ct);

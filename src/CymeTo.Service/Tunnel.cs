@@ -568,9 +568,9 @@ internal sealed class Tunnel : IDisposable
             return new TunSnapshot(
               true,
               properties.UnicastAddresses.Any(address =>
-                address.Address.ToString() == "172.29.255.1"),
+                address.Address.ToString() == WindowsRuntime.Address),
               properties.DnsAddresses.Any(address =>
-                address.ToString() == "172.29.255.2"));
+                address.ToString() == WindowsRuntime.DnsAddress));
           }, StartupIsRunning, Log, timeout.Token);
         }
         catch (IOException exited) when (
@@ -702,7 +702,7 @@ internal sealed class Tunnel : IDisposable
           try
           {
             // Bind the socket to the TUN address before connecting.
-            socket.Bind(new IPEndPoint(IPAddress.Parse("172.29.255.1"), 0));
+            socket.Bind(new IPEndPoint(IPAddress.Parse(WindowsRuntime.Address), 0));
             await socket.ConnectAsync(addresses, context.DnsEndPoint.Port, ct);
             evidence?.CaptureReached(2);
             stage = "TLS / HTTP";

@@ -40,7 +40,7 @@ internal static class UdpRouteDiagnostics
                     // Each target is queried four ways, so differences between the automatic,
                     // source-bound and interface-bound choices show up side by side.
                     Query("automatic", 0, null, target, lines);
-                    Query("tun-source", 0, IPAddress.Parse("172.29.255.1"), target, lines);
+                    Query("tun-source", 0, IPAddress.Parse(WindowsRuntime.Address), target, lines);
                     Query("physical-source", 0, physical.Source, target, lines);
                     // A nonzero index pins the query to the physical interface; zero lets the
                     // system choose.
@@ -70,7 +70,7 @@ internal static class UdpRouteDiagnostics
         foreach (var target in addresses.Where(a => a.AddressFamily == AddressFamily.InterNetwork).Distinct().Take(2))
         {
             Query("probe-automatic", 0, null, target, lines);
-            Query("probe-tun-source", 0, IPAddress.Parse("172.29.255.1"), target, lines);
+            Query("probe-tun-source", 0, IPAddress.Parse(WindowsRuntime.Address), target, lines);
         }
         // Prefixes are renamed so probe lines stay apart from snapshot lines.
         return lines.Select(line => line.Replace("udp.route ", "tcp.capture-route ", StringComparison.Ordinal)).ToArray();
