@@ -38,17 +38,17 @@ internal sealed class NativeProtectedAbi : INativeProtectedAbi
     internal NativeProtectedAbi(Func<string, nint> exports)
     {
         this.exports = exports;
-        invoke = N<Invoke>("CGoInvoke");
-        free = N<Free>("CGoFree");
-        copy = N<Copy>("CGoProtectedCopyResolverText");
-        create = N<CreateCall>("CGoProtectedCreate");
-        start = N<StartCall>("CGoProtectedStart");
-        control = N<TextCall>("CGoProtectedControl");
-        runCore = N<RunCall>("CGoProtectedRunCore");
-        bootstrap = N<EndpointCall>("CGoProtectedOpenBootstrap");
-        close = N<TimedCall>("CGoProtectedCloseCore");
-        stop = N<TimedCall>("CGoProtectedStop");
-        running = N<RunningCall>("CGoProtectedRunning");
+        invoke = Export<Invoke>("CGoInvoke");
+        free = Export<Free>("CGoFree");
+        copy = Export<Copy>("CGoProtectedCopyResolverText");
+        create = Export<CreateCall>("CGoProtectedCreate");
+        start = Export<StartCall>("CGoProtectedStart");
+        control = Export<TextCall>("CGoProtectedControl");
+        runCore = Export<RunCall>("CGoProtectedRunCore");
+        bootstrap = Export<EndpointCall>("CGoProtectedOpenBootstrap");
+        close = Export<TimedCall>("CGoProtectedCloseCore");
+        stop = Export<TimedCall>("CGoProtectedStop");
+        running = Export<RunningCall>("CGoProtectedRunning");
         // This handshake runs before any other call. A reply that is not a success, that carries a
         // non-empty error, or that reports any version other than the pinned one rejects the
         // library.
@@ -66,7 +66,7 @@ internal sealed class NativeProtectedAbi : INativeProtectedAbi
     [DllImport("kernel32.dll", ExactSpelling = true, CharSet = CharSet.Ansi)]
     private static extern nint GetProcAddress(nint module, string name);
 
-    private T N<T>(string name) where T : Delegate
+    private T Export<T>(string name) where T : Delegate
         => Marshal.GetDelegateForFunctionPointer<T>(exports(name));
 
     internal static NativeProtectedAbi LoadRelease()
