@@ -195,7 +195,7 @@ internal sealed class NativeSuspendedChild : INativeSuspendedChild
             // The first call is expected to fail and only reports the required size. The result is
             // ignored and the size is checked instead, capped at 64 KiB before allocating.
             InitializeProcThreadAttributeList(0, 1, 0, ref size);
-            if ((nint)size == 0 || size > 64 * 1024) throw new IOException("core.launch-state");
+            if (size == 0 || size > 64 * 1024) throw new IOException("core.launch-state");
             attributes = Marshal.AllocHGlobal(checked((int)size));
             if (!InitializeProcThreadAttributeList(attributes, 1, 0, ref size)) throw new Win32Exception();
             initialized = true;
@@ -271,7 +271,7 @@ internal sealed class NativeSuspendedChild : INativeSuspendedChild
     {
         // The budget is measured from entry, so the zero-timeout probe and the termination call
         // both count against it.
-        var stopped = Stopwatch.StartNew();
+        var watch = Stopwatch.StartNew();
         if (information.Process == 0) return true;
         var normalWait = WaitForSingleObject(information.Process, 0);
         if (normalWait == 0) return true;
@@ -280,7 +280,7 @@ internal sealed class NativeSuspendedChild : INativeSuspendedChild
         if (normalWait != 0x00000102) throw new Win32Exception();
         var terminated = TerminateProcess(information.Process, 1);
         var terminationError = terminated ? 0 : Marshal.GetLastWin32Error();
-        return JoinTermination(terminated, terminationError, budget - stopped.Elapsed, milliseconds =>
+        return JoinTermination(terminated, terminationError, budget - watch.Elapsed, milliseconds =>
         {
             var wait = WaitForSingleObject(information.Process, milliseconds);
             return (wait, wait == uint.MaxValue ? Marshal.GetLastWin32Error() : 0);
@@ -333,21 +333,21 @@ internal static class PipeServer
         security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null), PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
         security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null), PipeAccessRights.ReadData | PipeAccessRights.WriteData | PipeAccessRights.ReadExtendedAttributes | PipeAccessRights.WriteExtendedAttributes | PipeAccessRights.ReadAttributes | PipeAccessRights.WriteAttributes | PipeAccessRights.ReadPermissions | PipeAccessRights.Synchronize, System.Security.AccessControl.AccessControlType.Allow));
         security.AddAccessRule(new PipeAccessRule(owner, PipeAccessRights.ReadData | PipeAccessRights.WriteData | PipeAccessRights.ReadExtendedAttributes | PipeAccessRights.WriteExtendedAttributes | PipeAccessRights.ReadAttributes | PipeAccessRights.WriteAttributes | PipeAccessRights.ReadPermissions | PipeAccessRights.Synchronize, System.Security.AccessControl.AccessControlType.Allow));
-        using var listener = CancellationTokenSource.CreateLinkedTokenSource(token);
+        using var lifetime = CancellationTokenSource.CreateLinkedTokenSource(token);
         // At most four connections are handled at a time. A slot is taken before creating each
         // pipe instance and is released when its handler ends or setup fails.
         using var capacity = new SemaphoreSlim(4);
         var handlers = new List<Task>();
         try
         {
-        while (!listener.IsCancellationRequested)
+        while (!lifetime.IsCancellationRequested)
         {
-            await capacity.WaitAsync(listener.Token);
+            await capacity.WaitAsync(lifetime.Token);
             NamedPipeServerStream pipe = null!;
             try
             {
                 pipe = NamedPipeServerStreamAcl.Create("BraleLio.Control.v1", PipeDirection.InOut, 8, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 16 * 1024, 16 * 1024, security, HandleInheritability.None, (PipeAccessRights)0);
-                await pipe.WaitForConnectionAsync(listener.Token);
+                await pipe.WaitForConnectionAsync(lifetime.Token);
             }
             catch
             {
@@ -360,7 +360,7 @@ internal static class PipeServer
             handlers.RemoveAll(task => task.IsCompletedSuccessfully);
             async Task Handle(NamedPipeServerStream connection)
             {
-                try { await HandleAsync(connection, owner, tunnel, listener.Token); }
+                try { await HandleAsync(connection, owner, tunnel, lifetime.Token); }
                 finally { capacity.Release(); }
             }
             handlers.Add(Handle(pipe));
@@ -372,7 +372,7 @@ internal static class PipeServer
         {
             // Canceling the linked source stops every running handler before the wait for them to
             // finish.
-            listener.Cancel();
+            lifetime.Cancel();
             await Task.WhenAll(handlers);
         }
     }
