@@ -10,7 +10,7 @@ static int Run(string[] args)
 {
     if (args.Contains("--version"))
     {
-        Console.WriteLine($"CymeTo Windows service {SubscriptionClient.AppVersion} / control v{1}");
+        Console.WriteLine($"CymeTo Windows service {SubscriptionClient.AppVersion} / control v1");
         return 0;
     }
     ServiceBase.Run(new VpnService());
