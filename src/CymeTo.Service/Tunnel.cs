@@ -36,7 +36,7 @@ internal sealed class Tunnel : IDisposable
   private readonly object sync = new();
   private readonly DiagnosticJournal logs = new();
   private string phase = "Disconnected";
-  private readonly DiagnosticSnapshotCache diagnosticMetadata = new();
+  private readonly DiagnosticSnapshotCache diagnosticCache = new();
   private string[] attemptContext = [];
   private string[] lastFailedAttempt = [];
   private string diagnosticAttempt = "none";
@@ -74,7 +74,7 @@ internal sealed class Tunnel : IDisposable
     string[] history,
     bool denied,
     string attempt,
-    bool invalidate = false) => diagnosticMetadata.Read(cancellation =>
+    bool invalidate = false) => diagnosticCache.Read(cancellation =>
   {
     var execution = denied && !cancellation.IsCancellationRequested
       ? CoreExecutionDiagnostics.Snapshot(Path.Combine(coreDirectory, "xray.exe"), cancellation)
@@ -982,7 +982,7 @@ internal sealed class Tunnel : IDisposable
     // The timer is disposed first so no watch pass starts during the final stop.
     monitor.Dispose();
     StopAsync().GetAwaiter().GetResult();
-    if (!diagnosticMetadata.StopAndJoin(TimeSpan.FromSeconds(2)))
+    if (!diagnosticCache.StopAndJoin(TimeSpan.FromSeconds(2)))
       Log("diagnostics.extended; stop=pending; exact-worker-retained; no-successor");
   }
 }
