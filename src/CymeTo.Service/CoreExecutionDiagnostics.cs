@@ -30,10 +30,9 @@ internal static class CoreExecutionDiagnostics
             if (cancellation.IsCancellationRequested || time.ElapsedMilliseconds > 1500) break;
             try
             {
-                var log = source.Item1;
                 // 300000 ms is the 5-minute window; reverse direction returns the newest events
                 // first.
-                using var reader = new EventLogReader(new EventLogQuery(log, PathType.LogName, "*[System[(" + source.Item2 + ") and TimeCreated[timediff(@SystemTime) <= 300000]]]") { ReverseDirection = true });
+                using var reader = new EventLogReader(new EventLogQuery(source.Item1, PathType.LogName, "*[System[(" + source.Item2 + ") and TimeCreated[timediff(@SystemTime) <= 300000]]]") { ReverseDirection = true });
                 // At most 32 records are read per source, and reading stops once 8 rows have been
                 // collected in total.
                 for (var index = 0; index < 32 && !cancellation.IsCancellationRequested && time.ElapsedMilliseconds <= 1500 && rows.Count < 8; index += 1)
