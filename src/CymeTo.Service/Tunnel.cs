@@ -36,7 +36,7 @@ internal sealed class Tunnel : IDisposable
   private readonly object sync = new();
   private readonly DiagnosticJournal logs = new();
   private string phase = "Disconnected";
-  private readonly DiagnosticSnapshotCache diagnosticMetadata = new();
+  private readonly DiagnosticSnapshotCache diagnosticCache = new();
   private string[] attemptContext = [];
   private string[] lastFailedAttempt = [];
   private string diagnosticAttempt = "none";
@@ -74,7 +74,7 @@ internal sealed class Tunnel : IDisposable
     string[] history,
     bool denied,
     string attempt,
-    bool invalidate = false) => diagnosticMetadata.Read(cancellation =>
+    bool invalidate = false) => diagnosticCache.Read(cancellation =>
   {
     var execution = denied && !cancellation.IsCancellationRequested
       ? CoreExecutionDiagnostics.Snapshot(Path.Combine(coreDirectory, "xray.exe"), cancellation)
@@ -568,9 +568,9 @@ internal sealed class Tunnel : IDisposable
             return new TunSnapshot(
               true,
               properties.UnicastAddresses.Any(address =>
-                address.Address.ToString() == "172.29.255.1"),
+                address.Address.ToString() == WindowsRuntime.Address),
               properties.DnsAddresses.Any(address =>
-                address.ToString() == "172.29.255.2"));
+                address.ToString() == WindowsRuntime.DnsAddress));
           }, StartupIsRunning, Log, timeout.Token);
         }
         catch (IOException exited) when (
@@ -702,7 +702,7 @@ internal sealed class Tunnel : IDisposable
           try
           {
             // Bind the socket to the TUN address before connecting.
-            socket.Bind(new IPEndPoint(IPAddress.Parse("172.29.255.1"), 0));
+            socket.Bind(new IPEndPoint(IPAddress.Parse(WindowsRuntime.Address), 0));
             await socket.ConnectAsync(addresses, context.DnsEndPoint.Port, ct);
             evidence?.CaptureReached(2);
             stage = "TLS / HTTP";
@@ -982,7 +982,7 @@ internal sealed class Tunnel : IDisposable
     // The timer is disposed first so no watch pass starts during the final stop.
     monitor.Dispose();
     StopAsync().GetAwaiter().GetResult();
-    if (!diagnosticMetadata.StopAndJoin(TimeSpan.FromSeconds(2)))
+    if (!diagnosticCache.StopAndJoin(TimeSpan.FromSeconds(2)))
       Log("diagnostics.extended; stop=pending; exact-worker-retained; no-successor");
   }
 }
