@@ -31,7 +31,7 @@ public sealed partial class MainWindow : Window {
         NativeCarrierBuild.AvailabilityForBuild(state.Value.BypassMaintenance, state.Value.BypassMaintenanceTransport) == true;
 
     /// <summary>A connect, disconnect, preparation or other VPN work is running here or in the service.</summary>
-    private bool runningTransition() =>
+    private bool TransitionRunning() =>
         busy || connecting || disconnecting || preparingConnection || connection.Phase is "Connecting" or "Verifying" or "Stopping";
 
     /// <summary>
@@ -97,7 +97,7 @@ public sealed partial class MainWindow : Window {
         }
         finally {
             busy = false; connecting = false; preparingConnection = false;
-            if (!lifetime.IsCancellationRequested) { RenderConnection(); DrainPendingNotifications(); }
+            if (!lifetime.IsCancellationRequested) { RenderConnection(); ResumePendingLocationSwitch(); }
         }
     }
 
@@ -130,7 +130,7 @@ public sealed partial class MainWindow : Window {
         }
         finally {
             disconnecting = false;
-            if (!lifetime.IsCancellationRequested) { RenderConnection(); DrainPendingNotifications(); }
+            if (!lifetime.IsCancellationRequested) { RenderConnection(); ResumePendingLocationSwitch(); }
         }
     }
 
@@ -168,7 +168,7 @@ public sealed partial class MainWindow : Window {
         }
         else if (reply.Phase == "Failed" && previous.Phase != "Failed" && !busy) ShowError(ConnectionErrors.Message(reply.Error, AppLanguage));
         RefreshBypassAvailability();
-        DrainPendingNotifications();
+        ResumePendingLocationSwitch();
     }
 
     /// <summary>Takes the service's maintenance report into Preferences (saved only on a change) and redraws.</summary>
@@ -182,10 +182,10 @@ public sealed partial class MainWindow : Window {
     /// <summary>Every control is checked, because this also runs before Locations and Footer built them.</summary>
     private void RenderConnection() {
         var phase = connection.Phase;
-        var transition = runningTransition();
+        var transition = TransitionRunning();
         connectedAt = phase == "Connected" ? connectedAt ?? DateTime.UtcNow : null;
         var active = profiles.FirstOrDefault(IsSelectedConnection);
-        var here = active is not null && Current(active);
+        var here = active is not null && IsSelected(active);
         if (connectionLabel is not null) {
             connectionLabel.Text = state.Ephemeral ? T("Предпросмотр", "Preview")
                 : disconnecting || phase == "Stopping" ? T("Отключаем…", "Disconnecting…")

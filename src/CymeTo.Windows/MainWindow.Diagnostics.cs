@@ -129,7 +129,7 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Fills the console with the service's log through NativeApi, which also journals the reply;
+    /// Fills the console with the service's log through RequestServiceLogs, which also journals the reply;
     /// a failure shows why instead. The result is dropped when the settings window closed or the
     /// user picked a history entry meanwhile.
     /// </summary>
@@ -138,7 +138,7 @@ public sealed partial class MainWindow : Window
         string text;
         try
         {
-            ControlReply reply = await NativeApi().WaitAsync(token);
+            ControlReply reply = await RequestServiceLogs().WaitAsync(token);
             text = reply.Logs is { Length: > 0 } logs ? string.Join(Environment.NewLine, logs)
                 : reply.Ok ? T("Служба пока ничего не записала.", "The service has not logged anything yet.")
                 : ConnectionErrors.Message(reply.Error, AppLanguage);
@@ -167,8 +167,8 @@ public sealed partial class MainWindow : Window
         {
             try
             {
-                // NativeApi stores the reply in the journal, whose snapshot below carries it.
-                await NativeApi();
+                // RequestServiceLogs stores the reply in the journal, whose snapshot below carries it.
+                await RequestServiceLogs();
             }
             catch (Exception exception) when (exception is IOException or TimeoutException or OperationCanceledException or UnauthorizedAccessException or Win32Exception)
             {

@@ -42,7 +42,7 @@ public sealed partial class MainWindow : Window {
 
     private void OnClosing(object? sender, CancelEventArgs e) {
         DesktopCloseAction action = DesktopClosePolicy.Decide(
-            closing || state.Ephemeral, tray?.EnsureInstalled() ?? false);
+            closing || state.Ephemeral, tray?.IsAvailable() ?? false);
         if (action == DesktopCloseAction.Exit) return;
         // Cancelling keeps the process alive. The settings window is hidden too, so it does not
         // linger without its owner.

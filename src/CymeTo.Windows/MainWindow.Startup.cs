@@ -44,7 +44,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-async Task<ControlReply> NativeApi(){
+async Task<ControlReply> RequestServiceLogs(){
     using var bounded=CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
     // One 4-second budget, linked to the window lifetime, covers the first request and every
     // re-poll, so closing the window or a stalled service ends the whole call.

@@ -363,9 +363,9 @@ public sealed partial class MainWindow : Window {
 
     private static readonly FontFamily SymbolFont = new("Segoe Fluent Icons, Segoe MDL2 Assets");
 
-    private bool Current(Profile p) => p.Id == selected?.Id;
+    private bool IsSelected(Profile p) => p.Id == selected?.Id;
     private bool IsSelectedConnection(Profile p) => p.Id == connection.ProfileId;
-    private void DrainPendingNotifications() => ApplyPendingLocation();
+    private void ResumePendingLocationSwitch() => ApplyPendingLocation();
 
     private void RecordPreparationStop(string code, ref Attempt a) =>
         journal?.CaptureAttempt(a.attemptContext.Concat(new[] { "attempt.result; id=" + a.attempt.Id + "; outcome=preparation-stopped; code=" + code }), true);

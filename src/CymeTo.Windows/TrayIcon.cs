@@ -40,7 +40,7 @@ public sealed class TrayIcon : IDisposable
     /// True when the icon is shown and a taskbar exists to hold it, so hiding the window to the
     /// tray cannot leave it unreachable.
     /// </summary>
-    public bool EnsureInstalled()
+    public bool IsAvailable()
     {
         if (disposed) return false;
         return FindWindow("Shell_TrayWnd", null) != 0;
