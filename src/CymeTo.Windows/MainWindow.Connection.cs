@@ -16,8 +16,8 @@ namespace CymeTo.Windows;
 public sealed partial class MainWindow : Window {
     /// <summary>The diagnostic context of one connect: the normalized attempt and its context lines.</summary>
     private struct Attempt {
-        public ConnectionAttemptDiagnostic attempt;
-        public IEnumerable<string> attemptContext;
+        public ConnectionAttemptDiagnostic Diagnostic;
+        public IEnumerable<string> Context;
     }
 
     [DllImport("user32.dll")] [return: MarshalAs(UnmanagedType.Bool)] private static extern bool SetForegroundWindow(nint window);
@@ -53,9 +53,9 @@ public sealed partial class MainWindow : Window {
             // The service applies fragmentation to native configurations itself; an ordinary
             // subscription's configuration is sent with it applied.
             var config = intent is null ? FragmentationPolicy.Apply(profile.Config, fragmentation) : profile.Config;
-            a.attempt = ConnectionAttemptDiagnostics.Normalize(new(ConnectionAttemptDiagnostics.NewId(), profile.Country, SubscriptionClient.AppVersion,
+            a.Diagnostic = ConnectionAttemptDiagnostics.Normalize(new(ConnectionAttemptDiagnostics.NewId(), profile.Country, SubscriptionClient.AppVersion,
                 RuntimeInformation.ProcessArchitecture.ToString(), state.Value.BypassEnabled, state.Value.Fragmentation));
-            a.attemptContext = ConnectionAttemptDiagnostics.Describe(a.attempt, intent, state.Value.Routing, "gui", connection.ServiceVersion,
+            a.Context = ConnectionAttemptDiagnostics.Describe(a.Diagnostic, intent, state.Value.Routing, "gui", connection.ServiceVersion,
                 await Task.Run(ConnectionAttemptDiagnostics.NetworkType));
             var action = ConnectionPreparation.ActionFor(connection, SubscriptionClient.AppVersion);
             var install = ComponentInstaller(action);
@@ -72,15 +72,15 @@ public sealed partial class MainWindow : Window {
             if (revision != connectionRevision || lifetime.IsCancellationRequested) return;
             preparingConnection = false; connecting = true;
             RenderConnection();
-            journal?.CaptureAttempt(a.attemptContext);
-            Log("connect; id=" + a.attempt.Id);
-            var reply = await ControlClient.SendAsync(new ControlRequest(1, "connect", profile.Id, config, state.Value.Routing, intent, a.attempt), lifetime.Token);
+            journal?.CaptureAttempt(a.Context);
+            Log("connect; id=" + a.Diagnostic.Id);
+            var reply = await ControlClient.SendAsync(new ControlRequest(1, "connect", profile.Id, config, state.Value.Routing, intent, a.Diagnostic), lifetime.Token);
             // A disconnect or a newer attempt made this one stale: its outcome is not shown.
             if (revision != connectionRevision || lifetime.IsCancellationRequested) return;
             connection = reply;
             var outcome = reply.Ok ? "outcome=connected" : "outcome=failed; code=" + ConnectionAttemptDiagnostics.ErrorCode(reply.Error);
-            journal?.CaptureAttempt(a.attemptContext.Append("attempt.result; id=" + a.attempt.Id + "; " + outcome), !reply.Ok);
-            Log("connect; id=" + a.attempt.Id + "; " + outcome);
+            journal?.CaptureAttempt(a.Context.Append("attempt.result; id=" + a.Diagnostic.Id + "; " + outcome), !reply.Ok);
+            Log("connect; id=" + a.Diagnostic.Id + "; " + outcome);
             if (!reply.Ok) ShowError(ConnectionErrors.Message(reply.Error, AppLanguage));
             else if (state.Value.AutoPing) MeasureLatencies();
         }

@@ -368,7 +368,7 @@ public sealed partial class MainWindow : Window {
     private void ResumePendingLocationSwitch() => ApplyPendingLocation();
 
     private void RecordPreparationStop(string code, ref Attempt a) =>
-        journal?.CaptureAttempt(a.attemptContext.Concat(new[] { "attempt.result; id=" + a.attempt.Id + "; outcome=preparation-stopped; code=" + code }), true);
+        journal?.CaptureAttempt(a.Context.Concat(new[] { "attempt.result; id=" + a.Diagnostic.Id + "; outcome=preparation-stopped; code=" + code }), true);
     private async Task<ControlReply> InspectRuntimePreparation() {
         connection = await ControlClient.SendAsync(new ControlRequest(1, "status", null, null, null, null, null), lifetime.Token);
         // A not-ready component only shows an error here; the reply is still returned so the
