@@ -71,7 +71,7 @@ Grid Locations() { Grid root=new() { Margin=new(20) }; root.ColumnDefinitions.Ad
  Button diagnose=Button(T("Диагностика","Diagnostics"),()=>OpenSettingsTab(2));diagnose.Margin=new(0,0,8,0);feedbackActions.Children.Add(diagnose);feedbackActions.Children.Add(Button(T("Поддержка","Support"),()=>OpenLink("https://t.me/example_support"))); Row(feedback,feedbackActions,row:1);Button dismissError=IconButton("\uE711",T("Закрыть уведомление","Dismiss notification"),ClearFeedback);dismissError.VerticalAlignment=VerticalAlignment.Top;Grid.SetColumn(dismissError,1);feedback.Children.Add(dismissError);
  // The feedback panel is collapsed whenever the error text is empty, so clearing the text is
  // enough to hide it.
- Border feedbackBorder=new() { Name="ConnectionFeedback",Child=feedback,Padding=new(16),Margin=new(12),VerticalAlignment=VerticalAlignment.Bottom,CornerRadius=new(8),BorderThickness=new(1)}; feedbackBorder.SetBinding(Border.BackgroundProperty,new Binding("Background") { Source=this});feedbackBorder.SetResourceReference(Border.BorderBrushProperty,"ControlStrongStrokeColorDefaultBrush");Style feedbackStyle=new(typeof(Border));DataTrigger hasContent=new(){Binding=new Binding("Text"){Source=error},Value=""};hasContent.Setters.Add(new Setter(UIElement.VisibilityProperty,Visibility.Collapsed));feedbackStyle.Triggers.Add(hasContent);feedbackBorder.Style=feedbackStyle;mapGrid.Children.Add(feedbackBorder);Row(coreGrid,mapGrid,1);Row(coreGrid,Footer(false),2);Row(root,coreGrid,col:1);
+ Border feedbackBorder=new() { Name="ConnectionFeedback",Child=feedback,Padding=new(16),Margin=new(12),VerticalAlignment=VerticalAlignment.Bottom,CornerRadius=new(8),BorderThickness=new(1)}; feedbackBorder.SetBinding(Border.BackgroundProperty,new Binding("Background") { Source=this});feedbackBorder.SetResourceReference(Border.BorderBrushProperty,"ControlStrongStrokeColorDefaultBrush");Style feedbackStyle=new(typeof(Border));DataTrigger noText=new(){Binding=new Binding("Text"){Source=error},Value=""};noText.Setters.Add(new Setter(UIElement.VisibilityProperty,Visibility.Collapsed));feedbackStyle.Triggers.Add(noText);feedbackBorder.Style=feedbackStyle;mapGrid.Children.Add(feedbackBorder);Row(coreGrid,mapGrid,1);Row(coreGrid,Footer(false),2);Row(root,coreGrid,col:1);
  // The initial scope is applied without animation, Europe only when the selected profile is
  // European; Select later passes true to animate the change.
  map.SetScope(selected is not null&&geography.IsEuropean(selected),false);
@@ -91,7 +91,7 @@ void Select(Profile profile)
  if(map is not null){map.Selected=profile;map.SetScope(geography.IsEuropean(profile),true);map.InvalidateVisual();}
  // SelectedItem is assigned only when it differs, which keeps SelectionChanged from firing again
  // for the item the user just clicked.
- if(locationList is not null){ListBoxItem? marker=locationList.Items.Cast<ListBoxItem>().FirstOrDefault(i=>i.Tag is Profile p&&p.Id==profile.Id);if(!ReferenceEquals(locationList.SelectedItem,marker))locationList.SelectedItem=marker;}RenderConnection();
+ if(locationList is not null){ListBoxItem? entry=locationList.Items.Cast<ListBoxItem>().FirstOrDefault(i=>i.Tag is Profile p&&p.Id==profile.Id);if(!ReferenceEquals(locationList.SelectedItem,entry))locationList.SelectedItem=entry;}RenderConnection();
  // The switch is recorded as pending first, so if ApplyPendingLocation cannot run yet because of
  // busy, preparing or disconnecting state, the flag survives for a later attempt.
  if(activeSelection){pendingLocationSwitch=true;ApplyPendingLocation();}

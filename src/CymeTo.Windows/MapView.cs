@@ -194,7 +194,7 @@ public sealed class MapView : Control
         transform = new(scale, 0, 0, scale, (ActualWidth - source.Width * scale) / 2 - source.X * scale, (ActualHeight - source.Height * scale) / 2 - source.Y * scale);
         var foreground = Foreground ?? SystemColors.WindowTextBrush;
         var land = Dim(foreground, SystemParameters.HighContrast ? .12 : .08);
-        var has = Dim(foreground, SystemParameters.HighContrast ? .3 : .22);
+        var supportedLand = Dim(foreground, SystemParameters.HighContrast ? .3 : .22);
         var stroke = Dim(foreground, SystemParameters.HighContrast ? 1 : .55);
         var accent = TryFindResource("AccentFillColorDefaultBrush") as Brush ?? SystemColors.HighlightBrush;
         // A dark backing is used when the foreground reads as light ink on black would, keeping
@@ -210,7 +210,7 @@ public sealed class MapView : Control
             bool supported = profiles.Any(p => p.Country == entry.Country.Code);
             // Outline width is divided by scale so it stays a constant screen thickness under the
             // pushed transform.
-            dc.DrawGeometry(supported && entry.Country == hoveredCountry && !clusterHovered ? Dim(foreground, .32) : supported ? has : land, new(Dim(foreground, .18), .7 / scale), entry.Path);
+            dc.DrawGeometry(supported && entry.Country == hoveredCountry && !clusterHovered ? Dim(foreground, .32) : supported ? supportedLand : land, new(Dim(foreground, .18), .7 / scale), entry.Path);
         }
         // A second pass draws the outlines of supported countries on top, so highlighted borders
         // are not hidden by neighbouring fills.
