@@ -354,8 +354,8 @@ public sealed partial class MainWindow : Window {
             if (e.Key == System.Windows.Input.Key.Escape) settings?.Close();
         };
 
-        Button uninstall = Button("Удалить подписку с этого ПК", "Remove subscription from this PC");
-        uninstall.Click += (_, _) => {
+        Button removeSubscription = Button("Удалить подписку с этого ПК", "Remove subscription from this PC");
+        removeSubscription.Click += (_, _) => {
             // The subscription can't be removed while a tunnel is up or changing phase, because
             // its profiles would vanish underneath it.
             if (busy || connection.Phase is "Connected" or "Connecting" or "Verifying" or "Stopping") {
@@ -384,7 +384,7 @@ public sealed partial class MainWindow : Window {
         telegram.Click += (_, _) => OpenLink("https://t.me/example_vpn_channel");
         Button support = Button("Связь с поддержкой", "Contact support");
         support.Click += (_, _) => OpenLink("https://t.me/example_vpn_support_bot");
-        panel.Children.Add(uninstall);
+        panel.Children.Add(removeSubscription);
         panel.Children.Add(telegram);
         panel.Children.Add(support);
 
