@@ -67,7 +67,7 @@ public sealed partial class Geography
         return e is null ? null : PlaceFor(e);
     }
     public string Description(Profile profile, string language) =>
-        profile.Id == "cymeto-native-auto" ? (language == "en" ? "By available resources" : profile.Description) :
+        profile.Id == NativeRoutingPolicy.AutoId ? (language == "en" ? "By available resources" : profile.Description) :
         Catalog?.For(profile)?.Detail(language, profile.Description) ?? profile.Description;
 
     public string Name(Profile profile, string language) => profile.Automatic ?

@@ -15,7 +15,7 @@ public static class NativeLocations
             return [];
         return
         [
-            new("cymeto-native-auto", "Авто-выбор", "", "По доступным ресурсам", true, destinations[0].Config.DeepClone().AsObject()),
+            new(NativeRoutingPolicy.AutoId, "Авто-выбор", "", "По доступным ресурсам", true, destinations[0].Config.DeepClone().AsObject()),
             .. destinations,
         ];
     }
@@ -26,7 +26,7 @@ public static class NativeLocations
             return null;
         // Only the synthetic auto id may be selected among automatic or bypass profiles. Any other
         // automatic or bypass selection is rejected.
-        if (selected.Id != "cymeto-native-auto" && (selected.Automatic || LocationLatency.IsMobileBypass(selected)))
+        if (selected.Id != NativeRoutingPolicy.AutoId && (selected.Automatic || LocationLatency.IsMobileBypass(selected)))
             throw new NativeRoutingException("format");
         var bypassApplied = bypass && NativeCarrierBuild.Enabled;
         // Bypass with fragmentation is refused, matching ApplyFragmentation.
@@ -35,7 +35,7 @@ public static class NativeLocations
         return new(
             url,
             device,
-            selected.Id == "cymeto-native-auto",
+            selected.Id == NativeRoutingPolicy.AutoId,
             bypassApplied ? null : raw.FirstOrDefault(p => LocationLatency.IsMobileBypass(p) && !CdnTransportPolicy.Retired(p.Config))?.Config.DeepClone().AsObject(),
             fragmentation,
             bypass,

@@ -32,7 +32,7 @@ public static class NativeProbeConfiguration
             }
         var rules = configuration["routing"]!["rules"]!.AsArray();
         // Indexes rules[0], so this relies on the steps above having added at least one rule.
-        rules[0]!["domain"] = new JsonArray("full:sub.provider.example");
+        rules[0]!["domain"] = new JsonArray("full:" + NativeRoutingPolicy.Host);
         rules[0]!["port"] = "443";
         rules[0]!["network"] = "tcp";
         configuration["outbounds"]!.AsArray().Add(new JsonObject { ["tag"] = "cymeto-native-deny", ["protocol"] = "blackhole" });
@@ -41,7 +41,7 @@ public static class NativeProbeConfiguration
         rules.Add(new JsonObject
         {
             ["type"] = "field",
-            ["inboundTag"] = new JsonArray("cymeto-health"),
+            ["inboundTag"] = new JsonArray(ProtectedHealth.Tag),
             ["outboundTag"] = "cymeto-native-deny",
         });
         return configuration;

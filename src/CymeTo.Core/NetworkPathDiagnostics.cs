@@ -203,7 +203,7 @@ public sealed class ProtectedHealth(int port,string password)
             // Insert this business rule ahead of the ordinary destination rules, but after its own API.
             var business=api.DeepClone().AsObject();
             business["inboundTag"]=new JsonArray("cymeto-tun");
-            business["source"]=new JsonArray("172.29.255.1/32");business["network"]="tcp";business["port"]="443";
+            business["source"]=new JsonArray(WindowsRuntime.Address + "/32");business["network"]="tcp";business["port"]="443";
             business["process"]=new JsonArray(UserRouting.ApplicationPath(captureProcessPath));
             // Index 1 keeps this rule directly after the health rule and before all rules that
             // were already present.
