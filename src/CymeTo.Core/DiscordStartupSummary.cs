@@ -41,12 +41,12 @@ public static class DiscordStartupSummary
                 var stage = Matches(line, @"/manifests/|app_manifest|fetch.{0,30}manifest") ? "manifest" : Matches(line, "download") ? "download" : Matches(line, "install") ? "install" : Matches(line, "gateway|websocket") ? "gateway" : "unknown"; var timestamp = Regex.Match(line, @"\b(20[0-9]{2}-[01][0-9]-[0-3][0-9][T ][0-2][0-9]:[0-5][0-9]:[0-5][0-9](?:\.[0-9]{1,7})?(?:Z|[+-][0-2][0-9]:[0-5][0-9]))\b", RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(100)); string parsedTimestamp;
                 // Timestamps are normalised to UTC, so "2024-05-01 10:00:00+03:00" becomes
                 // "2024-05-01T07:00:00.0000000+00:00"; lines without an offset stay "not-parsed".
-                if (timestamp.Success && DateTimeOffset.TryParse(timestamp.Groups[1].Value, CultureInfo.InvariantCulture, DateTimeStyles.None, out var value)) { var utc = value.ToUniversalTime();
-                    parsedTimestamp = utc.ToString("O");
-                } else parsedTimestamp = "not-parsed"; var time = parsedTimestamp;
+                if (timestamp.Success && DateTimeOffset.TryParse(timestamp.Groups[1].Value, CultureInfo.InvariantCulture, DateTimeStyles.None, out var value)) {
+                    parsedTimestamp = value.ToUniversalTime().ToString("O");
+                } else parsedTimestamp = "not-parsed";
                 // Stops after 24 records, which are the newest matching lines because of the
                 // reversed scan.
-                output.Add($"error-record time={time} stage={stage} codes={string.Join(',', codes)} kinds={string.Join(',', kinds)} http-status={(status.Success ? status.Groups[1].Value : "none")}; historical-unless-correlated"); if (output.Count == 24) break;
+                output.Add($"error-record time={parsedTimestamp} stage={stage} codes={string.Join(',', codes)} kinds={string.Join(',', kinds)} http-status={(status.Success ? status.Groups[1].Value : "none")}; historical-unless-correlated"); if (output.Count == 24) break;
             }
         }
         return output.ToArray();

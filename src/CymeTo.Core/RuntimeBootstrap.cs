@@ -7,8 +7,8 @@ public static class RuntimeBootstrap {
     // Resolve the proxy endpoint names in parallel up front, so the tunnel does
     // not have to look up its own servers through itself.
     public static async Task<Result> PrepareAsync(JsonObject root, Func<string,CancellationToken,Task<IPAddress[]>> resolve, CancellationToken token) {
-        var hosts=(JsonObject)root["dns"]!.AsObject();hosts["hosts"]??=new JsonObject();
-        if(hosts["hosts"] is not JsonObject staticHosts) throw new FormatException("configuration.dns");
+        var dns=root["dns"]!.AsObject();dns["hosts"]??=new JsonObject();
+        if(dns["hosts"] is not JsonObject staticHosts) throw new FormatException("configuration.dns");
         var endpoints=new List<(JsonObject Endpoint,string Host)>();
         foreach(var outbound in root["outbounds"]!.AsArray().OfType<JsonObject>()) {
             // Only vless outbounds with a non-blank Reality serverName qualify; other outbounds

@@ -70,9 +70,9 @@ public sealed record SiteException(string Kind, string Value, bool Enabled = tru
         }
         if (value.Contains("://"))
         {
-            var uri = Uri.TryCreate(value, UriKind.Absolute, out var parsed);
-            uri = uri && parsed.Scheme is "https" or "http" && parsed.UserInfo.Length == 0 && parsed.Port is > 0 and <= 65535;
-            Require(uri);
+            var valid = Uri.TryCreate(value, UriKind.Absolute, out var parsed);
+            valid = valid && parsed.Scheme is "https" or "http" && parsed.UserInfo.Length == 0 && parsed.Port is > 0 and <= 65535;
+            Require(valid);
             var authority = value[(value.IndexOf("://", StringComparison.Ordinal) + 3)..].Split('/', '?', '#')[0];
             Require(!authority.Contains('@') && !authority.Contains('%'));
             var host = authority.StartsWith('[') ? authority[1..authority.IndexOf(']')] : authority.Split(':')[0];
@@ -104,8 +104,7 @@ public sealed record SiteException(string Kind, string Value, bool Enabled = tru
         Require(!Regex.IsMatch(value, @"\A[0-9.]+\z") && !value.Any(c => "/:@?#%*[]".Contains(c)));
         if (value.EndsWith('.')) value = value[..^1];
         value = Ascii(value);
-        var length = value.Length;
-        Require(length is > 0 and <= 253);
+        Require(value.Length is > 0 and <= 253);
         var labels = value.Split('.');
         foreach (var label in labels)
             Require(Regex.IsMatch(label, @"\A[a-z0-9](?:[a-z0-9-]{0,61}[a-z0-9])?\z"));
