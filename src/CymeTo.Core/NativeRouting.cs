@@ -53,10 +53,10 @@ public sealed class NativeRoutingCoordinator {
     void Check(string expected, CancellationToken ct) { ct.ThrowIfCancellationRequested(); checkOwner(); if (network() != expected) throw new NativeRoutingException("cancelled"); }
     void Report(string message) { var p = session?.Catalog.Places.SingleOrDefault(p => p.Id == active?.Location); var path=p==null?null:session!.Catalog.Path(p.Id,true); var serverName=path==null?"":NativeRoutingPolicy.Primary(path.Config())["streamSettings"]!["realitySettings"]!["serverName"]!.GetValue<string>(); report(p == null || active == null ? null : new(p.Id, p.Name, p.Country, intent.PrivateCarrier||!active.Ordinary,serverName), message); }
     public async Task Prepare(CancellationToken ct) {
-        epoch = network(); Check(epoch, ct); diagnostic(intent.Automatic?"native.selection-auto":"native.selection-manual"); int compatibilityFallback=0;
+        epoch = network(); Check(epoch, ct); diagnostic(intent.Automatic?"native.selection-auto":"native.selection-manual"); bool compatibilityFallback=false;
         try { session = await api.Open(intent.SubscriptionUrl, intent.DeviceId, Bootstrap, ct); }
-        catch(NativeRoutingException e) when(e.Code=="unavailable"&&!intent.Automatic&&!intent.Bypass) { compatibilityFallback=1; }
-        if(compatibilityFallback==1){Check(epoch,ct);health=await apply(original,epoch,ct);Check(epoch,ct);report(null,"native.api-unavailable-manual");return;}
+        catch(NativeRoutingException e) when(e.Code=="unavailable"&&!intent.Automatic&&!intent.Bypass) { compatibilityFallback=true; }
+        if(compatibilityFallback){Check(epoch,ct);health=await apply(original,epoch,ct);Check(epoch,ct);report(null,"native.api-unavailable-manual");return;}
         Check(epoch, ct); diagnostic("native.session-ready");
         // One 45 second monotonic deadline bounds all attempts. The random seed feeds the catalog
         // plan for this call's automatic choice.

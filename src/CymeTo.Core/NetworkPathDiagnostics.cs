@@ -185,29 +185,29 @@ public sealed class ProtectedHealth(int port,string password)
         if(routing["rules"] is not JsonArray rules||rules.Any(r=>r is not JsonObject)||
             routing["balancers"]is not null&&((routing["balancers"] as JsonArray)is not{}declared||declared.Any(x=>x is not JsonObject)))
             throw new FormatException("network.health-routing");
-        var api=new JsonObject{["type"]="field",["inboundTag"]=new JsonArray(Tag),
+        var healthRule=new JsonObject{["type"]="field",["inboundTag"]=new JsonArray(Tag),
             ["outboundTag"]=origin};
         // When a balancer tagged "location" is declared it wins over "Super_Balancer". If either
         // is found, the rule targets the balancer instead of the vless outbound.
         if(routing["balancers"] is JsonArray balancers&&
             new[]{"location","Super_Balancer"}.FirstOrDefault(t=>
-                balancers.OfType<JsonObject>().Any(b=>Subscription.Text(b,"tag","")==t))is{}oriented)
+                balancers.OfType<JsonObject>().Any(b=>Subscription.Text(b,"tag","")==t))is{}balancerTag)
         {
-            api.Remove("outboundTag");api["balancerTag"]=oriented;
+            healthRule.Remove("outboundTag");healthRule["balancerTag"]=balancerTag;
         }
         // Index 0 puts the health rule ahead of every existing rule, so no earlier match can
         // divert it.
-        rules.Insert(0,api);
+        rules.Insert(0,healthRule);
         if(captureProcessPath is not null)
         {
-            // Insert this business rule ahead of the ordinary destination rules, but after its own API.
-            var business=api.DeepClone().AsObject();
-            business["inboundTag"]=new JsonArray("cymeto-tun");
-            business["source"]=new JsonArray(WindowsRuntime.Address + "/32");business["network"]="tcp";business["port"]="443";
-            business["process"]=new JsonArray(UserRouting.ApplicationPath(captureProcessPath));
+            // Insert this capture rule ahead of the ordinary destination rules, but after the health rule.
+            var captureRule=healthRule.DeepClone().AsObject();
+            captureRule["inboundTag"]=new JsonArray("cymeto-tun");
+            captureRule["source"]=new JsonArray(WindowsRuntime.Address + "/32");captureRule["network"]="tcp";captureRule["port"]="443";
+            captureRule["process"]=new JsonArray(UserRouting.ApplicationPath(captureProcessPath));
             // Index 1 keeps this rule directly after the health rule and before all rules that
             // were already present.
-            rules.Insert(1,business);
+            rules.Insert(1,captureRule);
         }
         inbounds.Add(new JsonObject{["tag"]=Tag,["protocol"]="socks",["listen"]="127.0.0.1",["port"]=Port,
             ["settings"]=new JsonObject{["udp"]=false,["auth"]="password",["accounts"]=

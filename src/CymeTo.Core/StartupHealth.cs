@@ -9,11 +9,11 @@ public static class StartupHealth
     public static readonly TimeSpan PreparationBudget = TimeSpan.FromSeconds(80);
     public static TimeSpan Budget(JsonObject config)
     {
-        var with = (config["routing"]?["balancers"] as JsonArray)?.OfType<JsonObject>()
+        var hasFallback = (config["routing"]?["balancers"] as JsonArray)?.OfType<JsonObject>()
             .Any(b => !string.IsNullOrWhiteSpace(Subscription.Text(b, "fallbackTag")));
         // The budget is 120 seconds only when some balancer has a non-blank fallbackTag and an
         // observatory or burstObservatory key exists; otherwise it is 20.
-        return TimeSpan.FromSeconds(with == true &&
+        return TimeSpan.FromSeconds(hasFallback == true &&
             (config["observatory"] != null || config["burstObservatory"] != null) ? 120 : 20);
     }
 

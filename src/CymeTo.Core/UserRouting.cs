@@ -95,7 +95,7 @@ public sealed record UserRouting
                         // prefix, and ":2", ":3"… is appended until no existing tag matches, e.g.
                         // "proxy" becomes "cymeto-selected:proxy", or "cymeto-selected:proxy:2"
                         // if that is already used.
-                        var candidate="cymeto-selected:"+tag;var suffix=candidate;for(int n=2;!used.Add(suffix);++n)suffix=candidate+":"+n;value["ruleTag"]=suffix;
+                        var candidate="cymeto-selected:"+tag;var unique=candidate;for(int n=2;!used.Add(unique);++n)unique=candidate+":"+n;value["ruleTag"]=unique;
                     }
                     value["inboundTag"]=new JsonArray("cymeto-tun");
                     value["process"]=new JsonArray([.. processesList.Select(v=>JsonValue.Create(v))]);rawRules.Insert(i++,value);

@@ -39,7 +39,7 @@ public static class WindowsRuntime {
         }
         // At least one supported outbound exists, because the check above found it, so First never
         // throws here.
-        string outbound = outbounds.OfType<JsonObject>().First(Subscription.Supported)["tag"]!.GetValue<string>();
+        string outboundTag = outbounds.OfType<JsonObject>().First(Subscription.Supported)["tag"]!.GetValue<string>();
         var clientTags = new System.Collections.Generic.HashSet<string>(["socks", "http", "mixed", "tun", "socks-in", "http-in", "mixed-in", "tun-in"]);
         if (source["inbounds"] is JsonArray importedInbounds)
             foreach (JsonObject item in importedInbounds.OfType<JsonObject>().Where(item => Subscription.Text(item, "protocol", "") is "tun" or "socks" or "http" or "mixed")) {
@@ -76,7 +76,7 @@ public static class WindowsRuntime {
         }
         JsonObject dnsRule = new() { ["type"] = "field", ["inboundTag"] = new JsonArray("cymeto-tun"), ["ip"] = new JsonArray(DnsAddress), ["port"] = "53", ["outboundTag"] = "cymeto-dns" };
         rules.Insert(0, dnsRule);
-        JsonObject internalRule = new() { ["type"] = "field", ["inboundTag"] = new JsonArray(dns["tag"]!.DeepClone()), ["outboundTag"] = outbound };
+        JsonObject internalRule = new() { ["type"] = "field", ["inboundTag"] = new JsonArray(dns["tag"]!.DeepClone()), ["outboundTag"] = outboundTag };
         // "location" is tried before "Super_Balancer". When a balancer exists, DNS traffic goes
         // through it instead of the first supported outbound.
         if (routing["balancers"] is JsonArray balancers && new[] { "location", "Super_Balancer" }.FirstOrDefault(tag => balancers.OfType<JsonObject>().Any(b => Subscription.Text(b, "tag", "") == tag)) is { } balancerTag) {

@@ -18,11 +18,11 @@ public static class ZapretCompatibility
         var hosts = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var configuration in configurations)
         {
-            foreach (var output in WindowsRuntime.Build(configuration)["outbounds"]!.AsArray().OfType<JsonObject>().Where(static o => Subscription.Text(o, "protocol", "") == "vless"))
+            foreach (var outbound in WindowsRuntime.Build(configuration)["outbounds"]!.AsArray().OfType<JsonObject>().Where(static o => Subscription.Text(o, "protocol", "") == "vless"))
             {
-                if (output["settings"]?["vnext"] is not JsonArray servers || servers.Count == 0) throw new FormatException("compatibility.endpoints");
+                if (outbound["settings"]?["vnext"] is not JsonArray servers || servers.Count == 0) throw new FormatException("compatibility.endpoints");
                 foreach (var server in servers.OfType<JsonObject>()) Add(Subscription.Text(server, "address", ""));
-                CollectDownloads(output["streamSettings"]);
+                CollectDownloads(outbound["streamSettings"]);
             }
         }
         if (hosts.Count == 0) throw new FormatException("compatibility.endpoints");
