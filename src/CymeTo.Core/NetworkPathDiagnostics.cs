@@ -13,7 +13,7 @@ namespace CymeTo.Core;
 public static partial class NetworkPathDiagnostics
 {
     public const int BodyLimit = 16 * 1024;
-    private static readonly ValueTuple<string, string>[] Paths = [
+    private static readonly (string Code, string Url)[] Paths = [
         ("cloudflare-host", "https://cloudflare-dns.com/dns-query?name=example.com&type=A"),
         ("cloudflare-ip", "https://1.1.1.1/dns-query?name=example.com&type=A"),
         ("google-host", "https://dns.google/resolve?name=example.com&type=A"),
@@ -34,7 +34,7 @@ public static partial class NetworkPathDiagnostics
             // deadline through a linked token.
             using var http = new HttpClient(handler) { Timeout = Timeout.InfiniteTimeSpan };
             var probes = new List<Task<string>> { SystemDns(token) };
-            probes.AddRange(Paths.Select(path => Doh(path.Item1, path.Item2, http, token)));
+            probes.AddRange(Paths.Select(path => Doh(path.Code, path.Url, http, token)));
             var rows = await Task.WhenAll(probes);
             return "dns.compare; query=fixed-public-name; route=current-os; settings-changed=false\n" + string.Join('\n', rows);
         }
