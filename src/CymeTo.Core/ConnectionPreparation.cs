@@ -1,5 +1,3 @@
-using CymeTo.Core;
-
 namespace CymeTo.Core;
 
 /// <summary>Pure readiness rules for the local service component.</summary>

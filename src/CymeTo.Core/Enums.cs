@@ -1,6 +1,3 @@
-using System.Text.Json;
-using System.Text.Json.Serialization;
-
 namespace CymeTo.Core;
 
 /// <summary> User-provided application routing settings. </summary>

@@ -1,13 +1,3 @@
-using System.IO.Pipes;
-using System.Net.Http;
-using System.Net.Sockets;
-using System.Security.Cryptography;
-using System.Security.AccessControl;
-using System.Text.Json;
-using System.Text.Encodings.Web;
-using System.Text.Json.Nodes;
-using Microsoft.Win32;
-
 namespace CymeTo.Core;
 
 /// <summary>Source of wall-clock and monotonic time.</summary>

@@ -1,12 +1,3 @@
-using System.Buffers;
-using System.Net.Sockets;
-using System.Security.Cryptography;
-using System.Text.Json;
-using System.Text.Json.Nodes;
-using Microsoft.Win32;
-using System.Runtime.ExceptionServices;
-using System.Threading.Channels;
-
 namespace CymeTo.Core;
 
 /// <summary>Shared intent for coordinating an active Core process with update preparation.</summary>
