@@ -80,8 +80,8 @@ public sealed record UserRouting
         foreach (var group in groups)if(group.values.Length>0)rawRules.Insert(i++,new JsonObject{["type"]="field",["inboundTag"]=new JsonArray("cymeto-tun"),[group.key]=new JsonArray([.. group.values.Select(v=>JsonValue.Create(v))]),["outboundTag"]="cymeto-user-direct"});
 
         if(ApplicationMode==ApplicationRoutingMode.OnlySelected){
-            var originalDns=rawRules.OfType<JsonObject>().FirstOrDefault(r=>r["inboundTag"]is JsonArray tags&&tags.Any(t=>t?.GetValue<string>()=="cymeto-dns-backup"));
-            if(originalDns is null||(originalDns["outboundTag"]is null&&originalDns["balancerTag"]is null))throw new FormatException("routing.config");
+            var dnsBackupRule=rawRules.OfType<JsonObject>().FirstOrDefault(r=>r["inboundTag"]is JsonArray tags&&tags.Any(t=>t?.GetValue<string>()=="cymeto-dns-backup"));
+            if(dnsBackupRule is null||(dnsBackupRule["outboundTag"]is null&&dnsBackupRule["balancerTag"]is null))throw new FormatException("routing.config");
             if(processesList.Length>0){
                 var used=rawRules.OfType<JsonObject>().Select(r=>Subscription.Text(r,"ruleTag","")).Where(t=>!string.IsNullOrEmpty(t)).ToHashSet(StringComparer.Ordinal);
                 foreach(var value in oldRules){
@@ -100,11 +100,11 @@ public sealed record UserRouting
                     value["inboundTag"]=new JsonArray("cymeto-tun");
                     value["process"]=new JsonArray([.. processesList.Select(v=>JsonValue.Create(v))]);rawRules.Insert(i++,value);
                 }
-                var copy=new JsonObject{["type"]="field",["inboundTag"]=new JsonArray("cymeto-tun"),["process"]=new JsonArray([.. processesList.Select(v=>JsonValue.Create(v))])};
+                var selectedRule=new JsonObject{["type"]="field",["inboundTag"]=new JsonArray("cymeto-tun"),["process"]=new JsonArray([.. processesList.Select(v=>JsonValue.Create(v))])};
                 // The DNS-backup rule's outbound or balancer is reused so the selected programs
                 // follow the same upstream as that rule.
-                foreach(var k in new[]{"outboundTag","balancerTag"})if(originalDns[k]is{}node)copy[k]=node.DeepClone();
-                rawRules.Insert(i++,copy);
+                foreach(var k in new[]{"outboundTag","balancerTag"})if(dnsBackupRule[k]is{}node)selectedRule[k]=node.DeepClone();
+                rawRules.Insert(i++,selectedRule);
             }
             // In OnlySelected mode, this final tunnel rule sends all remaining tunnel traffic
             // direct, so only the selected programs, matched by the rules above, keep using the
