@@ -34,18 +34,18 @@ public static class RuntimeBootstrap {
         using var capacity=new SemaphoreSlim(4);
         var answers=await Task.WhenAll(lookupHosts.Select(async host=>{
             // Only IPv4 answers are kept; a host with only IPv6 addresses counts as unresolved.
-            try { await capacity.WaitAsync(deadline.Token); try { var ips=await resolve(host,deadline.Token);return (host,ips.Where(ip=>ip.AddressFamily==AddressFamily.InterNetwork).Distinct().ToArray()); } finally { capacity.Release(); } }
-            catch(Exception error) when(error is SocketException || (error is OperationCanceledException && !token.IsCancellationRequested)) { return (host,Array.Empty<IPAddress>()); }
+            try { await capacity.WaitAsync(deadline.Token); try { var ips=await resolve(host,deadline.Token);return (host,addresses:ips.Where(ip=>ip.AddressFamily==AddressFamily.InterNetwork).Distinct().ToArray()); } finally { capacity.Release(); } }
+            catch(Exception error) when(error is SocketException || (error is OperationCanceledException && !token.IsCancellationRequested)) { return (host,addresses:Array.Empty<IPAddress>()); }
         }));
         token.ThrowIfCancellationRequested();
-        foreach(var answer in answers.Where(answer=>answer.Item2.Length!=0)) {
+        foreach(var answer in answers.Where(answer=>answer.addresses.Length!=0)) {
             // Every endpoint sharing the host takes the first IPv4 address, so duplicates in vnext
             // stay consistent.
-            foreach(var endpoint in endpoints.Where(endpoint=>endpoint.Host.Equals(answer.host,StringComparison.OrdinalIgnoreCase))) endpoint.Endpoint["address"]=answer.Item2[0].ToString();
-            if(dnsNames.Contains(answer.host)) staticHosts[answer.host]=new JsonArray(answer.Item2.Select(ip=>(JsonNode?)JsonValue.Create(ip.ToString())).ToArray());
+            foreach(var endpoint in endpoints.Where(endpoint=>endpoint.Host.Equals(answer.host,StringComparison.OrdinalIgnoreCase))) endpoint.Endpoint["address"]=answer.addresses[0].ToString();
+            if(dnsNames.Contains(answer.host)) staticHosts[answer.host]=new JsonArray(answer.addresses.Select(ip=>(JsonNode?)JsonValue.Create(ip.ToString())).ToArray());
         }
         // Counts are per distinct host, not per endpoint, e.g. three endpoints on one resolved
         // name give Resolved=1.
-        return new(answers.Count(answer=>answer.Item2.Length!=0),answers.Count(answer=>answer.Item2.Length==0));
+        return new(answers.Count(answer=>answer.addresses.Length!=0),answers.Count(answer=>answer.addresses.Length==0));
     }
 }
