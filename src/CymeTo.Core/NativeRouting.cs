@@ -44,7 +44,7 @@ public sealed class NativeRoutingCoordinator {
         this.report = report;
         this.privateControl = privateControl;
         this.diagnostic = diagnostic ?? (_ => {});
-        api.Diagnostic = this.diagnostic; api.RequiresBypass = intent.Bypass; api.PrivateCarrier=intent.PrivateCarrier; api.Availability = active => report(null, active ? "native.bypass-maintenance" : "native.bypass-available");
+        api.Diagnostic = this.diagnostic; api.RequiresBypass = intent.Bypass; api.PrivateCarrier=intent.PrivateCarrier; api.Availability = maintenance => report(null, maintenance ? "native.bypass-maintenance" : "native.bypass-available");
     }
     /// <summary>
     /// Every await is followed by this check, so a network change, cancellation or lost ownership

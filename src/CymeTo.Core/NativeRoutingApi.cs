@@ -59,10 +59,10 @@ public sealed class NativeRoutingApi
     {
         // Every reply that carries the flag reports it to Availability before any throw, so
         // listeners learn availability even when the request is then refused.
-        if (reply.BypassMaintenance is bool available)
+        if (reply.BypassMaintenance is bool maintenance)
         {
-            Availability(available);
-            if (RequiresBypass && available)
+            Availability(maintenance);
+            if (RequiresBypass && maintenance)
             {
                 throw new NativeRoutingException("bypass-maintenance");
             }
