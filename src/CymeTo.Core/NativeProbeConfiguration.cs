@@ -4,7 +4,7 @@ namespace CymeTo.Core;
 
 public static class NativeProbeConfiguration
 {
-    public static JsonObject Build(JsonObject source, ProtectedHealth authentication, string physicalInterface, bool fragmentation = false)
+    public static JsonObject Build(JsonObject source, ProtectedHealth health, string physicalInterface, bool fragmentation = false)
     {
         // Rejects empty, oversized, control-character, "auto" and tunnel adapter names, so probes
         // cannot be bound to the VPN's own interface.
@@ -21,7 +21,7 @@ public static class NativeProbeConfiguration
         };
         // Fragmentation is applied before authentication, and the CDN transport is pinned after
         // both. The interface loop below then covers every outbound they added.
-        configuration = authentication.Apply(FragmentationPolicy.Apply(configuration, fragmentation));
+        configuration = health.Apply(FragmentationPolicy.Apply(configuration, fragmentation));
         CdnTransportPolicy.Pin(configuration);
         foreach (var outbound in configuration["outbounds"]!.AsArray().OfType<JsonObject>())
             if (outbound["streamSettings"] is JsonObject stream)
