@@ -121,8 +121,8 @@ public sealed record SiteException(string Kind, string Value, bool Enabled = tru
         var labels = Value.Split('.');
         // A leading "*" label matches one or more labels, while an inner "*" matches exactly one
         // label.
-        var direct = labels[0] == "*";
-        return "regexp:^(?i:" + (direct ? @"(?:[a-z0-9-]+\.)+" : "") + string.Join(@"\.", labels.Skip(direct ? 1 : 0)
+        var leadingWildcard = labels[0] == "*";
+        return "regexp:^(?i:" + (leadingWildcard ? @"(?:[a-z0-9-]+\.)+" : "") + string.Join(@"\.", labels.Skip(leadingWildcard ? 1 : 0)
             .Select(s => s == "*" ? "[a-z0-9-]+" : s.Replace("*", "[a-z0-9-]*"))) + ")$";
     }
 }
