@@ -42,7 +42,7 @@ public static class RuntimeBootstrap {
             // Every endpoint sharing the host takes the first IPv4 address, so duplicates in vnext
             // stay consistent.
             foreach(var endpoint in endpoints.Where(endpoint=>endpoint.Host.Equals(answer.host,StringComparison.OrdinalIgnoreCase))) endpoint.Endpoint["address"]=answer.addresses[0].ToString();
-            if(dnsNames.Contains(answer.host)) staticHosts[answer.host]=new JsonArray(answer.addresses.Select(ip=>(JsonNode?)JsonValue.Create(ip.ToString())).ToArray());
+            if(dnsNames.Contains(answer.host)) staticHosts[answer.host]=new JsonArray(answer.addresses.Select(ip=>JsonValue.Create(ip.ToString())).ToArray());
         }
         // Counts are per distinct host, not per endpoint, e.g. three endpoints on one resolved
         // name give Resolved=1.
