@@ -43,7 +43,7 @@ public static class ConnectionAttemptDiagnostics
         // to "unknown".
         var value = text?.ToLowerInvariant();
         return value is "x64" or "x86" or "arm64" or "arm"
-            ? text!.ToLowerInvariant() : "unknown";
+            ? value : "unknown";
     }
 
     /// <summary>Convert untrusted GUI fields to validated canonical vocabulary.</summary>
