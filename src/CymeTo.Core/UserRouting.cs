@@ -84,21 +84,21 @@ public sealed record UserRouting
             if(dnsBackupRule is null||(dnsBackupRule["outboundTag"]is null&&dnsBackupRule["balancerTag"]is null))throw new FormatException("routing.config");
             if(processesList.Length>0){
                 var used=rawRules.OfType<JsonObject>().Select(r=>Subscription.Text(r,"ruleTag","")).Where(t=>!string.IsNullOrEmpty(t)).ToHashSet(StringComparer.Ordinal);
-                foreach(var value in oldRules){
-                    if(value["inboundTag"]is JsonArray tags&&!tags.Any(t=>t?.GetValue<string>()=="cymeto-tun"))continue;
+                foreach(var rule in oldRules){
+                    if(rule["inboundTag"]is JsonArray tags&&!tags.Any(t=>t?.GetValue<string>()=="cymeto-tun"))continue;
                     // A later rule that already filters by process cannot be narrowed to the
                     // selected programs, so routing is refused rather than merged.
-                    if(value["process"]is not null)throw new FormatException("routing.process-conflict");
-                    var tag=Subscription.Text(value,"ruleTag","");
+                    if(rule["process"]is not null)throw new FormatException("routing.process-conflict");
+                    var tag=Subscription.Text(rule,"ruleTag","");
                     if(!string.IsNullOrEmpty(tag)){
                         // A ruleTag copied into a process-scoped rule gets the "cymeto-selected:"
                         // prefix, and ":2", ":3"… is appended until no existing tag matches, e.g.
                         // "proxy" becomes "cymeto-selected:proxy", or "cymeto-selected:proxy:2"
                         // if that is already used.
-                        var candidate="cymeto-selected:"+tag;var unique=candidate;for(int n=2;!used.Add(unique);++n)unique=candidate+":"+n;value["ruleTag"]=unique;
+                        var candidate="cymeto-selected:"+tag;var unique=candidate;for(int n=2;!used.Add(unique);++n)unique=candidate+":"+n;rule["ruleTag"]=unique;
                     }
-                    value["inboundTag"]=new JsonArray("cymeto-tun");
-                    value["process"]=new JsonArray([.. processesList.Select(v=>JsonValue.Create(v))]);rawRules.Insert(i++,value);
+                    rule["inboundTag"]=new JsonArray("cymeto-tun");
+                    rule["process"]=new JsonArray([.. processesList.Select(v=>JsonValue.Create(v))]);rawRules.Insert(i++,rule);
                 }
                 var selectedRule=new JsonObject{["type"]="field",["inboundTag"]=new JsonArray("cymeto-tun"),["process"]=new JsonArray([.. processesList.Select(v=>JsonValue.Create(v))])};
                 // The DNS-backup rule's outbound or balancer is reused so the selected programs
