@@ -113,7 +113,7 @@ public sealed record UserRouting
         }
         // Sniffing with routeOnly lets domain rules match on sniffed names without changing the
         // connection's destination.
-        if(domains.Length>0&&config["inbounds"]is JsonArray inbounds)foreach(var inbound in inbounds.OfType<JsonObject>().Where(i=>Subscription.Text(i,"tag","")=="cymeto-tun"))inbound["sniffing"]=new JsonObject{["enabled"]=true,["routeOnly"]=true,["destOverride"]=new JsonArray("http","tls","quic")};
+        if(domains.Length>0&&config["inbounds"]is JsonArray inbounds)foreach(var inbound in inbounds.OfType<JsonObject>().Where(o=>Subscription.Text(o,"tag","")=="cymeto-tun"))inbound["sniffing"]=new JsonObject{["enabled"]=true,["routeOnly"]=true,["destOverride"]=new JsonArray("http","tls","quic")};
         return config;
     }
 }
