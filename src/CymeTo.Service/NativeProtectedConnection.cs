@@ -96,7 +96,7 @@ sealed class NativeProtectedConnection : IStopJoinOwner
                 plan["inbounds"]![0]!["settings"]!["autoOutboundsInterface"]=hot.Host.Snapshot.Name;
                 // The adapter must not exist before the core starts, otherwise a leftover or
                 // foreign adapter could be mistaken for ours.
-                if(NativeInterfaces.GetAll().Any(n=>n.Name=="BraleLio"))throw new IOException("network.adapter-in-use");
+                if(NativeInterfaces.GetAll().Any(n=>n.Name==WindowsRuntime.Adapter))throw new IOException("network.adapter-in-use");
                 hot.CloseCore(3000L);
                 hot.RunCore(plan.ToJsonString());
                 transport.Activate(health);
@@ -139,7 +139,7 @@ sealed class NativeProtectedConnection : IStopJoinOwner
             {
                 var current=SnapshotTun();
                 if(!current.Ready)throw NativeProtectedAbi.Unavailable();
-                var adapter=NativeInterfaces.GetAll().Single(n=>n.Name=="BraleLio");
+                var adapter=NativeInterfaces.GetAll().Single(n=>n.Name==WindowsRuntime.Adapter);
                 var index=adapter.GetIPProperties().GetIPv4Properties()?.Index??0;
                 // An index of zero means no IPv4 properties were found; both zero and values above
                 // 0xffffff are rejected before being placed in the socket option.

@@ -270,7 +270,7 @@ internal sealed class Tunnel : IDisposable
         NativeRoutingPolicy.SubscriptionToken(intent.SubscriptionUrl);
         // The automatic flag and the reserved profile id must agree; a mismatch is rejected as a
         // format error.
-        if (intent.Automatic != (id == "cymeto-native-auto"))
+        if (intent.Automatic != (id == NativeRoutingPolicy.AutoId))
           throw new NativeRoutingException("format");
         if (intent.Bootstrap is { } bootstrap) WindowsRuntime.Build(bootstrap);
         using var ownerProcess = Process.GetProcessById(pid);
@@ -516,7 +516,7 @@ internal sealed class Tunnel : IDisposable
       timeout.Token.ThrowIfCancellationRequested();
       // The alias check runs only after the old core is stopped, so a leftover adapter here means
       // something other than this service still holds the name.
-      if (NativeInterfaces.GetAll().Any(n => n.Name == "BraleLio"))
+      if (NativeInterfaces.GetAll().Any(n => n.Name == WindowsRuntime.Adapter))
         throw new IOException("network.adapter-in-use");
       Log("Outbound interface selected from Windows route table.");
       State("Connecting", id);
@@ -562,7 +562,7 @@ internal sealed class Tunnel : IDisposable
           await TunReadiness.WaitAsync(() =>
           {
             var adapter = NativeInterfaces.GetAll()
-              .FirstOrDefault(candidate => candidate.Name == "BraleLio");
+              .FirstOrDefault(candidate => candidate.Name == WindowsRuntime.Adapter);
             if (adapter is null) return default;
             var properties = adapter.GetIPProperties();
             return new TunSnapshot(

@@ -31,10 +31,10 @@ internal static class UdpRouteDiagnostics
             var lines = new List<string> { $"udp.route snapshot={DateTimeOffset.UtcNow:O}; ipv4-only; prediction-not-capture; targets-from-trace; limit=16" };
             try
             {
-                var tun = NativeInterfaces.GetAll().FirstOrDefault(n => n.Name == "BraleLio");
+                var tun = NativeInterfaces.GetAll().FirstOrDefault(n => n.Name == WindowsRuntime.Adapter);
                 lines.Add($"udp.route tun-present={tun is not null}; tun-index={tun?.GetIPProperties().GetIPv4Properties()?.Index ?? 0}");
                 var physical = WindowsLatencyRoute.Find();
-                lines.Add($"udp.route physical-interface={physical.Index}; physical-source={physical.Source}; tun-source=172.29.255.1");
+                lines.Add($"udp.route physical-interface={physical.Index}; physical-source={physical.Source}; tun-source={WindowsRuntime.Address}");
                 foreach (var target in UdpRouteEvidence.Targets(history))
                 {
                     // Each target is queried four ways, so differences between the automatic,
