@@ -23,7 +23,7 @@ internal static class CoreExecutionDiagnostics
         var time = Stopwatch.StartNew();
         // Captured once so that every source is judged against the same moment.
         var cutoff = DateTimeOffset.UtcNow;
-        foreach (var source in new[] { ("Microsoft-Windows-CodeIntegrity/Operational", "EventID=3033 or EventID=3077"), ("Microsoft-Windows-AppLocker/EXE and DLL", "EventID=8004 or EventID=8029"), ("Microsoft-Windows-Windows Defender/Operational", "EventID=1116 or EventID=1117 or EventID=1121") })
+        foreach (var source in new (string Log, string Query)[] { ("Microsoft-Windows-CodeIntegrity/Operational", "EventID=3033 or EventID=3077"), ("Microsoft-Windows-AppLocker/EXE and DLL", "EventID=8004 or EventID=8029"), ("Microsoft-Windows-Windows Defender/Operational", "EventID=1116 or EventID=1117 or EventID=1121") })
         {
             // The 1500 ms budget is shared by all three sources; later sources are skipped once it
             // runs out.
@@ -32,7 +32,7 @@ internal static class CoreExecutionDiagnostics
             {
                 // 300000 ms is the 5-minute window; reverse direction returns the newest events
                 // first.
-                using var reader = new EventLogReader(new EventLogQuery(source.Item1, PathType.LogName, "*[System[(" + source.Item2 + ") and TimeCreated[timediff(@SystemTime) <= 300000]]]") { ReverseDirection = true });
+                using var reader = new EventLogReader(new EventLogQuery(source.Log, PathType.LogName, "*[System[(" + source.Query + ") and TimeCreated[timediff(@SystemTime) <= 300000]]]") { ReverseDirection = true });
                 // At most 32 records are read per source, and reading stops once 8 rows have been
                 // collected in total.
                 for (var index = 0; index < 32 && !cancellation.IsCancellationRequested && time.ElapsedMilliseconds <= 1500 && rows.Count < 8; index += 1)
@@ -46,7 +46,7 @@ internal static class CoreExecutionDiagnostics
             }
             catch (Exception ex) when (ex is EventLogException or UnauthorizedAccessException or System.Security.SecurityException)
             {
-                rows.Add("core.execution-events; source=" + (source.Item1.Contains("CodeIntegrity") ? "code-integrity" : source.Item1.Contains("AppLocker") ? "app-locker" : "defender") + "; unavailable=true");
+                rows.Add("core.execution-events; source=" + (source.Log.Contains("CodeIntegrity") ? "code-integrity" : source.Log.Contains("AppLocker") ? "app-locker" : "defender") + "; unavailable=true");
             }
         }
         // Finding no denial does not prove execution is allowed, and the row says so.
@@ -76,7 +76,7 @@ internal static class CoreExecutionDiagnostics
                 var rules = security.GetAccessRules(true, true, typeof(SecurityIdentifier)).OfType<FileSystemAccessRule>().Take(257).ToArray();
                 rows.Add($"core.execution-acl; target={target.Role}; owner={Identity(security.GetOwner(typeof(SecurityIdentifier)))}; protected={security.AreAccessRulesProtected}; null-dacl={new RawSecurityDescriptor(security.GetSecurityDescriptorBinaryForm(), 0).DiscretionaryAcl is null}; scope=declarative-not-effective; limit=256");
                 // Inherit-only entries do not apply to the object itself, so they are left out.
-                foreach (var group in rules.Take(256).Where(r => (r.PropagationFlags & PropagationFlags.InheritOnly) == 0 && (r.FileSystemRights & (FileSystemRights.ExecuteFile | GenericAll | GenericExecute)) != 0).GroupBy(r => (Identity(r.IdentityReference), r.AccessControlType))) rows.Add($"core.execution-acl-entry; target={target.Role}; role={group.Key.Item1}; access={(group.Key.Item2 == AccessControlType.Deny ? "deny" : "allow")}; execute=true; count={group.Count()}");
+                foreach (var group in rules.Take(256).Where(r => (r.PropagationFlags & PropagationFlags.InheritOnly) == 0 && (r.FileSystemRights & (FileSystemRights.ExecuteFile | GenericAll | GenericExecute)) != 0).GroupBy(r => (Principal: Identity(r.IdentityReference), r.AccessControlType))) rows.Add($"core.execution-acl-entry; target={target.Role}; role={group.Key.Principal}; access={(group.Key.AccessControlType == AccessControlType.Deny ? "deny" : "allow")}; execute=true; count={group.Count()}");
                 if (rules.Length > 256) rows.Add("core.execution-acl; target=" + target.Role + "; state=truncated");
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Security.SecurityException or ArgumentException)
