@@ -177,8 +177,8 @@ internal sealed class NativeProtectedHost : INativeProtectedHost, IDisposable
         }
         // Native owns/closes the handle; never close it here or in service.
         using var handle = new SafeSocketHandle((nint)socket, false);
-        using var owner = new Socket(handle);
-        Snapshot.Bind(owner, false);
+        using var borrowed = new Socket(handle);
+        Snapshot.Bind(borrowed, false);
     }
 
     /// <summary>
