@@ -101,7 +101,7 @@ sealed class NativeProtectedConnection : IStopJoinOwner
                 hot.RunCore(plan.ToJsonString());
                 transport.Activate(health);
                 await TunReadiness.WaitAsync(SnapshotTun,()=>{HotFresh();return hot.Running();},log,ct);
-                await StartupHealth.WaitAsync(StartupHealth.Budget(plan),(budget,token)=>Https(health,budget,HotFresh,token),()=>{HotFresh();return hot.Running();},log,ct);
+                await StartupHealth.WaitAsync(StartupHealth.Budget(plan),(budget,token)=>VerifyHttpsRound(health,budget,HotFresh,token),()=>{HotFresh();return hot.Running();},log,ct);
                 HotFresh();
                 return health;
             },report,api,log);
@@ -127,7 +127,7 @@ sealed class NativeProtectedConnection : IStopJoinOwner
         return new(true, p.UnicastAddresses.Any(a => a.Address.ToString() == WindowsRuntime.Address), p.DnsAddresses.Any(a => a.ToString() == WindowsRuntime.DnsAddress));
     }
 
-    static Task<bool> Https(ProtectedHealth health, TimeSpan budget, Action check, CancellationToken cancellation) =>
+    static Task<bool> VerifyHttpsRound(ProtectedHealth health, TimeSpan budget, Action check, CancellationToken cancellation) =>
         HealthQuorum.CheckAsync(budget, async(host, proxy, token) =>
         {
             check();
