@@ -25,12 +25,12 @@ internal sealed class NativeLaunchPlan
         static bool Absolute(string value) => value.Length >= 3 &&
             char.IsAsciiLetter(value[0]) && value[1] == ':' && value[2] == '\\' ||
             value.StartsWith(@"\\", StringComparison.Ordinal);
-        static void Text(string value)
+        static void RequireText(string value)
         {
             if (value.Length == 0 || value.Contains('\0')) throw new IOException("core.launch-contract");
         }
-        Text(start.FileName);
-        Text(start.WorkingDirectory);
+        RequireText(start.FileName);
+        RequireText(start.WorkingDirectory);
         var arguments = start.ArgumentList.ToArray();
         // Only one exact launch shape is accepted. It must be hidden, have stdout and stderr
         // redirected as UTF-8, have no stdin, use no other user and use ArgumentList only. It must
@@ -46,7 +46,7 @@ internal sealed class NativeLaunchPlan
               arguments.Length == 4 && arguments[0] == "run" && arguments[1] == "-test" && arguments[2] == "-c"))
             throw new IOException("core.launch-contract");
         foreach (var value in arguments)
-            Text(value);
+            RequireText(value);
         if (!Absolute(arguments[^1]))
             throw new IOException("core.launch-contract");
         Executable = start.FileName;
@@ -61,7 +61,7 @@ internal sealed class NativeLaunchPlan
         foreach (var (key, value) in start.Environment.OrderBy(pair => pair.Key, StringComparer.OrdinalIgnoreCase))
         {
             if (value == null) continue;
-            Text(key);
+            RequireText(key);
             // Only drive-current-directory keys like "=C:" may contain '='. Any other '=' inside a
             // key would corrupt the block.
             if ((key.Length != 3 || key[0] != '=' || !char.IsAsciiLetter(key[1]) || key[2] != ':') &&
