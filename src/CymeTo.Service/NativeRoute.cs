@@ -30,10 +30,10 @@ internal static class NativeRoute
             IPAddress.Parse("1.1.1.1").GetAddressBytes()),out uint best);
         var routes=ReadRoutes();
         foreach (var conflict in WindowsNetworkPolicy.Conflicts(adapters, routes)) {
-            var a = adapters.First(x => x.Index == conflict.Index);
-            log?.Invoke($"Conflicting route: interface index={a.Index}, " +
-                $"type={a.Type}, prefix={(conflict.Default?0:1)}, " +
-                $"metric={conflict.Metric}, preferred={a.Index==best}."); }
+            var adapter = adapters.First(x => x.Index == conflict.Index);
+            log?.Invoke($"Conflicting route: interface index={adapter.Index}, " +
+                $"type={adapter.Type}, prefix={(conflict.Default?0:1)}, " +
+                $"metric={conflict.Metric}, preferred={adapter.Index==best}."); }
         var selected=WindowsNetworkPolicy.Select(adapters,routes,best); log?.Invoke(
            $"Outbound route: interface index={selected.Index}, type={selected.Type}; LAN-only virtual adapters are preserved.");
        return selected.Name;
