@@ -45,7 +45,7 @@ public sealed partial class MainWindow : Window {
         busy = true; preparingConnection = true; pendingLocationSwitch = false;
         recovery.ConnectionAttemptStarted();
         ClearFeedback();
-        Attempt a = default;
+        Attempt attempt = default;
         try {
             var raw = Subscription.Profiles(state.Value.Subscription);
             var fragmentation = NativeCarrierBuild.ApplyFragmentation(state.Value.Fragmentation, state.Value.BypassEnabled);
@@ -53,9 +53,9 @@ public sealed partial class MainWindow : Window {
             // The service applies fragmentation to native configurations itself; an ordinary
             // subscription's configuration is sent with it applied.
             var config = intent is null ? FragmentationPolicy.Apply(profile.Config, fragmentation) : profile.Config;
-            a.Diagnostic = ConnectionAttemptDiagnostics.Normalize(new(ConnectionAttemptDiagnostics.NewId(), profile.Country, SubscriptionClient.AppVersion,
+            attempt.Diagnostic = ConnectionAttemptDiagnostics.Normalize(new(ConnectionAttemptDiagnostics.NewId(), profile.Country, SubscriptionClient.AppVersion,
                 RuntimeInformation.ProcessArchitecture.ToString(), state.Value.BypassEnabled, state.Value.Fragmentation));
-            a.Context = ConnectionAttemptDiagnostics.Describe(a.Diagnostic, intent, state.Value.Routing, "gui", connection.ServiceVersion,
+            attempt.Context = ConnectionAttemptDiagnostics.Describe(attempt.Diagnostic, intent, state.Value.Routing, "gui", connection.ServiceVersion,
                 await Task.Run(ConnectionAttemptDiagnostics.NetworkType));
             var action = ConnectionPreparation.ActionFor(connection, SubscriptionClient.AppVersion);
             var install = ComponentInstaller(action);
@@ -66,21 +66,21 @@ public sealed partial class MainWindow : Window {
                     ShowError(T("VPN-компонент ещё занят предыдущим действием. Подождите немного и повторите подключение.",
                                 "The VPN component is still busy with a previous action. Wait a moment and connect again."));
                 RecordPreparationStop(action == ComponentAction.Wait ? "component.busy" : !confirmed ? "component.declined"
-                    : !installed ? "component.install-failed" : "component.not-ready", ref a);
+                    : !installed ? "component.install-failed" : "component.not-ready", ref attempt);
                 return;
             }
             if (revision != connectionRevision || lifetime.IsCancellationRequested) return;
             preparingConnection = false; connecting = true;
             RenderConnection();
-            journal?.CaptureAttempt(a.Context);
-            Log("connect; id=" + a.Diagnostic.Id);
-            var reply = await ControlClient.SendAsync(new ControlRequest(1, "connect", profile.Id, config, state.Value.Routing, intent, a.Diagnostic), lifetime.Token);
+            journal?.CaptureAttempt(attempt.Context);
+            Log("connect; id=" + attempt.Diagnostic.Id);
+            var reply = await ControlClient.SendAsync(new ControlRequest(1, "connect", profile.Id, config, state.Value.Routing, intent, attempt.Diagnostic), lifetime.Token);
             // A disconnect or a newer attempt made this one stale: its outcome is not shown.
             if (revision != connectionRevision || lifetime.IsCancellationRequested) return;
             connection = reply;
             var outcome = reply.Ok ? "outcome=connected" : "outcome=failed; code=" + ConnectionAttemptDiagnostics.ErrorCode(reply.Error);
-            journal?.CaptureAttempt(a.Context.Append("attempt.result; id=" + a.Diagnostic.Id + "; " + outcome), !reply.Ok);
-            Log("connect; id=" + a.Diagnostic.Id + "; " + outcome);
+            journal?.CaptureAttempt(attempt.Context.Append("attempt.result; id=" + attempt.Diagnostic.Id + "; " + outcome), !reply.Ok);
+            Log("connect; id=" + attempt.Diagnostic.Id + "; " + outcome);
             if (!reply.Ok) ShowError(ConnectionErrors.Message(reply.Error, AppLanguage));
             else if (state.Value.AutoPing) MeasureLatencies();
         }

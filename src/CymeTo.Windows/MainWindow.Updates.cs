@@ -367,8 +367,8 @@ public sealed partial class MainWindow : Window {
     private bool IsSelectedConnection(Profile p) => p.Id == connection.ProfileId;
     private void ResumePendingLocationSwitch() => ApplyPendingLocation();
 
-    private void RecordPreparationStop(string code, ref Attempt a) =>
-        journal?.CaptureAttempt(a.Context.Concat(new[] { "attempt.result; id=" + a.Diagnostic.Id + "; outcome=preparation-stopped; code=" + code }), true);
+    private void RecordPreparationStop(string code, ref Attempt attempt) =>
+        journal?.CaptureAttempt(attempt.Context.Concat(new[] { "attempt.result; id=" + attempt.Diagnostic.Id + "; outcome=preparation-stopped; code=" + code }), true);
     private async Task<ControlReply> InspectRuntimePreparation() {
         connection = await ControlClient.SendAsync(new ControlRequest(1, "status", null, null, null, null, null), lifetime.Token);
         // A not-ready component only shows an error here; the reply is still returned so the
