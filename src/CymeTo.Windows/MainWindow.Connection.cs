@@ -40,7 +40,7 @@ public sealed partial class MainWindow : Window {
     /// </summary>
     private async Task ToggleConnection(bool reconnect = false) {
         if (state.Ephemeral || selected is not { } profile || busy || disconnecting || closeRequested || lifetime.IsCancellationRequested) return;
-        if (!reconnect && connection.Phase == "Connected" && IsSelectedConnection(profile)) { await Disconnect(); return; }
+        if (!reconnect && connection.Phase == "Connected" && IsConnectionProfile(profile)) { await Disconnect(); return; }
         var revision = ++connectionRevision;
         busy = true; preparingConnection = true; pendingLocationSwitch = false;
         recovery.ConnectionAttemptStarted();
@@ -184,7 +184,7 @@ public sealed partial class MainWindow : Window {
         var phase = connection.Phase;
         var transition = TransitionRunning();
         connectedAt = phase == "Connected" ? connectedAt ?? DateTime.UtcNow : null;
-        var active = profiles.FirstOrDefault(IsSelectedConnection);
+        var active = profiles.FirstOrDefault(IsConnectionProfile);
         var here = active is not null && IsSelected(active);
         if (connectionLabel is not null) {
             connectionLabel.Text = state.Ephemeral ? T("Предпросмотр", "Preview")

@@ -364,7 +364,7 @@ public sealed partial class MainWindow : Window {
     private static readonly FontFamily SymbolFont = new("Segoe Fluent Icons, Segoe MDL2 Assets");
 
     private bool IsSelected(Profile p) => p.Id == selected?.Id;
-    private bool IsSelectedConnection(Profile p) => p.Id == connection.ProfileId;
+    private bool IsConnectionProfile(Profile p) => p.Id == connection.ProfileId;
     private void ResumePendingLocationSwitch() => ApplyPendingLocation();
 
     private void RecordPreparationStop(string code, ref Attempt attempt) =>
