@@ -236,16 +236,16 @@ public sealed partial class MainWindow : Window {
         bool reading = false;
         bool received = false;
 
-        System.Windows.Controls.Button copy = IconButton("\uE8C8", T("Сохранить журнал файлом", "Save diagnostics file"));
-        TextBlock copyGlyph = (TextBlock)copy.Content;
-        copy.Click += async (_, _) => {
+        Button export = IconButton("\uE8C8", T("Сохранить журнал файлом", "Save diagnostics file"));
+        TextBlock exportGlyph = (TextBlock)export.Content;
+        export.Click += async (_, _) => {
             SaveFileDialog dialog = new()
             {
                 FileName = "CymeTo-Windows-diagnostics.txt", DefaultExt = ".txt",
                 Filter = "Text files (*.txt)|*.txt",
             };
             if (dialog.ShowDialog(settings) != true) return;
-            copy.IsEnabled = false;
+            export.IsEnabled = false;
             try {
                 // History entries are stored already redacted — exporting one
                 // is byte-identical to its on-disk copy.
@@ -261,17 +261,17 @@ public sealed partial class MainWindow : Window {
                 }
                 await File.WriteAllTextAsync(dialog.FileName, DiagnosticHistory.Redact(report),
                     Encoding.UTF8, diagnosticsToken);
-                copyGlyph.Text = "\uE73E";
-                copy.ToolTip = T("Сохранено", "Saved");
+                exportGlyph.Text = "\uE73E";
+                export.ToolTip = T("Сохранено", "Saved");
                 await Task.Delay(1200, diagnosticsToken);
-                copyGlyph.Text = "\uE8C8";
-                copy.ToolTip = T("Сохранить журнал файлом", "Save diagnostics file");
+                exportGlyph.Text = "\uE8C8";
+                export.ToolTip = T("Сохранить журнал файлом", "Save diagnostics file");
             }
             catch (OperationCanceledException) { }
             catch (IOException) { MessageBox.Show(settings, T("Не удалось сохранить журнал.", "Could not save diagnostics."), "CymeTo VPN"); }
             catch (UnauthorizedAccessException) { MessageBox.Show(settings, T("Нет доступа к выбранному файлу.", "Cannot write the selected file."), "CymeTo VPN"); }
             catch (System.Runtime.InteropServices.COMException) { MessageBox.Show(settings, T("Буфер обмена занят. Попробуйте ещё раз.", "Clipboard is busy. Try again."), "CymeTo VPN"); }
-            finally { copy.IsEnabled = true; }
+            finally { export.IsEnabled = true; }
         };
 
         async Task Refresh() {
@@ -302,7 +302,7 @@ public sealed partial class MainWindow : Window {
 
         StackPanel logsContent = new();
         logsContent.Children.Add(historyPicker);
-        logsContent.Children.Add(copy);
+        logsContent.Children.Add(export);
         logsContent.Children.Add(tabs);
         Expander logs = new()
         {
