@@ -100,14 +100,14 @@ public sealed partial class MainWindow : Window {
         // Only one settings window at a time. An open one, even one hidden with the main window, is
         // shown and brought forward instead.
         if (settings is not null) { settings.Show(); settings.Activate(); return; }
-        Window w = new()
+        Window window = new()
         {
             Title = T("Настройки", "Settings"), Width = 480, Height = 720,
             MinWidth = 420, MinHeight = 480,
             WindowStartupLocation = WindowStartupLocation.CenterOwner,
             Owner = this, Icon = WindowAppearance.WindowIcon(),
         };
-        settings = w;
+        settings = window;
         ScrollViewer scroll = new() { VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
         StackPanel panel = new() { Margin = new Thickness(18, 18, 18, 16) };
 
@@ -219,7 +219,7 @@ public sealed partial class MainWindow : Window {
         {
             Header = T("Совместимость: Radmin и zapret", "Compatibility: Radmin and zapret"),
             Margin = new Thickness(0, 22, 0, 0),
-            Content = new CompatibilityPanel(w, AppLanguage != "en", () => profiles, diagnosticsToken, preview),
+            Content = new CompatibilityPanel(window, AppLanguage != "en", () => profiles, diagnosticsToken, preview),
         });
 
         ComboBox historyPicker = new()
@@ -232,7 +232,7 @@ public sealed partial class MainWindow : Window {
         for (int i = 0; i < (journal?.Count ?? 0); i++) historyPicker.Items.Add(journal!.Label(i));
         historyPicker.SelectedIndex = 0;
 
-        TabControl tabs = Diagnostics(lines, false, w, out TextBox console, out _);
+        TabControl tabs = Diagnostics(lines, false, window, out TextBox console, out _);
         bool reading = false;
         bool received = false;
 
@@ -333,7 +333,7 @@ public sealed partial class MainWindow : Window {
         tabs.SelectionChanged += async (_, _) => await Refresh();
         // Clearing the shared fields lets the main window notice the settings controls are gone.
         // The next OpenSettings builds a fresh set.
-        w.Closed += (_, _) => {
+        window.Closed += (_, _) => {
             diagnosticsTimer.Stop();
             diagnosticsLifetime.Cancel();
             diagnosticsLifetime.Dispose();
@@ -350,7 +350,7 @@ public sealed partial class MainWindow : Window {
             updateProgress = null;
             updateCancel = null;
         };
-        w.PreviewKeyDown += (_, e) => {
+        window.PreviewKeyDown += (_, e) => {
             if (e.Key == System.Windows.Input.Key.Escape) settings?.Close();
         };
 
@@ -389,9 +389,9 @@ public sealed partial class MainWindow : Window {
         panel.Children.Add(support);
 
         scroll.Content = panel;
-        w.Content = scroll;
-        WindowAppearance.Attach(w);
+        window.Content = scroll;
+        WindowAppearance.Attach(window);
         diagnosticsTimer.Start();
-        w.Show();
+        window.Show();
     }
 }
