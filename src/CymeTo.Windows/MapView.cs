@@ -77,7 +77,7 @@ public sealed class MapView : Control
         {
             var point = e.GetPosition(this);
             var hit = Hit(point);
-            var geographic = CountryAt(point);
+            var country = CountryAt(point);
             // The badge only captures hover and clicks once it is more than half opaque, so clicks
             // on a fading badge fall through to individual markers.
             var cluster = ClusterOpacity > .5 && ((ClusterPoint - point).Length <= 19 || hit is not null && europeanCountries.Contains(hit.Country));
@@ -85,15 +85,15 @@ public sealed class MapView : Control
             hoverTip.VerticalOffset = point.Y + 18;
             // Offsets are updated before this early return so the tip follows the pointer even
             // when nothing under it changed.
-            if (hit == hovered && geographic == hoveredCountry && cluster == clusterHovered) return;
+            if (hit == hovered && country == hoveredCountry && cluster == clusterHovered) return;
             hovered = hit;
-            hoveredCountry = geographic;
+            hoveredCountry = country;
             clusterHovered = cluster;
             Cursor = hit is null && !cluster ? Cursors.Arrow : Cursors.Hand;
-            var country = geographic is null ? "" : language == "en" ? geographic.English : geographic.Russian;
+            var countryName = country is null ? "" : language == "en" ? country.English : country.Russian;
             hoverTip.Content = cluster
-                ? (country.Length > 0 ? country + "\n" : "") + (language == "en" ? $"Show Europe · {europeanCount} locations" : $"Показать Европу · {europeanCount} локаций")
-                : hit is null ? country.Length > 0 ? country : null
+                ? (countryName.Length > 0 ? countryName + "\n" : "") + (language == "en" ? $"Show Europe · {europeanCount} locations" : $"Показать Европу · {europeanCount} локаций")
+                : hit is null ? countryName.Length > 0 ? countryName : null
                 : geography.Name(hit, language) + " · " + geography.Description(hit, language) + (places.GetValueOrDefault(hit.Id)?.Kind == "region" ? (language == "en" ? " · approximate region" : " · примерно: регион") : places.GetValueOrDefault(hit.Id)?.Kind == "country" ? (language == "en" ? " · approximate country" : " · примерно: страна") : "");
             hoverTip.IsOpen = hoverTip.Content is not null;
             InvalidateVisual();
