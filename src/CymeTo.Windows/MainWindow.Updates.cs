@@ -21,10 +21,10 @@ public sealed partial class MainWindow : Window {
         if (!embedded) {
             panel.Children.Add(Text(T("Обновления", "Updates"), 26, FontWeights.SemiBold));
         }
-        TextBlock install = Text(T("Установлена версия ", "Installed version ") + SubscriptionClient.AppVersion
+        TextBlock installedVersion = Text(T("Установлена версия ", "Installed version ") + SubscriptionClient.AppVersion
                                  + T(" · тестовый канал", " · testing channel"), 14, null);
-        install.Margin = new Thickness(0, 8, 0, 24);
-        panel.Children.Add(install);
+        installedVersion.Margin = new Thickness(0, 8, 0, 24);
+        panel.Children.Add(installedVersion);
 
         var automatic = new CheckBox {
             Content = T("Автоматически проверять обновления", "Automatically check for updates"),
