@@ -48,10 +48,10 @@ async Task<ControlReply> RequestServiceLogs(){
     using var bounded=CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
     // One 4-second budget, linked to the window lifetime, covers the first request and every
     // re-poll, so closing the window or a stalled service ends the whole call.
-    bounded.CancelAfter(TimeSpan.FromSeconds(4));var reply=await ControlClient.SendAsync(new(1,"logs"),bounded.Token);journal?.CaptureService(reply);var operation=Stopwatch.StartNew();
+    bounded.CancelAfter(TimeSpan.FromSeconds(4));var reply=await ControlClient.SendAsync(new(1,"logs"),bounded.Token);journal?.CaptureService(reply);var sinceFirstReply=Stopwatch.StartNew();
     // Re-polls only while some line reports extended diagnostics as pending, for at most about 2
     // seconds after the first reply; a null log list stops at once.
-    while(reply.Logs!=null&&reply.Logs.Any(l=>l.StartsWith("diagnostics.extended; state=pending;",StringComparison.Ordinal))&&operation.Elapsed<TimeSpan.FromSeconds(2)){
+    while(reply.Logs!=null&&reply.Logs.Any(l=>l.StartsWith("diagnostics.extended; state=pending;",StringComparison.Ordinal))&&sinceFirstReply.Elapsed<TimeSpan.FromSeconds(2)){
         // A failed re-poll keeps the last good reply instead of throwing, so the caller still gets
         // logs.
         try{await Task.Delay(200,bounded.Token);reply=await ControlClient.SendAsync(new(1,"logs"),bounded.Token);journal?.CaptureService(reply);}
