@@ -47,9 +47,9 @@ internal sealed class CompatibilityPanel : StackPanel
             "zapret: experimental compatibility with Flowseal 1.10.1 strategies (including general EXP). Creates a separate .bat and VPN endpoint IP list. The original and the zapret service stay unchanged.")));
         var actions = new WrapPanel();
         Children.Add(actions);
-        inspect = Action(T("Проверить окружение", "Check environment"), Inspect);
+        inspect = ActionButton(T("Проверить окружение", "Check environment"), Inspect);
         actions.Children.Add(inspect);
-        create = Action(T("Подготовить стратегию zapret…", "Prepare zapret strategy…"), () => Export(owner));
+        create = ActionButton(T("Подготовить стратегию zapret…", "Prepare zapret strategy…"), () => Export(owner));
         // Preview runs can only inspect. Export stays disabled, so no files are written.
         create.IsEnabled = !preview;
         actions.Children.Add(create);
@@ -64,7 +64,7 @@ internal sealed class CompatibilityPanel : StackPanel
             "Regenerate after changing Wi-Fi ↔ Ethernet, refreshing locations or server addresses. This is not a compatibility guarantee for every zapret build and strategy.")));
     }
 
-    private Button Action(string name, Func<Task> action)
+    private Button ActionButton(string name, Func<Task> action)
     {
         var button = new Button
         {
