@@ -256,7 +256,7 @@ public sealed partial class MainWindow : Window {
                 string report = sourceIndex > 0 ? journal!.Previous[sourceIndex - 1]
                     : await ReadDiagnosticReport(false).WaitAsync(diagnosticsToken);
                 if (sourceIndex == 0 && !state.Ephemeral) {
-                    string startup = await Task.Run<string>(DiscordStartupDiagnostics.Capture, diagnosticsToken).WaitAsync(diagnosticsToken);
+                    string startup = await Task.Run(DiscordStartupDiagnostics.Capture, diagnosticsToken).WaitAsync(diagnosticsToken);
                     report += Environment.NewLine + startup;
                 }
                 await File.WriteAllTextAsync(dialog.FileName, DiagnosticHistory.Redact(report),
