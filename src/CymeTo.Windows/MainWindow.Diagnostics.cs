@@ -45,11 +45,11 @@ public sealed partial class MainWindow : Window
     /// Settings is one scrolling page; its sections that callers open by number (2 Diagnostics, 3
     /// Updates) are expanders tagged with it, expanded and scrolled to once the page is laid out.
     /// </summary>
-    private void OpenSettingsTab(int tab)
+    private void OpenSettingsSection(int number)
     {
         OpenSettings();
         if (settings?.Content is not ScrollViewer { Content: Panel panel }) return;
-        if (panel.Children.OfType<Expander>().FirstOrDefault(section => section.Tag is int index && index == tab) is not { } target) return;
+        if (panel.Children.OfType<Expander>().FirstOrDefault(section => section.Tag is int index && index == number) is not { } target) return;
         target.IsExpanded = true;
         settings.Dispatcher.BeginInvoke(DispatcherPriority.Loaded, new Action(target.BringIntoView));
     }

@@ -51,7 +51,7 @@ public sealed partial class MainWindow : Window
             var chat = Button(T("Поддержка", "Support"), () => OpenLink("https://t.me/example_support")); chat.Margin = new Thickness(0, 0, 10, 0);
             DockPanel.SetDock(chat, Dock.Right);
             footer.Children.Add(chat);
-            var diagnostics = Button(T("Диагностика", "Diagnostics"), () => OpenSettingsTab(2));
+            var diagnostics = Button(T("Диагностика", "Diagnostics"), () => OpenSettingsSection(2));
             diagnostics.Margin = new Thickness(0, 0, 10, 0);
             DockPanel.SetDock(diagnostics, Dock.Right);
             footer.Children.Add(diagnostics);

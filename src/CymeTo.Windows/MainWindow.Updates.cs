@@ -63,7 +63,7 @@ public sealed partial class MainWindow : Window {
         actions.Children.Add(updateCheck);
         updateCancel = Button(T("Отменить загрузку", "Cancel download"), () => updateCancellation?.Cancel());
         actions.Children.Add(updateCancel);
-        updateDiagnostics = Button(T("Открыть диагностику", "Open Diagnostics"), () => OpenSettingsTab(2));
+        updateDiagnostics = Button(T("Открыть диагностику", "Open Diagnostics"), () => OpenSettingsSection(2));
         actions.Children.Add(updateDiagnostics);
         panel.Children.Add(actions);
         updateNotes = new TextBox { IsReadOnly = true, TextWrapping = TextWrapping.Wrap,
