@@ -83,18 +83,18 @@ void Select(Profile profile)
  // Re-selecting the current profile returns early; this also stops the loop where setting
  // locationList.SelectedItem below raises SelectionChanged and calls Select again.
  if(selected?.Id==profile.Id)return;
- // activeSelection is captured before selected changes, so it reflects whether a session was live
+ // sessionActive is captured before selected changes, so it reflects whether a session was live
  // or already switching when the user picked a new location. If saving the new SelectedId fails,
  // the list is put back on the stored selection and the method returns before any other visual
  // state changes, so the list, map and header never disagree with the stored selection.
- if(!Save(state.Value with { SelectedId=profile.Id })){if(locationList is not null)locationList.SelectedItem=locationList.Items.Cast<ListBoxItem>().FirstOrDefault(i=>i.Tag is Profile p&&p.Id==selected?.Id);return;}bool activeSelection=pendingLocationSwitch||(!disconnecting&&(connecting||connection.Phase=="Connected"));selected=profile;foreach(var mark in selectionMarks)mark.Value.Text=mark.Key==profile.Id?"\uE73E":"";if(destination is not null)destination.Text=LocationName(profile);if(description is not null)description.Text=LocationDescription(profile);
+ if(!Save(state.Value with { SelectedId=profile.Id })){if(locationList is not null)locationList.SelectedItem=locationList.Items.Cast<ListBoxItem>().FirstOrDefault(i=>i.Tag is Profile p&&p.Id==selected?.Id);return;}bool sessionActive=pendingLocationSwitch||(!disconnecting&&(connecting||connection.Phase=="Connected"));selected=profile;foreach(var mark in selectionMarks)mark.Value.Text=mark.Key==profile.Id?"\uE73E":"";if(destination is not null)destination.Text=LocationName(profile);if(description is not null)description.Text=LocationDescription(profile);
  if(map is not null){map.Selected=profile;map.SetScope(geography.IsEuropean(profile),true);map.InvalidateVisual();}
  // SelectedItem is assigned only when it differs, which keeps SelectionChanged from firing again
  // for the item the user just clicked.
  if(locationList is not null){ListBoxItem? entry=locationList.Items.Cast<ListBoxItem>().FirstOrDefault(i=>i.Tag is Profile p&&p.Id==profile.Id);if(!ReferenceEquals(locationList.SelectedItem,entry))locationList.SelectedItem=entry;}RenderConnection();
  // The switch is recorded as pending first, so if ApplyPendingLocation cannot run yet because of
  // busy, preparing or disconnecting state, the flag survives for a later attempt.
- if(activeSelection){pendingLocationSwitch=true;ApplyPendingLocation();}
+ if(sessionActive){pendingLocationSwitch=true;ApplyPendingLocation();}
 }
 async Task ApplyPendingLocation()
 {
