@@ -100,14 +100,14 @@ public sealed partial class MainWindow : Window {
         // Only one settings window at a time. An open one, even one hidden with the main window, is
         // shown and brought forward instead.
         if (settings is not null) { settings.Show(); settings.Activate(); return; }
-        Window w = new()
+        Window window = new()
         {
             Title = T("Настройки", "Settings"), Width = 480, Height = 720,
             MinWidth = 420, MinHeight = 480,
             WindowStartupLocation = WindowStartupLocation.CenterOwner,
             Owner = this, Icon = WindowAppearance.WindowIcon(),
         };
-        settings = w;
+        settings = window;
         ScrollViewer scroll = new() { VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
         StackPanel panel = new() { Margin = new Thickness(18, 18, 18, 16) };
 
@@ -219,7 +219,7 @@ public sealed partial class MainWindow : Window {
         {
             Header = T("Совместимость: Radmin и zapret", "Compatibility: Radmin and zapret"),
             Margin = new Thickness(0, 22, 0, 0),
-            Content = new CompatibilityPanel(w, AppLanguage != "en", () => profiles, diagnosticsToken, preview),
+            Content = new CompatibilityPanel(window, AppLanguage != "en", () => profiles, diagnosticsToken, preview),
         });
 
         ComboBox historyPicker = new()
@@ -232,20 +232,20 @@ public sealed partial class MainWindow : Window {
         for (int i = 0; i < (journal?.Count ?? 0); i++) historyPicker.Items.Add(journal!.Label(i));
         historyPicker.SelectedIndex = 0;
 
-        TabControl tabs = Diagnostics(lines, false, w, out TextBox console, out _);
+        TabControl tabs = Diagnostics(lines, false, window, out TextBox console, out _);
         bool reading = false;
         bool received = false;
 
-        System.Windows.Controls.Button copy = IconButton("\uE8C8", T("Сохранить журнал файлом", "Save diagnostics file"));
-        TextBlock copyGlyph = (TextBlock)copy.Content;
-        copy.Click += async (_, _) => {
+        Button export = IconButton("\uE8C8", T("Сохранить журнал файлом", "Save diagnostics file"));
+        TextBlock exportGlyph = (TextBlock)export.Content;
+        export.Click += async (_, _) => {
             SaveFileDialog dialog = new()
             {
                 FileName = "CymeTo-Windows-diagnostics.txt", DefaultExt = ".txt",
                 Filter = "Text files (*.txt)|*.txt",
             };
             if (dialog.ShowDialog(settings) != true) return;
-            copy.IsEnabled = false;
+            export.IsEnabled = false;
             try {
                 // History entries are stored already redacted — exporting one
                 // is byte-identical to its on-disk copy.
@@ -256,22 +256,22 @@ public sealed partial class MainWindow : Window {
                 string report = sourceIndex > 0 ? journal!.Previous[sourceIndex - 1]
                     : await ReadDiagnosticReport(false).WaitAsync(diagnosticsToken);
                 if (sourceIndex == 0 && !state.Ephemeral) {
-                    string startup = await Task.Run<string>(DiscordStartupDiagnostics.Capture, diagnosticsToken).WaitAsync(diagnosticsToken);
+                    string startup = await Task.Run(DiscordStartupDiagnostics.Capture, diagnosticsToken).WaitAsync(diagnosticsToken);
                     report += Environment.NewLine + startup;
                 }
                 await File.WriteAllTextAsync(dialog.FileName, DiagnosticHistory.Redact(report),
                     Encoding.UTF8, diagnosticsToken);
-                copyGlyph.Text = "\uE73E";
-                copy.ToolTip = T("Сохранено", "Saved");
+                exportGlyph.Text = "\uE73E";
+                export.ToolTip = T("Сохранено", "Saved");
                 await Task.Delay(1200, diagnosticsToken);
-                copyGlyph.Text = "\uE8C8";
-                copy.ToolTip = T("Сохранить журнал файлом", "Save diagnostics file");
+                exportGlyph.Text = "\uE8C8";
+                export.ToolTip = T("Сохранить журнал файлом", "Save diagnostics file");
             }
             catch (OperationCanceledException) { }
             catch (IOException) { MessageBox.Show(settings, T("Не удалось сохранить журнал.", "Could not save diagnostics."), "CymeTo VPN"); }
             catch (UnauthorizedAccessException) { MessageBox.Show(settings, T("Нет доступа к выбранному файлу.", "Cannot write the selected file."), "CymeTo VPN"); }
             catch (System.Runtime.InteropServices.COMException) { MessageBox.Show(settings, T("Буфер обмена занят. Попробуйте ещё раз.", "Clipboard is busy. Try again."), "CymeTo VPN"); }
-            finally { copy.IsEnabled = true; }
+            finally { export.IsEnabled = true; }
         };
 
         async Task Refresh() {
@@ -302,7 +302,7 @@ public sealed partial class MainWindow : Window {
 
         StackPanel logsContent = new();
         logsContent.Children.Add(historyPicker);
-        logsContent.Children.Add(copy);
+        logsContent.Children.Add(export);
         logsContent.Children.Add(tabs);
         Expander logs = new()
         {
@@ -333,7 +333,7 @@ public sealed partial class MainWindow : Window {
         tabs.SelectionChanged += async (_, _) => await Refresh();
         // Clearing the shared fields lets the main window notice the settings controls are gone.
         // The next OpenSettings builds a fresh set.
-        w.Closed += (_, _) => {
+        window.Closed += (_, _) => {
             diagnosticsTimer.Stop();
             diagnosticsLifetime.Cancel();
             diagnosticsLifetime.Dispose();
@@ -350,7 +350,7 @@ public sealed partial class MainWindow : Window {
             updateProgress = null;
             updateCancel = null;
         };
-        w.PreviewKeyDown += (_, e) => {
+        window.PreviewKeyDown += (_, e) => {
             if (e.Key == System.Windows.Input.Key.Escape) settings?.Close();
         };
 
@@ -389,9 +389,9 @@ public sealed partial class MainWindow : Window {
         panel.Children.Add(support);
 
         scroll.Content = panel;
-        w.Content = scroll;
-        WindowAppearance.Attach(w);
+        window.Content = scroll;
+        WindowAppearance.Attach(window);
         diagnosticsTimer.Start();
-        w.Show();
+        window.Show();
     }
 }

@@ -21,10 +21,10 @@ public sealed partial class MainWindow : Window {
         if (!embedded) {
             panel.Children.Add(Text(T("Обновления", "Updates"), 26, FontWeights.SemiBold));
         }
-        TextBlock install = Text(T("Установлена версия ", "Installed version ") + SubscriptionClient.AppVersion
+        TextBlock installedVersion = Text(T("Установлена версия ", "Installed version ") + SubscriptionClient.AppVersion
                                  + T(" · тестовый канал", " · testing channel"), 14, null);
-        install.Margin = new Thickness(0, 8, 0, 24);
-        panel.Children.Add(install);
+        installedVersion.Margin = new Thickness(0, 8, 0, 24);
+        panel.Children.Add(installedVersion);
 
         var automatic = new CheckBox {
             Content = T("Автоматически проверять обновления", "Automatically check for updates"),
@@ -63,7 +63,7 @@ public sealed partial class MainWindow : Window {
         actions.Children.Add(updateCheck);
         updateCancel = Button(T("Отменить загрузку", "Cancel download"), () => updateCancellation?.Cancel());
         actions.Children.Add(updateCancel);
-        updateDiagnostics = Button(T("Открыть диагностику", "Open Diagnostics"), () => OpenSettingsTab(2));
+        updateDiagnostics = Button(T("Открыть диагностику", "Open Diagnostics"), () => OpenSettingsSection(2));
         actions.Children.Add(updateDiagnostics);
         panel.Children.Add(actions);
         updateNotes = new TextBox { IsReadOnly = true, TextWrapping = TextWrapping.Wrap,
@@ -364,11 +364,11 @@ public sealed partial class MainWindow : Window {
     private static readonly FontFamily SymbolFont = new("Segoe Fluent Icons, Segoe MDL2 Assets");
 
     private bool IsSelected(Profile p) => p.Id == selected?.Id;
-    private bool IsSelectedConnection(Profile p) => p.Id == connection.ProfileId;
+    private bool IsConnectionProfile(Profile p) => p.Id == connection.ProfileId;
     private void ResumePendingLocationSwitch() => ApplyPendingLocation();
 
-    private void RecordPreparationStop(string code, ref Attempt a) =>
-        journal?.CaptureAttempt(a.Context.Concat(new[] { "attempt.result; id=" + a.Diagnostic.Id + "; outcome=preparation-stopped; code=" + code }), true);
+    private void RecordPreparationStop(string code, ref Attempt attempt) =>
+        journal?.CaptureAttempt(attempt.Context.Concat(new[] { "attempt.result; id=" + attempt.Diagnostic.Id + "; outcome=preparation-stopped; code=" + code }), true);
     private async Task<ControlReply> InspectRuntimePreparation() {
         connection = await ControlClient.SendAsync(new ControlRequest(1, "status", null, null, null, null, null), lifetime.Token);
         // A not-ready component only shows an error here; the reply is still returned so the
