@@ -115,16 +115,16 @@ sealed class NativeProtectedConnection : IStopJoinOwner
 
     static TunSnapshot SnapshotTun()
     {
-        var n = NativeInterfaces.GetAll().FirstOrDefault(n => n.Name == "BraleLio");
+        var adapter = NativeInterfaces.GetAll().FirstOrDefault(n => n.Name == "BraleLio");
         // A missing adapter yields the default snapshot, whose Ready is false, rather than
         // throwing.
-        if (n is null) return default;
+        if (adapter is null) return default;
         // The expected adapter GUID is derived from the adapter name, so a different adapter that
         // reuses the name fails the identity check instead of being trusted.
         var expected = new Guid(MD5.HashData(Encoding.UTF8.GetBytes("BraleLio")));
-        if (!Guid.TryParse(n.Id, out var actual) || actual != expected) throw new IOException("network.adapter-identity");
-        var p = n.GetIPProperties();
-        return new(true, p.UnicastAddresses.Any(a => a.Address.ToString() == WindowsRuntime.Address), p.DnsAddresses.Any(a => a.ToString() == WindowsRuntime.DnsAddress));
+        if (!Guid.TryParse(adapter.Id, out var actual) || actual != expected) throw new IOException("network.adapter-identity");
+        var properties = adapter.GetIPProperties();
+        return new(true, properties.UnicastAddresses.Any(a => a.Address.ToString() == WindowsRuntime.Address), properties.DnsAddresses.Any(a => a.ToString() == WindowsRuntime.DnsAddress));
     }
 
     static Task<bool> VerifyHttpsRound(ProtectedHealth health, TimeSpan budget, Action check, CancellationToken cancellation) =>
